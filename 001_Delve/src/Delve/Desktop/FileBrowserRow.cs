@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Delve.Core;
+using Delve.Desktop.Services;
+
+namespace Delve.Desktop;
+
+/// <summary>One row in the in-window file-browser pane.</summary>
+internal sealed record FileBrowserRow(Entry Entry, int Depth, bool Expanded);

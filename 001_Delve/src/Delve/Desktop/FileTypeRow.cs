@@ -1,0 +1,6 @@
+using Delve.Core;
+
+namespace Delve.Desktop;
+
+// One row per distinct extension.
+internal sealed record FileTypeRow(string Extension, Entry[] Files, long Bytes);
