@@ -61,6 +61,26 @@ public sealed class WorkspacePreferences
     public string[] TypeColumnOrder { get; set; } = [];
     public Dictionary<string, double> TypeColumnWidths { get; set; } = [];
     public SpaceSavedTally SpaceSaved { get; set; } = new();
+    public string? PreferredLanguage { get; set; }
+    public bool AllowReveal { get; set; } = true;
+    public bool AllowFileOperations { get; set; } = true;
+
+    /// <summary>
+    /// Reads saved preferences; a missing or unreadable file gives the defaults, and lists or
+    /// tables stored as null come back empty.
+    /// </summary>
+    public static WorkspacePreferences Load(string path)
+    {
+        WorkspacePreferences? loaded = null;
+        try { if (File.Exists(path)) loaded = JsonSerializer.Deserialize<WorkspacePreferences>(File.ReadAllText(path)); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { }
+        loaded ??= new();
+        loaded.FileColumns ??= []; loaded.FileColumnOrder ??= []; loaded.FileColumnWidths ??= [];
+        loaded.HiddenExtensions ??= []; loaded.TypeColumnOrder ??= []; loaded.TypeColumnWidths ??= [];
+        loaded.FolderTable?.Normalize(); loaded.LargestFilesTable?.Normalize();
+        (loaded.SpaceSaved ??= new()).Normalize();
+        return loaded;
+    }
 }
 
 public sealed class FileTablePreferences
@@ -116,17 +136,17 @@ public enum DiagnosticEventKind
     ScanInterrupted,
     UnhandledException,
     UnobservedTaskException,
+    ScanProgress,
+    AccessError,
+    FileError,
+    Cancellation,
+    ScanCancelRequested,
+    CancelAcknowledged,
 }
 
 internal interface IFileMetadataReader
 {
     FileMetadata Read(FileSystemInfo item);
-}
-
-public interface ISecretStore
-{
-    string? Read(string name);
-    void Write(string name, string value);
 }
 
 public interface ITrashService

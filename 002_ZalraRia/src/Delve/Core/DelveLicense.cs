@@ -13,8 +13,6 @@ public interface ISecretStore
     void Write(string key, string? value);
 }
 
-public sealed record LicenseReceipt(string Key, string Instance, string? CustomerEmail, DateTimeOffset Validated);
-
 /// <summary>
 /// A 14-day trial, Lemon Squeezy activation, offline receipt, and routine validation.
 /// Mutating operations are serialized by an internal gate.

@@ -316,7 +316,7 @@ public sealed partial class DiagnosticsJournal
     private static DiagnosticScanSample SanitizeSample(DiagnosticScanSample sample) => sample with
     {
         At = sample.At.ToUniversalTime(),
-        Phase = Enum.IsDefined(sample.Phase) ? sample.Phase : ScanPhase.Idle,
+        Phase = Enum.IsDefined(sample.Phase) ? sample.Phase : ScanPhase.Enumerating,
         Files = Math.Max(0, sample.Files),
         Directories = Math.Max(0, sample.Directories),
         PendingDirectories = Math.Max(0, sample.PendingDirectories),

@@ -10,5 +10,5 @@ namespace Delve.Core;
 public sealed record LicenseReceipt(
     string Key,
     string Instance,
-    string Email,
+    string? Email,
     DateTimeOffset Validated);
