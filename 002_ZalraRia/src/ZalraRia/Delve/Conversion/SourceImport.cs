@@ -152,7 +152,7 @@ public static class SourceImport
         // to null and are excluded by the where clause.
         var namedOff = new HashSet<string>(
             from entry in cfg.Entries
-            where string.Equals(entry.Value, "false", StringComparison.OrdinalIgnoreCase)
+            where string.Equals(entry.Text, "false", StringComparison.OrdinalIgnoreCase)
             let generator = NamedResets.FirstOrDefault(n => n.Key == entry.Key).Generator
             where generator is not null
             select generator, StringComparer.Ordinal);

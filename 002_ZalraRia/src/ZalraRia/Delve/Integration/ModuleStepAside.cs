@@ -41,7 +41,8 @@ namespace ZalraRia.Delve.Integration
             {
                 case Engine.DelveKind.FullReset: return DelveModule.FullReset;
                 case Engine.DelveKind.Chests: return DelveModule.Chests;
-                case Engine.DelveKind.Respawn:
+                case Engine.DelveKind.CampSpawners:
+                case Engine.DelveKind.DungeonSpawners:
                 // Crystal regrowth is grouped with creature respawn, so a mod that takes over
                 // respawn also silences crystals.
                 case Engine.DelveKind.FrostCaveCrystals: return DelveModule.Respawn;

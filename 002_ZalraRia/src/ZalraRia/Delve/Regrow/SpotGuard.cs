@@ -4,6 +4,5 @@ namespace ZalraRia.Delve.Regrow
     /// Spot state feeds the outcome values below; their order carries no meaning here.
     /// </summary>
     public enum SpotState { Whole, Damaged, Missing }
-    public enum RestoreStyle { Respawn, Unpick }
     public enum SpotOutcome { Whole, Waiting, Near, Built, Restore, Replace }
 }

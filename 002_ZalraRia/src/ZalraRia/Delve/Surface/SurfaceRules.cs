@@ -6,18 +6,6 @@ using ZalraRia.Delve.Regrow;
 namespace ZalraRia.Delve.Surface
 {
     /// <summary>
-    /// Resources takes mineable and pickable kinds, Nature takes trees and bushes, and All takes
-    /// every kind except None.
-    /// </summary>
-    public enum SurfaceScope { Resources, Nature, All }
-
-    /// <summary>
-    /// What to do with one spot. Present is left alone, the next three are
-    /// held back, and Restore stands the object again.
-    /// </summary>
-    public enum SurfaceSpot { Present, Base, Location, Player, Restore }
-
-    /// <summary>
     /// What was measured about one spot and its surroundings.
     /// </summary>
     public sealed class SurfaceFacts
@@ -240,7 +228,7 @@ namespace ZalraRia.Delve.Surface
             // The loop covers a square of zones around the home zone and then filters it. For
             // example, a radius of 100 gives reach 3, so 7 by 7 = 49 zones are tested with
             // ZoneNear.
-            var home = RegrowRules.Zone(center);
+            (int X, int Z) home = RegrowRules.Zone(center);
             // The extra 1 is there because the centre can sit anywhere inside its zone, so the
             // reach has to go one zone further.
             var reach = (int)System.Math.Ceiling(radius / 64f) + 1;
