@@ -12,7 +12,7 @@ namespace ZalraRia.Delve.Integration
     {
         public static readonly SourceInfo
             MaxDungeonRooms = new SourceInfo("digitalroot.mods.maxdungeonrooms", "Max_Dungeon_Rooms",
-                DelveModule.Resources),
+                DelveModule.Rooms),
             MoreDungeonResets = new SourceInfo("com.loathe.MoreDungeonResets", "MoreDungeonResets",
                 DelveModule.FullReset),
             RestockRegen = new SourceInfo("liekos47.restockregen", "RestockRegen",
