@@ -12,7 +12,7 @@ namespace ZalraRia.Delve.Integration
     {
         public static readonly SourceInfo
             MaxDungeonRooms = new SourceInfo("digitalroot.mods.maxdungeonrooms", "Max_Dungeon_Rooms",
-                DelveModule.Resources),
+                DelveModule.Rooms),
             MoreDungeonResets = new SourceInfo("com.loathe.MoreDungeonResets", "MoreDungeonResets",
                 DelveModule.FullReset),
             RestockRegen = new SourceInfo("liekos47.restockregen", "RestockRegen",
@@ -41,7 +41,8 @@ namespace ZalraRia.Delve.Integration
             {
                 case Engine.DelveKind.FullReset: return DelveModule.FullReset;
                 case Engine.DelveKind.Chests: return DelveModule.Chests;
-                case Engine.DelveKind.Respawn:
+                case Engine.DelveKind.CampSpawners:
+                case Engine.DelveKind.DungeonSpawners:
                 // Crystal regrowth is grouped with creature respawn, so a mod that takes over
                 // respawn also silences crystals.
                 case Engine.DelveKind.FrostCaveCrystals: return DelveModule.Respawn;
