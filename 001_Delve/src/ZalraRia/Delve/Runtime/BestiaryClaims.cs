@@ -1,6 +1,6 @@
 using System;
 using ZalraRia.Delve.Config;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Delve.Runtime;
 
@@ -29,13 +29,13 @@ internal static class BestiaryClaims
         {
             // The capability is looked up by name and version at call time; if Bestiary is not
             // loaded or publishes another version, nothing is cleared.
-            if (!ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve<Func<int>>(
-                    "meadworks.bestiary.world",
+            if (!ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<Func<int>>(
+                    "cyribex.bestiary.world",
                     Commands.BestiaryClaimReset.Version,
                     out var clearClaims)
                 || clearClaims == null)
             {
-                Plugin.Log?.Info("Delve region claims were not cleared: meadworks.bestiary.world is not published.");
+                Plugin.Log?.Info("Delve region claims were not cleared: cyribex.bestiary.world is not published.");
                 return;
             }
 

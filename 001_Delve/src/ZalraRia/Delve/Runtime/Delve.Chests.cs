@@ -196,11 +196,11 @@ public sealed class DelveChests : IDelveService
 
             switch (decision.Action)
             {
-                case ChestAction.Guard:
+                case ChestAction.SkipLoaded:
                     guarded++;
                     break;
 
-                case ChestAction.Resume:
+                case ChestAction.ClearStamp:
                     if (!decision.KeepOpening)
                     {
                         // KeepOpening retains the remembered opening so the next decision can
@@ -211,16 +211,16 @@ public sealed class DelveChests : IDelveService
                     SetStamp(zdo, null, dry);
                     break;
 
-                case ChestAction.Countdown:
+                case ChestAction.Stamp:
                     seen.Remove(zdo.m_uid);
                     SetStamp(zdo, decision.NewStamp, dry);
                     break;
 
-                case ChestAction.Emptying:
+                case ChestAction.Waiting:
                     emptying++;
                     break;
 
-                case ChestAction.Eligible:
+                case ChestAction.Restock:
                     seen.Remove(zdo.m_uid);
                     // With no budget left the chest waits for a later sweep, but any new stamp
                     // from the decision is still written so its countdown is kept.
@@ -265,7 +265,7 @@ public sealed class DelveChests : IDelveService
 
         e.Swept(DelveKind.Chests, waiting);
         e.Report(DelveKind.Chests, new KindReport(examined, emptying, waiting, refilled,
-            new Dictionary<GuardResult, int> { [GuardResult.Empty] = guarded }, restockEnabled: true, dryRun: dry,
+            new Dictionary<GuardResult, int> { [GuardResult.Held] = guarded }, active: true, dryRun: dry,
             outOfFull > 0
                 ? $"{outOfFull} in Full dungeons"
                 : null));
@@ -503,7 +503,7 @@ public sealed class DelveChests : IDelveService
             remote,
             e.Settings.Get<bool>(DelveSettings.Chests.ResetOpened));
 
-        if (observed.Seen == SeenChange.Remember)
+        if (observed.Seen == SeenChange.Start)
         {
             seen[id] = now;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ZalraRia.Delve.Commands;
 using ZalraRia.Delve.Config;
+using ZalraRia.Delve.Engine;
 using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
@@ -39,7 +40,7 @@ public static class DelveKickCommands
         if (!isAdmin)
         {
             // Non-admins get only the refusal reply, and their command is never logged.
-            return [DelveCommands.Reply(RegenerateVerdict.Off, [])];
+            return [DelveCommands.Reply(RegenerateVerdict.NotAdmin, [])];
         }
         Plugin.Log?.Info($"Delve admin command from {caller}: {command.Verb}" +
                          (command.Kinds.Count > 0 ? " " + string.Join(",", command.Kinds) : ""));
@@ -56,7 +57,7 @@ public static class DelveKickCommands
                 }
 
                 RegenerateVerdict granted = settings.RegenerateFor(true, cheatLockedForCaller);
-                if (granted == RegenerateVerdict.Forced)
+                if (granted == RegenerateVerdict.Allowed)
                 {
                     // A forced regeneration marks the blocked cheat option as used in the local
                     // scope.
@@ -64,7 +65,7 @@ public static class DelveKickCommands
                         "com.cyribex.delve", DelveSettings.Cheats.RegenerateWithoutWaiting.Id, ConfigScope.Local);
                 }
 
-                bool wait = DelveCommands.Mode(granted) == RegenerateMode.Gradual;
+                bool wait = DelveCommands.Mode(granted) == RegenerateMode.SkipDelay;
                 // Regenerate the kinds this world is running. A core kind
                 // the world switched off is left switched off; naming one is
                 // said, not silently done.

@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using ZalraRia.Delve.Config;
-using ZalraRia.Delve.Core;
 using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Surface;
 using ZalraRia.Cyribex.Contracts;
@@ -73,7 +72,7 @@ namespace ZalraRia.Delve.Runtime
                     // receives the full list.
                     if (kinds.Count == 0) return Unhandled;
                     RegenerateVerdict verdict = settings.RegenerateFor(true, Locked(peer));
-                    bool skip = verdict == RegenerateVerdict.Retain;
+                    bool skip = verdict == RegenerateVerdict.Allowed;
                     IReadOnlyList<DelveKind> accepted = engine.Request(kinds.Where(engine.Active), skip);
                     engine.ConsiderClaimClear(kinds, accepted, skip);
                     return Done(new[] { Line(new[] { "requested", verdict.ToString() }.Concat(accepted.Select(k => k.ToString()))) });
@@ -218,10 +217,10 @@ namespace ZalraRia.Delve.Runtime
                 return "position_unknown";
             // Ties in squared distance are broken by ordinal Id so the same position always picks
             // the same dungeon.
-            DungeonSiteReport site = engine.DungeonSites().Where(s => s.Kind == DelveKind.Dungeon)
+            DungeonSiteReport site = engine.DungeonSites().Where(s => s.Kind == DelveKind.FullReset)
                 .OrderBy(s => Math.Pow(s.Entrance.X - (double)x, 2) + Math.Pow(s.Entrance.Z - (double)z, 2)).ThenBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
             if (site == null) return "none";
-            bool skip = settings.RegenerateFor(true, Locked(peer)) == RegenerateVerdict.Retain;
+            bool skip = settings.RegenerateFor(true, Locked(peer)) == RegenerateVerdict.Allowed;
             if (!engine.RequestDungeon(site.Id, skip, () =>
             {
                 // The callback may run later, so the server, session generation, engine and
@@ -241,7 +240,7 @@ namespace ZalraRia.Delve.Runtime
                 if (!ReferenceEquals(current, character) || (peer != null && current.GetOwner() != peer.m_uid)) return false;
                 // A reset that was queued without skipping stays allowed; one queued as Retain is
                 // allowed only while the verdict is still Retain.
-                return !skip || settings.RegenerateFor(true, Locked(peer)) == RegenerateVerdict.Retain;
+                return !skip || settings.RegenerateFor(true, Locked(peer)) == RegenerateVerdict.Allowed;
             })) return Line("refused", site.Id);
             return Line("queued", site.Generator, site.Id);
         }
@@ -249,7 +248,7 @@ namespace ZalraRia.Delve.Runtime
         private static Tuple<bool, IReadOnlyList<string>> Done(IEnumerable<string> lines)
             => Tuple.Create(true, (IReadOnlyList<string>)lines.Take(4096).ToArray());
         private static bool TryKind(string text, out DelveKind kind)
-        { kind = DelveKind.Dungeon; return Enum.GetNames(typeof(DelveKind)).Contains(text) && Enum.TryParse(text, false, out kind); }
+        { kind = DelveKind.FullReset; return Enum.GetNames(typeof(DelveKind)).Contains(text) && Enum.TryParse(text, false, out kind); }
         private static bool TryXz(List<string> positional, out float x, out float z)
         { x = z = 0; return positional.Count == 2 && Float(positional[0], out x) && Float(positional[1], out z); }
         private static bool Float(string text, out float value)

@@ -67,7 +67,7 @@ namespace ZalraRia.Delve.Runtime
                 {
                     // Authoritative settings are skipped because the server already decides them,
                     // and hidden ones are skipped because an admin never sees them.
-                    return p.Key.Scope != SettingScope.Authoritative && !p.Key.Hidden;
+                    return p.Key.Scope != SettingScope.ServerAuthoritative && !p.Key.Hidden;
                 }))
                 CyribexBlockedOptions.Track(Product, candidate.Value, Map(candidate.Key.Scope), safe: true);
 
@@ -83,7 +83,7 @@ namespace ZalraRia.Delve.Runtime
         {
             switch (scope)
             {
-                case SettingScope.Authoritative: return ConfigScope.Authoritative;
+                case SettingScope.ServerAuthoritative: return ConfigScope.Authoritative;
                 case SettingScope.Local:         return ConfigScope.Local;
                 case SettingScope.Cheat:         return ConfigScope.Cheat;
                 // A new SettingScope member fails here until it is mapped, rather than quietly
@@ -144,7 +144,7 @@ namespace ZalraRia.Delve.Runtime
             // The raw bound value is passed here, not Get, so the lock is judged once inside
             // DelveCheats.Regenerate.
             var verdict = DelveCheats.Regenerate(isAdmin, CheatLocked(), ((ConfigEntry<bool>)Entry(setting)).Value);
-            if (verdict == RegenerateVerdict.LockedOut)
+            if (verdict == RegenerateVerdict.CheatLocked)
                 CyribexBlockedOptions.TryUse(Product, setting.Id, ConfigScope.Cheat, null, true);
             return verdict;
         }

@@ -8,7 +8,7 @@ using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Integration;
 using ZalraRia.Delve.Localization;
 using ZalraRia.Delve.Regrow;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
 
@@ -58,7 +58,7 @@ public sealed class DelveDungeons : IDelveService
             visitUtc = StringExtensionMethods.GetStableHashCode(DelveKeys.VisitUtc(info.Kind));
             rrSpotsKey = StringExtensionMethods.GetStableHashCode(info.RestockRegenSpotsKey ?? "");
             rrVisitKey = StringExtensionMethods.GetStableHashCode(info.RestockRegenVisitKey ?? "");
-            if (info.Kind == DelveKind.Citadel)
+            if (info.Kind == DelveKind.Queen)
             {
                 boss = StringExtensionMethods.GetStableHashCode("SeekerQueen");
                 door = StringExtensionMethods.GetStableHashCode("dungeon_queen_door");
@@ -236,8 +236,8 @@ public sealed class DelveDungeons : IDelveService
                 // standing inside does not dirty the site every check.
                 if (inside != null && ModeAllows(inside)
                     && (!inside.LastVisit.HasValue
-                        || ClockRules.Elapsed(ClockKind.Day, inside.LastVisit.Value.CompletedWith(E.Now), E.Now) >= 0.01
-                        || ClockRules.Elapsed(ClockKind.Utc, inside.LastVisit.Value.CompletedWith(E.Now), E.Now) >= 0.1))
+                        || ClockRules.Elapsed(ClockKind.InGameDays, inside.LastVisit.Value.CompletedWith(E.Now), E.Now) >= 0.01
+                        || ClockRules.Elapsed(ClockKind.RealHours, inside.LastVisit.Value.CompletedWith(E.Now), E.Now) >= 0.1))
                 {
                     inside.LastVisit = E.Now;
                     inside.VisitDirty = true;
@@ -273,9 +273,9 @@ public sealed class DelveDungeons : IDelveService
             if (BossKind ? near.Any(z => z.GetPrefab() == boss && SiteAt(z.GetPosition()) == site) : missing == 0) return;
             var (clock, delay) = E.ClockOf(Kind);
             int left = DungeonRegrowRules.UnitsLeft(site.LastVisit, E.Now, clock, delay, inside);
-            var message = inside ? SiteNotice.Inside : left > 0 ? SiteNotice.Outside : SiteNotice.Ready;
+            var message = inside ? SiteNotice.Inside : left > 0 ? SiteNotice.Entrance : SiteNotice.Due;
             string text = NoticeText.Site(Kind, message);
-            DelveNotices.Tell(player, message == SiteNotice.Ready ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock, left)), ServerNoticePlacement.Center);
+            DelveNotices.Tell(player, message == SiteNotice.Due ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock, left)), ServerNoticePlacement.Center);
         }
 
         public void Flush()
@@ -369,28 +369,28 @@ public sealed class DelveDungeons : IDelveService
                     && E.Settings.Get(DelveSettings.General.PlayerBaseGuard)
                     && DelveBases.Near(site.Entrance).Any(b => b.Contains(V(site.Entrance))))
                 {
-                    guards[GuardResult.NearPlayerBase] = guards.TryGetValue(GuardResult.NearPlayerBase, out int current) ? current + 1 : 1;
+                    guards[GuardResult.PlayerBase] = guards.TryGetValue(GuardResult.PlayerBase, out int current) ? current + 1 : 1;
                     continue;
                 }
                 switch (outcome)
                 {
-                    case DungeonOutcome.Ready:
+                    case DungeonOutcome.FirstSight:
                         site.LastVisit = E.Now;
                         site.VisitDirty = true;
                         continue;
-                    case DungeonOutcome.StillOccupied:
+                    case DungeonOutcome.BossAlive:
                         timedOut++;
                         continue;
-                    case DungeonOutcome.Incomplete:
+                    case DungeonOutcome.NoBossPlace:
                         problem = "a citadel's boss room was not found";
                         continue;
-                    case DungeonOutcome.RestockTimedOut:
-                        guards[GuardResult.RestockTimedOut] = guards.TryGetValue(GuardResult.RestockTimedOut, out int current) ? current + 1 : 1;
+                    case DungeonOutcome.Occupied:
+                        guards[GuardResult.PlayerNear] = guards.TryGetValue(GuardResult.PlayerNear, out int current) ? current + 1 : 1;
                         if (!bypass) continue;
                         // Backdating the visit by exactly the delay makes the site due at once on
                         // the next sweep; with delay 3 on the day clock at day 10, the visit
                         // becomes day 7.
-                        site.LastVisit = clock == ClockKind.Utc
+                        site.LastVisit = clock == ClockKind.RealHours
                             ? Stamp.UtcOnly(E.Now.Utc.AddHours(-delay))
                             : Stamp.DayOnly(E.Now.Day - delay);
                         site.VisitDirty = true;
@@ -457,7 +457,7 @@ public sealed class DelveDungeons : IDelveService
                     + (bypass ? " (regenerate now)" : "") + ": " + replaced + " damaged replaced, " + created + " gone rebuilt"
                     + (blockedByBuild > 0 ? ", " + blockedByBuild + " held back by player buildings" : "") + (BossKind ? ", the Queen returned" : ""), dry);
                 if (blockedByBuild > 0)
-                    guards[GuardResult.BuildingBlocked] = guards.TryGetValue(GuardResult.BuildingBlocked, out int current) ? current + blockedByBuild : blockedByBuild;
+                    guards[GuardResult.Built] = guards.TryGetValue(GuardResult.Built, out int current) ? current + blockedByBuild : blockedByBuild;
             }
             E.Swept(Kind, budgetStopped);
             E.Report(Kind, new KindReport(regenerated, timedOut, budgetStopped, rebuilt, guards, true, dry, problem));
@@ -575,7 +575,7 @@ public sealed class DelveDungeons : IDelveService
     [HarmonyPatch(typeof(ZDO), "Deserialize")]
     private static class SeeThings
     {
-        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Dungeons);
+        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Resources);
         private static void Postfix(ZDO __instance)
         {
             var o = current;
@@ -609,4 +609,10 @@ public sealed class DelveDungeons : IDelveService
     }
 
     private DungeonKind ce(DelveKind k) { return new DungeonKind(this, KindCatalog.Of(k)); }
+
+    public DelveDungeons()
+    {
+        kinds = new[] { DelveKind.MudPiles, DelveKind.FrostCaveCrystals, DelveKind.BlackCores, DelveKind.Morkhalla, DelveKind.Hole, DelveKind.Queen }.Select(ce).ToList();
+        Kinds = kinds.Select(k => k.Kind).ToArray();
+    }
 }

@@ -450,7 +450,7 @@ namespace ZalraRia.Delve.Runtime
                     CheckTiming?.Stage(
                         "sidecar_write",
                         writeStarted,
-                        bytes: text.Length);
+                        chars: text.Length);
                 }
 
                 long publishStarted = DelveCheckTiming.Start(CheckTiming);
@@ -532,7 +532,7 @@ namespace ZalraRia.Delve.Runtime
         public bool RequestDungeon(string siteId, bool skipDelay, Func<bool> stillAllowed)
         {
             if (stillAllowed == null || !CanReadSites()
-                || !Active(DelveKind.Dungeon))
+                || !Active(DelveKind.FullReset))
                 return false;
             try
             {

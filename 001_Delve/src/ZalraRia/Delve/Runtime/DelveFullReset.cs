@@ -7,7 +7,7 @@ using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Localization;
 using ZalraRia.Delve.Regrow;
 using ZalraRia.Delve.Reset;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Delve.Runtime;
 
@@ -19,7 +19,7 @@ public sealed class DelveFullReset : IDelveService
     private readonly WelcomeMemory welcomed = new();
     private readonly Dictionary<ZDOID, SiteRequest> requests = new();
 
-    public IReadOnlyList<DelveKind> Kinds { get; } = new[] { DelveKind.DungeonFullReset };
+    public IReadOnlyList<DelveKind> Kinds { get; } = new[] { DelveKind.FullReset };
 
     internal bool Request(DelveEngine e, string id, bool skipDelay, Func<bool> allowed)
     {
@@ -28,14 +28,14 @@ public sealed class DelveFullReset : IDelveService
         if (!ReferenceEquals(engine, e) || string.IsNullOrWhiteSpace(id) || id.Length > 128 || requests.Count >= 16) return false;
         foreach (var known in DelveDungeonIndex.KnownGenerators)
         {
-            ZDO uncached = known.direct;
+            ZDO uncached = known.Zdo;
             if (uncached.m_uid.ToString() != id) continue;
             // The generator must still be the live instance with the same prefab and be configured
             // for full reset; a duplicate request for the same generator is refused.
             if (!ReferenceEquals(ZDOMan.instance.GetZDO(uncached.m_uid), uncached)
                 || requests.ContainsKey(uncached.m_uid)
-                || DelveDungeonIndex.NameOf(uncached.GetPrefab()) != known.name
-                || DelveDungeonIndex.ModeOf(known.name) != DungeonMode.FullReset) return false;
+                || DelveDungeonIndex.NameOf(uncached.GetPrefab()) != known.Name
+                || DelveDungeonIndex.ModeOf(known.Name) != DungeonMode.Full) return false;
             requests.Add(uncached.m_uid, new SiteRequest { Native = uncached, Prefab = uncached.GetPrefab(), Position = uncached.GetPosition(), Rotation = uncached.GetRotation(), SkipDelay = skipDelay, Allowed = allowed });
             return true;
         }
@@ -53,7 +53,7 @@ public sealed class DelveFullReset : IDelveService
             var request = pair.Value;
             if (!RequestCurrent(pair.Key, request))
             {
-                e.Record(DelveKind.DungeonFullReset, "site request " + pair.Key + " refused: authority, permission or native generator changed", false);
+                e.Record(DelveKind.FullReset, "site request " + pair.Key + " refused: authority, permission or native generator changed", false);
                 continue;
             }
             current.Add(pair.Key, request);
@@ -66,7 +66,7 @@ public sealed class DelveFullReset : IDelveService
         var z = ZDOMan.instance.GetZDO(id);
         if (!ReferenceEquals(z, r.Native) || z.GetPrefab() != r.Prefab || z.GetPosition() != r.Position || z.GetRotation() != r.Rotation) return false;
         var name = DelveDungeonIndex.NameOf(r.Prefab);
-        if (name == null || DelveDungeonIndex.ModeOf(name) != DungeonMode.FullReset) return false;
+        if (name == null || DelveDungeonIndex.ModeOf(name) != DungeonMode.Full) return false;
         // The permission callback runs last; if it throws, the request counts as refused.
         try { return r.Allowed(); }
         catch { return false; }
@@ -79,8 +79,8 @@ public sealed class DelveFullReset : IDelveService
     public void Stop(DelveEngine e) { Flush(); pendingVisits.Clear(); requests.Clear(); engine = null; }
 
     static Vec3 V(Vector3 v) { return DelveWorld.ToVec(v); }
-    static readonly int visitDay = (ZalraRia.Delve.Engine.DelveKeys.VisitDay(DelveKind.DungeonFullReset)).GetStableHashCode();
-    static readonly int visitUtc = (ZalraRia.Delve.Engine.DelveKeys.VisitUtc(DelveKind.DungeonFullReset)).GetStableHashCode();
+    static readonly int visitDay = (ZalraRia.Delve.Engine.DelveKeys.VisitDay(DelveKind.FullReset)).GetStableHashCode();
+    static readonly int visitUtc = (ZalraRia.Delve.Engine.DelveKeys.VisitUtc(DelveKind.FullReset)).GetStableHashCode();
     static readonly int forcedRetry = ("delve.fullreset.retry").GetStableHashCode();
 
     // The footprint the placed generator draws, read from its own components
@@ -96,7 +96,7 @@ public sealed class DelveFullReset : IDelveService
     }
     static IEnumerable<(ZDO zdo, string name)> FullSites()
     {
-        return DelveDungeonIndex.Generators().Where(g => DelveDungeonIndex.ModeOf(g.name) == DungeonMode.FullReset);
+        return DelveDungeonIndex.Generators().Where(g => DelveDungeonIndex.ModeOf(g.Name) == DungeonMode.Full);
     }
 
     private static readonly int tombstone = "Player_tombstone".GetStableHashCode();
@@ -116,20 +116,20 @@ public sealed class DelveFullReset : IDelveService
 
     internal IEnumerable<DungeonSiteReport> ReadSites(DelveEngine e, Stamp now)
     {
-        if (!ReferenceEquals(engine, e) || !e.Active(DelveKind.DungeonFullReset)) yield break;
-        var clock = e.ClockOf(DelveKind.DungeonFullReset);
-        double delay = clock.delay;
+        if (!ReferenceEquals(engine, e) || !e.Active(DelveKind.FullReset)) yield break;
+        var clock = e.ClockOf(DelveKind.FullReset);
+        double delay = clock.Delay;
         foreach (var candidate in DelveDungeonIndex.KnownGenerators)
         {
-            var zdo = candidate.direct;
-            var name = candidate.name;
+            var zdo = candidate.Zdo;
+            var name = candidate.Name;
             if (!ReferenceEquals(ZDOMan.instance.GetZDO(zdo.m_uid), zdo)
                 || DelveDungeonIndex.NameOf(zdo.GetPrefab()) != name
-                || DelveDungeonIndex.ModeOf(name) != DungeonMode.FullReset) continue;
+                || DelveDungeonIndex.ModeOf(name) != DungeonMode.Full) continue;
             bool exact = requests.TryGetValue(zdo.m_uid, out var request);
-            yield return new DungeonSiteReport(zdo.m_uid.ToString(), DelveKind.DungeonFullReset, name, V(zdo.GetPosition()), clock.kind, delay, LastVisit(zdo), now,
-                e.RegenerateNow(DelveKind.DungeonFullReset) || zdo.GetBool(forcedRetry, false) || (exact && request.SkipDelay),
-                FullResetRules.EffectiveDryRun(e.DryRun(DelveKind.DungeonFullReset)), exact);
+            yield return new DungeonSiteReport(zdo.m_uid.ToString(), DelveKind.FullReset, name, V(zdo.GetPosition()), clock.Clock, delay, LastVisit(zdo), now,
+                e.RegenerateNow(DelveKind.FullReset) || zdo.GetBool(forcedRetry, false) || (exact && request.SkipDelay),
+                FullResetRules.EffectiveDryRun(e.DryRun(DelveKind.FullReset)), exact);
         }
     }
 
@@ -137,10 +137,10 @@ public sealed class DelveFullReset : IDelveService
     {
         // When the kind is inactive, queued requests are dropped but pending visits are still
         // written out.
-        if (!e.Active(DelveKind.DungeonFullReset)) { requests.Clear(); Flush(); return; }
+        if (!e.Active(DelveKind.FullReset)) { requests.Clear(); Flush(); return; }
         var exact = TakeRequests(e); var sites = FullSites().ToList();
         Visit(e, sites);
-        bool scheduled = sweeping.Contains(DelveKind.DungeonFullReset);
+        bool scheduled = sweeping.Contains(DelveKind.FullReset);
         if (scheduled || exact.Count > 0 || sites.Any(site => site.zdo.GetBool(forcedRetry, false))) Sweep(e, sites, exact, scheduled);
         Flush();
     }
@@ -155,7 +155,7 @@ public sealed class DelveFullReset : IDelveService
             {
                 // Repeat visits inside the same small time window are ignored so the stamp is not
                 // rewritten every check while a player stays inside.
-                if (InteriorOf(candidate.zdo).Contains(V(player.Position))) { site = candidate; inside = true; var previous = LastVisit(candidate.zdo); if (previous != null && ClockRules.Elapsed(ClockKind.Day, previous.Value.CompletedWith(e.Now), e.Now) < 0.01 && ClockRules.Elapsed(ClockKind.Year, previous.Value.CompletedWith(e.Now), e.Now) < 0.1) break; SetVisit(candidate.zdo, e.Now); break; }
+                if (InteriorOf(candidate.zdo).Contains(V(player.Position))) { site = candidate; inside = true; var previous = LastVisit(candidate.zdo); if (previous != null && ClockRules.Elapsed(ClockKind.InGameDays, previous.Value.CompletedWith(e.Now), e.Now) < 0.01 && ClockRules.Elapsed(ClockKind.RealHours, previous.Value.CompletedWith(e.Now), e.Now) < 0.1) break; SetVisit(candidate.zdo, e.Now); break; }
                 var position = candidate.zdo.GetPosition();
                 // Players above height 3000 are excluded from the entrance test, and a site inside
                 // its footprint takes priority over a merely nearby one because of the break
@@ -165,7 +165,7 @@ public sealed class DelveFullReset : IDelveService
             if (site == null) { welcomed.Leave(player.Uid); continue; }
             // The notice level is 2 inside and 1 at the entrance, so moving inward warns again
             // while standing still does not.
-            if (warn && welcomed.Enter(player.Uid, site.Value.zdo.m_uid.ToString(), inside ? 2 : 1)) { var clock = e.ClockOf(DelveKind.DungeonFullReset); int left = DungeonRegrowRules.UnitsLeft(LastVisit(site.Value.zdo), e.Now, clock.kind, clock.delay, inside); var kind = inside ? SiteNotice.Inside : left > 0 ? SiteNotice.Entering : SiteNotice.Active; string text = NoticeText.Site(DelveKind.DungeonFullReset, kind); DelveNotices.Tell(player, kind == SiteNotice.Active ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock.kind, left)), ServerNoticePlacement.Material); }
+            if (warn && welcomed.Enter(player.Uid, site.Value.zdo.m_uid.ToString(), inside ? 2 : 1)) { var clock = e.ClockOf(DelveKind.FullReset); int left = DungeonRegrowRules.UnitsLeft(LastVisit(site.Value.zdo), e.Now, clock.Clock, clock.Delay, inside); var kind = inside ? SiteNotice.Inside : left > 0 ? SiteNotice.Entrance : SiteNotice.Due; string text = NoticeText.Site(DelveKind.FullReset, kind); DelveNotices.Tell(player, kind == SiteNotice.Due ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock.Clock, left)), ServerNoticePlacement.Center); }
         }
         // Players who logged out are dropped from the welcome memory so they are warned again when
         // they return.
@@ -174,9 +174,9 @@ public sealed class DelveFullReset : IDelveService
 
     private void Sweep(DelveEngine e, List<(ZDO zdo, string name)> sites, IReadOnlyDictionary<ZDOID, SiteRequest> exact, bool scheduled)
     {
-        bool dry = FullResetRules.EffectiveDryRun(e.DryRun(DelveKind.DungeonFullReset));
-        var clock = e.ClockOf(DelveKind.DungeonFullReset);
-        bool force = e.RegenerateNow(DelveKind.DungeonFullReset);
+        bool dry = FullResetRules.EffectiveDryRun(e.DryRun(DelveKind.FullReset));
+        var clock = e.ClockOf(DelveKind.FullReset);
+        bool force = e.RegenerateNow(DelveKind.FullReset);
         bool clearance = e.Settings.Get(DelveSettings.Dungeons.BuildClearance);
         bool guard = e.Settings.Get(DelveSettings.General.PlayerBaseGuard);
         int due = 0, waiting = 0, deferred = 0, wiped = 0; var skipped = new Dictionary<GuardResult, int>(); int postponedByTombstone = 0;
@@ -189,7 +189,7 @@ public sealed class DelveFullReset : IDelveService
             if (!scheduled && !immediate && !retry) continue;
             // Requests were validated when taken, but are checked again here because the
             // generator, its placement or the permission may have changed in between.
-            if (immediate && !RequestCurrent(z.m_uid, request)) { e.Record(DelveKind.DungeonFullReset, "site request " + z.m_uid + " refused before guard evaluation; no retry queued", false); continue; }
+            if (immediate && !RequestCurrent(z.m_uid, request)) { e.Record(DelveKind.FullReset, "site request " + z.m_uid + " refused before guard evaluation; no retry queued", false); continue; }
             due++; bool skip = force || retry || (immediate && request.SkipDelay); var box = InteriorOf(z);
             // The search radius is half the larger horizontal side of the footprint, which still
             // misses corners of a square box; the box test then keeps only objects inside it.
@@ -200,26 +200,26 @@ public sealed class DelveFullReset : IDelveService
             // blocking the reset.
             bool unknown = objects.Any(o => o.GetPrefab() != tombstone && o.GetLong(ZDOVars.s_creator, 0L) != 0L);
             bool baseGuard = guard && DelveBases.Near(z.GetPosition()).Any(a => a.Contains(V(z.GetPosition())));
-            var result = FullResetRules.Decide(LastVisit(z), e.Now, clock.kind, clock.delay, skip, players, tombs, unknown, clearance, baseGuard);
+            var result = FullResetRules.Decide(LastVisit(z), e.Now, clock.Clock, clock.Delay, skip, players, tombs, unknown, clearance, baseGuard);
             // The counter named wiped also counts sites that still needed a reset but did not get
             // one, such as retries that were blocked or out of budget; that number is what Swept
             // receives.
             if (retry && result != FullResetOutcome.Reset) wiped++;
-            if (immediate && result != FullResetOutcome.Reset) e.Record(DelveKind.DungeonFullReset, "site request " + z.m_uid + " not reset: " + result + "; no retry queued", false);
+            if (immediate && result != FullResetOutcome.Reset) e.Record(DelveKind.FullReset, "site request " + z.m_uid + " not reset: " + result + "; no retry queued", false);
             switch (result)
             {
                 // Recorded means the site had no stored visit yet, so the current time becomes its
                 // first visit.
-                case FullResetOutcome.Recorded: SetVisit(z, e.Now); continue;
+                case FullResetOutcome.FirstSight: SetVisit(z, e.Now); continue;
                 case FullResetOutcome.Waiting: ++waiting; continue;
-                case FullResetOutcome.PlayerActive: Count(skipped, GuardResult.PlayerActive); continue;
-                case FullResetOutcome.BaseGuard: Count(skipped, GuardResult.BaseGuard); continue;
-                case FullResetOutcome.UnknownBlocker: Count(skipped, GuardResult.UnknownBlocker); continue;
-                case FullResetOutcome.Postponed: ++postponedByTombstone; continue;
+                case FullResetOutcome.PlayerInside: Count(skipped, GuardResult.PlayerNear); continue;
+                case FullResetOutcome.PlayerBase: Count(skipped, GuardResult.PlayerBase); continue;
+                case FullResetOutcome.Built: Count(skipped, GuardResult.Built); continue;
+                case FullResetOutcome.Tombstone: ++postponedByTombstone; continue;
             }
             // With no action budget left the site is skipped; a forced scheduled run marks the
             // generator for retry so a later check picks it up even without a schedule.
-            if (e.Budget <= 0) { wiped++; if (scheduled && force && !dry) z.Set(forcedRetry, true); if (immediate) e.Record(DelveKind.DungeonFullReset, "site request " + z.m_uid + " not reset: action budget; no retry queued", false); continue; }
+            if (e.Budget <= 0) { wiped++; if (scheduled && force && !dry) z.Set(forcedRetry, true); if (immediate) e.Record(DelveKind.FullReset, "site request " + z.m_uid + " not reset: action budget; no retry queued", false); continue; }
             --e.Budget; ++deferred;
             var removed = objects.Where(o => FullResetRules.Wipe(o.m_uid == z.m_uid, o.GetPrefab() == player, o.GetPrefab() == tombstone) == WipeAction.Remove).ToList();
             var center = z.GetPosition();
@@ -228,7 +228,7 @@ public sealed class DelveFullReset : IDelveService
                 // A dry run changes nothing in the world; it only refreshes the visit stamp, or
                 // counts a retry as still pending.
                 if (retry) wiped++; else SetVisit(z, e.Now);
-                e.Record(DelveKind.DungeonFullReset, "wiped " + removed.Count + " objects in " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") and generated it again" + (skip ? " (regenerate now)" : ""), true);
+                e.Record(DelveKind.FullReset, "wiped " + removed.Count + " objects in " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") and generated it again" + (skip ? " (regenerate now)" : ""), true);
             }
             else
             {
@@ -239,8 +239,8 @@ public sealed class DelveFullReset : IDelveService
                 if (commit.RemoveCreated)
                 {
                     RemoveIds(created);
-                    e.Record(DelveKind.DungeonFullReset, "left " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") in place; generation failed (see the log)" + (skip ? " (regenerate now)" : ""), false);
-                    if (scheduled) { wiped++; if (force) z.Set(forcedRetry, true); e.NoteClaimFailure(DelveKind.DungeonFullReset); }
+                    e.Record(DelveKind.FullReset, "left " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") in place; generation failed (see the log)" + (skip ? " (regenerate now)" : ""), false);
+                    if (scheduled) { wiped++; if (force) z.Set(forcedRetry, true); e.NoteClaimFailure(DelveKind.FullReset); }
                 }
                 else
                 {
@@ -258,13 +258,13 @@ public sealed class DelveFullReset : IDelveService
                     // now, so it is not due again immediately.
                     replacement.Set(forcedRetry, false); pendingVisits[replacement.m_uid] = e.Now;
                     string followUp = Citadel(e, site.name, replacement, box, new HashSet<ZDOID>(removed.Select(old => old.m_uid)));
-                    e.Record(DelveKind.DungeonFullReset, "wiped " + removed.Count + " objects in " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") and generated it again" + followUp + (skip ? " (regenerate now)" : ""), false);
+                    e.Record(DelveKind.FullReset, "wiped " + removed.Count + " objects in " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") and generated it again" + followUp + (skip ? " (regenerate now)" : ""), false);
                 }
             }
         }
 
-        if (scheduled) e.Swept(DelveKind.DungeonFullReset, wiped);
-        e.Report(DelveKind.DungeonFullReset, new KindReport(due, waiting, wiped, deferred, skipped, true, dry, postponedByTombstone > 0 ? postponedByTombstone + " postponed by a tombstone" : null));
+        if (scheduled) e.Swept(DelveKind.FullReset, wiped);
+        e.Report(DelveKind.FullReset, new KindReport(due, waiting, wiped, deferred, skipped, true, dry, postponedByTombstone > 0 ? postponedByTombstone + " postponed by a tombstone" : null));
     }
 
     static string Citadel(DelveEngine e, string name, ZDO generator, Box box, HashSet<ZDOID> wiped)

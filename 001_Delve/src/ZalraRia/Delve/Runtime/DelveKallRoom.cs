@@ -16,7 +16,7 @@ using KallRoom = global::ZalraRia.Delve.Regrow.KallRoom;
 using DungeonRegrowRules = global::ZalraRia.Delve.Regrow.DungeonRegrowRules;
 using DungeonOutcome = global::ZalraRia.Delve.Regrow.DungeonOutcome;
 using WelcomeMemory = global::ZalraRia.Delve.Regrow.WelcomeMemory;
-using ServerNoticePlacement = global::ZalraRia.Meadworks.Crucible.ServerNoticePlacement;
+using ServerNoticePlacement = global::ZalraRia.Cyribex.Crucible.ServerNoticePlacement;
 
 namespace ZalraRia.Delve.Runtime
 {
@@ -26,7 +26,7 @@ namespace ZalraRia.Delve.Runtime
     /// </summary>
     public sealed class DelveKallRoom : IDelveService
     {
-        const global::ZalraRia.Delve.Engine.DelveKind Kind = global::ZalraRia.Delve.Engine.DelveKind.KallRoom;
+        const global::ZalraRia.Delve.Engine.DelveKind Kind = global::ZalraRia.Delve.Engine.DelveKind.Kall;
 
         static readonly int proxyPrefab = "LocationProxy".GetStableHashCode();
         static readonly int location    = "DN_Bossroom".GetStableHashCode();
@@ -42,7 +42,7 @@ namespace ZalraRia.Delve.Runtime
         static readonly int visitUtc = DelveKeys.VisitUtc(Kind).GetStableHashCode();
 
         public IReadOnlyList<global::ZalraRia.Delve.Engine.DelveKind> Kinds { get; } =
-            new[] { global::ZalraRia.Delve.Engine.DelveKind.KallRoom };
+            new[] { global::ZalraRia.Delve.Engine.DelveKind.Kall };
 
         sealed class Room
         {
@@ -155,8 +155,8 @@ namespace ZalraRia.Delve.Runtime
                     // (six minutes), so a player standing inside does not mark the ZDO dirty on
                     // every check.
                     if (!last.HasValue ||
-                        ClockRules.Elapsed(ClockKind.GameDays, last.Value.CompletedWith(E.Now), E.Now) >= 0.01 ||
-                        ClockRules.Elapsed(ClockKind.UtcHours, last.Value.CompletedWith(E.Now), E.Now) >= 0.1)
+                        ClockRules.Elapsed(ClockKind.InGameDays, last.Value.CompletedWith(E.Now), E.Now) >= 0.01 ||
+                        ClockRules.Elapsed(ClockKind.RealHours, last.Value.CompletedWith(E.Now), E.Now) >= 0.1)
                     {
                         room.LastVisit = E.Now;
                         room.VisitDirty = true;
@@ -187,12 +187,12 @@ namespace ZalraRia.Delve.Runtime
             var left = DungeonRegrowRules.UnitsLeft(room.LastVisit, E.Now, clock, unit, inside);
 
             var what = inside ? SiteNotice.Inside
-                     : left > 0 ? SiteNotice.Outside
-                     : SiteNotice.Dormant;
+                     : left > 0 ? SiteNotice.Entrance
+                     : SiteNotice.Due;
 
             var text = NoticeText.Site(Kind, what);
 
-            DelveNotices.Tell(p, what == SiteNotice.Dormant ? DelveText.ServerText(text) :
+            DelveNotices.Tell(p, what == SiteNotice.Due ? DelveText.ServerText(text) :
                 DelveText.ServerFormat(text, DelveNotices.Duration(clock, left)), ServerNoticePlacement.Center);
         }
 
@@ -234,7 +234,7 @@ namespace ZalraRia.Delve.Runtime
 
                 // The player-base guard applies only to a room that would otherwise get a boss
                 // placed; in that case it is counted and skipped before any stamp changes.
-                if (outcome == DungeonOutcome.Default && E.Settings.Get<bool>(DelveSettings.General.PlayerBaseGuard) &&
+                if (outcome == DungeonOutcome.Regenerate && E.Settings.Get<bool>(DelveSettings.General.PlayerBaseGuard) &&
                     DelveBases.Near(room.Position).Any(a => a.Contains(V(room.Position))))
                 {
                     Count(guards, GuardResult.PlayerBase);
@@ -243,23 +243,23 @@ namespace ZalraRia.Delve.Runtime
 
                 switch (outcome)
                 {
-                    case DungeonOutcome.StartClock:
+                    case DungeonOutcome.FirstSight:
                         room.LastVisit = E.Now;
                         room.VisitDirty = true;
                         break;
-                    case DungeonOutcome.Dormant: dormant++; break;
-                    case DungeonOutcome.Regrow:
-                        Count(guards, GuardResult.Allowed);
+                    case DungeonOutcome.Waiting: dormant++; break;
+                    case DungeonOutcome.Occupied:
+                        Count(guards, GuardResult.PlayerNear);
                         if (!regenerateNow) break;
                         // With regenerate-now, the stamp is pushed back by exactly one wait
                         // period, e.g. 72 UTC hours, or day 100 minus 3 days giving day 97, so the
                         // room counts as due on the next pass.
-                        room.LastVisit = clock == ClockKind.UtcHours
+                        room.LastVisit = clock == ClockKind.RealHours
                             ? Stamp.UtcOnly(E.Now.Utc.AddHours(-unit))
                             : Stamp.DayOnly(E.Now.Day - unit);
                         room.VisitDirty = true;
                         break;
-                    case DungeonOutcome.Default:
+                    case DungeonOutcome.Regenerate:
                         // When the per-pass budget is used up, the room keeps its old stamp and is
                         // counted as shelved, so it is tried again on a later sweep.
                         if (E.Budget <= 0) { shelved++; break; }

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using ZalraRia.Delve.Config;
 using ZalraRia.Delve.Conversion;
 using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Integration;

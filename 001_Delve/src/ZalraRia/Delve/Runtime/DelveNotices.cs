@@ -29,7 +29,7 @@ namespace ZalraRia.Delve.Runtime
         public static bool Tell(DelvePlayer player, string text, ServerNoticePlacement placement = ServerNoticePlacement.BottomLeft) =>
             On && Tell(player.Uid, text, placement);
 
-        public static bool Tell(long peer, string text, ServerNoticePlacement placement) =>
+        public static bool Tell(long peer, string text, ServerNoticePlacement placement = ServerNoticePlacement.BottomLeft) =>
             !string.IsNullOrEmpty(text)
                 && CyribexServerNotices.TrySend("com.cyribex.delve", peer, text, placement);
     }

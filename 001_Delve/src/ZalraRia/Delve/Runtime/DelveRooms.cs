@@ -1,11 +1,11 @@
 using System;
+using ZalraRia.Delve.Config;
 using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Integration;
 using ZalraRia.Delve.Rooms;
 using HarmonyLib;
 using JetBrains.Annotations;
 using UnityEngine;
-using Logger = Crucible.Logger;
 
 namespace ZalraRia.Delve.Runtime;
 

@@ -8,7 +8,6 @@ using ZalraRia.Delve.Respawn;
 using HarmonyLib;
 using JetBrains.Annotations;
 using UnityEngine;
-using Logger = Crucible.Logger;
 
 namespace ZalraRia.Delve.Runtime;
 
@@ -25,7 +24,7 @@ public sealed class DelveSpawners : IDelveService
     /// </summary>
     private static DelveSpawners? current;
 
-    public IReadOnlyList<DelveKind> Kinds { get; } = [DelveKind.Forest, DelveKind.Sunken];
+    public IReadOnlyList<DelveKind> Kinds { get; } = [DelveKind.CampSpawners, DelveKind.DungeonSpawners];
 
     private readonly HashSet<int> oneShot = [];
     private DelveEngine? engine;
@@ -57,7 +56,7 @@ public sealed class DelveSpawners : IDelveService
     }
 
     private static DelveKind KindAt(Vector3 p)
-        => SpawnerRules.InDungeon(DelveWorld.ToVec(p)) ? DelveKind.Sunken : DelveKind.Forest;
+        => SpawnerRules.InDungeon(DelveWorld.ToVec(p)) ? DelveKind.DungeonSpawners : DelveKind.CampSpawners;
 
     public void Check(DelveEngine e, ISet<DelveKind> sweeping)
     {
@@ -105,12 +104,12 @@ public sealed class DelveSpawners : IDelveService
 
             GuardInput guard = e.Guard(pos, e.Settings.Get<float>(DelveSettings.CreatureRespawn.PlayerRadius),
                 0f, DelveWorld.HeldByPlayer(zdo), null);
-            SpawnerReset decision = SpawnerRules.ServerReset(true, live, entityGone, lastAlive, e.Now, clock, respawnSeconds, guard, ref why);
-            if (decision == SpawnerReset.KeptVacant)
+            SpawnerReset decision = SpawnerRules.ServerReset(true, live, !entityGone, lastAlive, e.Now, clock, respawnSeconds, guard, out why);
+            if (decision == SpawnerReset.Waiting)
                 c[1]++;
-            if (decision == SpawnerReset.KeptGuarded)
+            if (decision == SpawnerReset.Blocked)
                 keptWhy[kind][why] = keptWhy[kind].TryGetValue(why, out int n) ? n + 1 : 1;
-            if (decision != SpawnerReset.Replace)
+            if (decision != SpawnerReset.Reset)
                 continue;
 
             // An over-budget spawner is reported through Swept, so that pass counts it as handled
@@ -175,7 +174,7 @@ public sealed class DelveSpawners : IDelveService
         if (!e.Active(kind) || e.DryRun(kind))
             return;
         (ClockKind clock, double seconds) = e.ClockOf(kind);
-        if (SpawnerRules.PathFor(true, clock) != RespawnApproach.Rearmed)
+        if (SpawnerRules.PathFor(true, clock) != RespawnApproach.ArmLocal)
             return;
         if (SpawnerRules.Arm(spawner.m_respawnTimeMinuts, spawner.HasSpawned(),
                 SpawnerRules.ArmMinutes(seconds, e.DayLengthSeconds)) is { } minutes)
@@ -193,7 +192,7 @@ public sealed class DelveSpawners : IDelveService
         /// When the spawner module has stepped aside, Harmony skips this patch altogether.
         /// </summary>
         [UsedImplicitly]
-        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Spawners);
+        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Respawn);
 
         [UsedImplicitly]
         private static void Postfix(CreatureSpawner __instance)
@@ -208,7 +207,7 @@ public sealed class DelveSpawners : IDelveService
     private static class ArmOnSpawn
     {
         [UsedImplicitly]
-        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Spawners);
+        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Respawn);
 
         [UsedImplicitly]
         private static void Postfix(CreatureSpawner __instance)

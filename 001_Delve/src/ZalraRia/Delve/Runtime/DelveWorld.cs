@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZalraRia.Delve.Engine;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace ZalraRia.Delve.Runtime;

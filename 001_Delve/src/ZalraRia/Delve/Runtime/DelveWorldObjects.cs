@@ -22,7 +22,7 @@ namespace ZalraRia.Delve.Runtime;
 /// </summary>
 public sealed class DelveWorldObjects : IDelveService
 {
-    public IReadOnlyList<DelveKind> Kinds { get; }
+    public IReadOnlyList<DelveKind> Kinds { get; } = [DelveKind.AncientArmor, DelveKind.Obsidian, DelveKind.Flametal, DelveKind.Ice];
 
     // The live instance, set in Start and cleared in Stop — the one place the ZDO.Deserialize
     // observer can reach. A static rather than a constructor parameter because the module is built
@@ -413,8 +413,8 @@ public sealed class DelveWorldObjects : IDelveService
                 // The stamp is refreshed only when at least 1% of a week or 0.1 of the real-time
                 // unit has passed since it completed. This avoids rewriting the sidecar every
                 // cycle while a player stands still.
-                if (ClockRules.Elapsed(ClockKind.Week, completed, e.Now) < 0.01
-                    && ClockRules.Elapsed(ClockKind.RealTime, completed, e.Now) < 0.1)
+                if (ClockRules.Elapsed(ClockKind.InGameDays, completed, e.Now) < 0.01
+                    && ClockRules.Elapsed(ClockKind.RealHours, completed, e.Now) < 0.1)
                     continue; // the same retained uptime, not the player coming back
                 e.Sidecar.Visits[key] = e.Now;
                 e.MarkSidecarDirty();
@@ -488,7 +488,7 @@ public sealed class DelveWorldObjects : IDelveService
 
         var tally = due.ToDictionary(k => k, _ => (think: 0, refuse: 0, disabled: 0, restore: 0, guarded: new Dictionary<GuardResult, int>()));
         // The decision is made in two passes. Only outcomes that need the real guard pay for the
-        // query, and NotYet and Standing never depend on it.
+        // query, and Whole and Waiting never depend on it.
         var unvisitedGuard = new GuardInput(new Vec3(0, 0, 0), 0); // a placeholder; any outcome past the first two is decided again with the real guard
 
         foreach (var (key, spot) in spots.ToList())
@@ -498,7 +498,7 @@ public sealed class DelveWorldObjects : IDelveService
             var t = tally[info.Kind];
             t.think++;
             var found = liveOccupant.TryGetValue(key, out var zdo);
-            var state = !found ? SpotState.Missing : IsWhole(zdo!) ? SpotState.Intact : SpotState.Damaged;
+            var state = !found ? SpotState.Missing : IsWhole(zdo!) ? SpotState.Whole : SpotState.Damaged;
             var (clock, last) = e.ClockOf(info.Kind);
             var bandOn = e.RegenerateNow(info.Kind);
             var at = DelveWorld.ToVector(spot.Position);
@@ -507,21 +507,21 @@ public sealed class DelveWorldObjects : IDelveService
 
             // The tally entry is a value tuple, so each branch writes its copy back. The guarded
             // dictionary inside it is shared by reference.
-            if (decided == SpotOutcome.NotYet) { tally[info.Kind] = t; continue; }
-            if (decided == SpotOutcome.Standing) { t.refuse++; tally[info.Kind] = t; continue; }
+            if (decided == SpotOutcome.Whole) { tally[info.Kind] = t; continue; }
+            if (decided == SpotOutcome.Waiting) { t.refuse++; tally[info.Kind] = t; continue; }
 
             var guard = e.Guard(at, e.Settings.Get(DelveSettings.Kind(info.Kind).VisitRadius),
                 e.Settings.Get(DelveSettings.Kind(info.Kind).BuildClearance), DelveWorld.HeldByPlayer(zdo));
-            // This second pass uses the real guard. Only NotArranged and NotVisited carry over
+            // This second pass uses the real guard. Only Near and Built carry over
             // from it, and an in-base result is recognised by the base areas containing the
             // centre.
             var after = RegrowRules.DecideAt(state, visit, e.Now, clock, last, bandOn, guard);
             GuardResult? result = after switch
             {
-                SpotOutcome.NotArranged => GuardResult.Contested,
-                SpotOutcome.NotVisited => GuardResult.Unvisited,
+                SpotOutcome.Near => GuardResult.PlayerNear,
+                SpotOutcome.Built => GuardResult.Built,
                 _ when !guard.BaseGuard || !guard.Bases.Any(a => a.Contains(guard.Center)) => null,
-                _ => GuardResult.InBase,
+                _ => GuardResult.PlayerBase,
             };
             if (result is { } r) { t.guarded[r] = t.guarded.TryGetValue(r, out var n) ? n + 1 : 1; tally[info.Kind] = t; continue; }
 
@@ -576,7 +576,7 @@ public sealed class DelveWorldObjects : IDelveService
         /// <summary>
         /// When the module has stepped aside, Harmony skips the whole patch.
         /// </summary>
-        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.WorldObjects);
+        private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Resources);
 
         private static void Postfix(ZDO __instance)
         {

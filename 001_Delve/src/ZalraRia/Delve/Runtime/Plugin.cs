@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using ZalraRia.Delve.Config;
 using ZalraRia.Delve.Conversion;
-using ZalraRia.Delve.Core;
 using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Integration;
 using ZalraRia.Delve.Localization;
@@ -114,7 +113,7 @@ namespace ZalraRia.Delve.Runtime
             Engine = null;
             try
             {
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(harmony.Id);
             }
             catch (Exception exception)
             {
