@@ -61,7 +61,7 @@ namespace ZalraRia.Delve.Runtime
                 Clearance = settings.Get(DelveSettings.Surface.BaseClearance),
             };
             string line = FormattableString.Invariant($"Delve surface reset ({scope.ToString().ToLowerInvariant()}) for {caller}: {zones.Count} generated zones within {radius:0} m of ({origin.x:0}, {origin.z:0}), one a frame; the report follows.");
-            Plugin.Log?.Info(line);
+            Plugin.Log?.Verbose(line);
             return new[] { line };
         }
 
@@ -86,7 +86,7 @@ namespace ZalraRia.Delve.Runtime
             ZNetPeer peer = ZNet.instance?.GetPeer(current.CallerUid);
             foreach (string line in current.Report.Lines())
             {
-                Plugin.Log?.Info(line);
+                Plugin.Log?.Verbose(line);
                 if (current.Print != null) current.Print(line);
                 else if (peer != null) ZNet.instance.RemotePrint(peer.m_rpc, line);
                 DelveNotices.Tell(current.CallerUid, line);
