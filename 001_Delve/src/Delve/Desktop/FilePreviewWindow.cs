@@ -8,8 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -33,6 +35,37 @@ internal sealed class FilePreviewWindow : Window
     private NativeFilePreview? nativePreview;
     private readonly StackPanel body;
     internal Task Loading { get; private set; } = Task.CompletedTask;
+
+    public FilePreviewWindow(Entry entry)
+    {
+        Title = entry.Name + " — Delve";
+        Width = 760;
+        Height = 560;
+        MinWidth = 360;
+        MinHeight = 240;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        this.Bind(BackgroundProperty, new DynamicResourceExtension("MacWorkspace"));
+        body = new StackPanel { Margin = new Thickness(20), Spacing = 10 };
+        body.Children.Add(new TextBlock { Text = entry.Name, FontSize = 18, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
+        body.Children.Add(new TextBlock { Text = entry.Path, FontSize = 11, Opacity = .65, TextTrimming = TextTrimming.CharacterEllipsis });
+        Content = new ScrollViewer { Content = body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Escape) return;
+            e.Handled = true;
+            Close();
+        };
+        // Closing cancels the load, and releases the decoded image and the native previewer.
+        Closed += (_, _) =>
+        {
+            lifetime.Cancel();
+            image?.Dispose();
+            image = null;
+            nativePreview?.Dispose();
+            nativePreview = null;
+        };
+        Loading = Load(entry);
+    }
 
     private async Task Load(Entry entry)
     {
@@ -144,11 +177,11 @@ internal sealed class FilePreviewWindow : Window
         }
     }
     /// <summary>
-    /// Offline and recall attributes mark files whose data is not stored locally. Opening them
-    /// could start a download.
+    /// Offline, recall (0x40000 on open, 0x400000 on data access) and reparse-point attributes mark
+    /// files whose data may not be stored locally. Opening them could start a download.
     /// </summary>
     internal static bool CanReadFile(FileAttributes attributes) =>
-        (attributes & (FileAttributes.Offline | FileAttributes.RecallOnOpen | FileAttributes.RecallOnDataAccess)) == 0;
+        (attributes & (FileAttributes.Offline | FileAttributes.ReparsePoint | (FileAttributes)0x40000 | (FileAttributes)0x400000)) == 0;
     internal static async Task<byte[]> ReadBoundedAsync(string path, int maximum, CancellationToken cancellation)
     {
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81_920, FileOptions.SequentialScan | FileOptions.Asynchronous);

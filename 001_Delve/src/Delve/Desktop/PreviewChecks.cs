@@ -119,7 +119,7 @@ internal static class PreviewChecks
             }
             foreach (var path in new[] { corrupt, Path.Combine(directory, "missing.png") })
             {
-                var window = new FilePreviewWindow(new Entry(Path.GetFileName(path), path));
+                var window = new FilePreviewWindow(new Entry(Path.GetFileName(path), path, isDirectory: false));
                 try
                 {
                     window.Show(owner);
@@ -156,7 +156,7 @@ internal static class PreviewChecks
             File.WriteAllText(textPath, new string('x', 180000));
             foreach (var path in new[] { imagePath, textPath })
             {
-                var window = new FilePreviewWindow(new Entry(Path.GetFileName(path), path));
+                var window = new FilePreviewWindow(new Entry(Path.GetFileName(path), path, isDirectory: false));
                 // Closing right after Show, while loading is still running, checks that a late
                 // result does not add children to a closed window.
                 window.Show(owner);
