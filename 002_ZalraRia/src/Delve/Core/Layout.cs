@@ -6,20 +6,20 @@ public static class Layout {
     /// Squarifies <paramref name="entries"/>, largest first, into <paramref name="bounds"/>.
     /// Every positive entry yields exactly one rectangle; zero/unknown entries are excluded.
     /// </summary>
-    public static IReadOnlyList<(Entry Entry, Box Box)> Squarify(IEnumerable<Entry> entries, Box bounds) {
+    public static IReadOnlyList<(Entry Entry, Box Box)> Squarify(IEnumerable<Entry> entries, Box bounds, bool allocated = true) {
         // Total order (ties broken by name) so equal-sized/placeholder entries lay out stably.
-        var items = entries.Where(x => x.MetricBytes > 0).OrderByDescending(x => x.MetricBytes)
+        var items = entries.Where(x => Weight(x, allocated) > 0).OrderByDescending(x => Weight(x, allocated))
             .ThenBy(x => x.Name, StringComparer.Ordinal).ToArray();
         // Rectangles come out in the same order as the sorted items, largest first, one per
         // positive entry.
         var result = new List<(Entry, Box)>();
-        double total = items.Sum(x => (double)x.MetricBytes);
+        double total = items.Sum(x => (double)Weight(x, allocated));
         // An empty list, a zero total or degenerate bounds return no rectangles, which also avoids
         // dividing by zero below.
         if (total <= 0 || bounds.Width <= 0 || bounds.Height <= 0) { return result; }
         // Areas are scaled so they sum to bounds.Area; a 3:1 split of a 100x40 box gives 3000 and
         // 1000.
-        var areas = items.Select(x => x.MetricBytes / total * bounds.Area).ToArray();
+        var areas = items.Select(x => Weight(x, allocated) / total * bounds.Area).ToArray();
 
         int i = 0;
         while (i < items.Length) {
@@ -65,7 +65,8 @@ public static class Layout {
         Box bounds,
         bool directoryHeaders = true,
         double minTileArea = 24,
-        int maxDepth = 15) {
+        int maxDepth = 15,
+        bool allocated = true) {
         // NaN or infinite thresholds would make every grouping test false or true, so they are
         // rejected.
         if (!double.IsFinite(minTileArea) || minTileArea < 0) { throw new ArgumentOutOfRangeException(nameof(minTileArea)); }
@@ -74,7 +75,7 @@ public static class Layout {
         var tiles = new List<Tile>();
         // A summarized root is drawn as one tile and never subdivided.
         if (root.IsSummarized) {
-            if (root.MetricBytes > 0 && bounds.Width > 0 && bounds.Height > 0) {
+            if (Weight(root, allocated) > 0 && bounds.Width > 0 && bounds.Height > 0) {
                 tiles.Add(new Tile(root, bounds, 0, false));
             }
             return tiles;
@@ -84,11 +85,11 @@ public static class Layout {
 
         void Squarify(Entry parent, Box box, int depth) {
             if (depth > maxDepth || box.Area <= 0) { return; }
-            var children = parent.Children.Where(static entry => entry.MetricBytes > 0).ToList();
-            double total = children.Sum(entry => (double)entry.MetricBytes);
+            var children = parent.Children.Where(entry => Weight(entry, allocated) > 0).ToList();
+            double total = children.Sum(entry => (double)Weight(entry, allocated));
             // Items under minTileArea at this box size are grouped; with minTileArea 24 and a
             // 1000x500 box, anything below 0.0048% of the total is grouped.
-            var tiny = children.Where(entry => entry.MetricBytes / total * box.Area < minTileArea).ToArray();
+            var tiny = children.Where(entry => Weight(entry, allocated) / total * box.Area < minTileArea).ToArray();
             Entry? placeholder = null;
             if (tiny.Length > 0) {
                 var grouped = new HashSet<Entry>(tiny);
@@ -96,11 +97,11 @@ public static class Layout {
                 // tiny array.
                 children.RemoveAll(grouped.Contains);
                 placeholder = new Entry($"{tiny.Length} smaller items", parent.Path, false)
-                    { AllocatedBytes = tiny.Sum(static entry => entry.MetricBytes) };
+                    { Bytes = tiny.Sum(entry => Weight(entry, allocated)), AllocatedBytes = tiny.Sum(entry => Weight(entry, allocated)) };
                 children.Add(placeholder);
             }
 
-            foreach (var (entry, child) in Layout.Squarify(children, box)) {
+            foreach (var (entry, child) in Layout.Squarify(children, box, allocated)) {
                 // The placeholder tile is keyed to the parent and carries the grouped entries, so
                 // they stay reachable.
                 if (ReferenceEquals(entry, placeholder)) {
@@ -122,6 +123,9 @@ public static class Layout {
             }
         }
     }
+
+    /// <summary>The size a layout weighs: size on disk where known (allocated), else logical bytes.</summary>
+    public static long Weight(Entry entry, bool allocated) => allocated ? entry.MetricBytes : entry.Bytes;
 
     /// <summary>
     /// Worst aspect ratio of a row with total area s, laid along side; lower means squarer
