@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Delve.Core;
-using Delve.Desktop.Services;
 
 namespace Delve.Desktop;
 

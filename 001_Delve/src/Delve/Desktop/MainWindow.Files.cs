@@ -13,7 +13,6 @@ public partial class MainWindow
 {
     #region File Tree, Rows, and Columns
 
-    sealed record FileBrowserRow(Entry Entry, int Depth, bool Expanded);
 
     Control BuildFileRow(FileBrowserRow row)
     {

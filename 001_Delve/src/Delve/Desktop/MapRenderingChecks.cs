@@ -110,8 +110,8 @@ internal static class MapRenderingChecks
             // At zoom 2 the hub radius doubles to about 104, which swallows the old first-ring
             // point at about 67. Doubling the sample radius lands back on the same wedge.
             Require(map.IsHub(Wedge(inner + (band / 2), -System.Math.PI * 0.4)) && ReferenceEquals(map.Hit(Wedge((inner + (band / 2)) * 2, -System.Math.PI * 0.4)), logical), "magnification updates hit-testing with the displayed vector geometry");
-            window.KeyPressQwerty(PhysicalKey.Escape);
-            window.KeyReleaseQwerty(PhysicalKey.Escape);
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            window.KeyReleaseQwerty(PhysicalKey.Escape, RawInputModifiers.None);
             Pump();
             Require(map.ZoomScale == 1, "Escape resets magnification to fit");
             // A wheel delta of +1 is applied over a wedge after Escape has reset the zoom, so any
