@@ -89,7 +89,10 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Text.Read(value, SettingType); }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
+            {
+                Logging.Logger.CreateLogSource("BepInEx").LogWarning($"Config value of {Definition} could not be read and is ignored: \"{value}\" ({e.Message})");
+            }
         }
 
         internal void Write(StringBuilder text)

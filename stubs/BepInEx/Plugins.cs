@@ -87,6 +87,10 @@ namespace BepInEx.Bootstrap
     {
         /// <summary>Every plugin the loader found, by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        /// <summary>Lists a plugin found in the plugins folder that is not started here.</summary>
+        public static void List(BepInPlugin metadata) =>
+            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Dependencies = Array.Empty<BepInDependency>() };
     }
 }
 

@@ -26,8 +26,9 @@ namespace ZalraRia.Cyribex.Crucible
         public static void Declare(string productGuid, string productName, IEnumerable<SourceMod> sources) =>
             Plugin.Services.StepAside.Sources[productGuid] = sources.ToList();
 
+        /// <summary>Says so in the product's own words: its text for the key, given the other mod's name.</summary>
         public static void ReportModule(string productGuid, string module, SourceMod source, string product, string key) =>
-            Plugin.Log?.LogInfo(product + ": the " + module + " module steps aside for " + source.Name + " (" + key + ").");
+            Plugin.Log?.LogInfo(CyribexTranslations.Of(product)?.Format(key, source.Name) ?? product + ": the " + module + " module steps aside for " + source.Name + ".");
     }
 
     public enum ServerNoticePlacement { BottomLeft, Center, Console }
@@ -49,7 +50,10 @@ namespace ZalraRia.Cyribex.Crucible
         public static IEnumerable<string> Supported { get; } = new[] { "English", "German", "French", "Spanish", "Russian", "Chinese" };
     }
 
-    /// <summary>A product's texts per language, from its embedded catalogs; English fills gaps, then the key itself.</summary>
+    /// <summary>
+    /// A product's texts per language, from its embedded catalogs; the overrides the framework read
+    /// for a language win over its catalog. English fills gaps, then the key itself.
+    /// </summary>
     public sealed class ProductTranslations
     {
         private readonly Dictionary<string, Dictionary<string, string>> tables = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
@@ -62,23 +66,29 @@ namespace ZalraRia.Cyribex.Crucible
 
         public string Product { get; }
 
+        internal Dictionary<string, Dictionary<string, string>> Overrides { get; set; } = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The embedded catalog of a language.</summary>
         public IReadOnlyDictionary<string, string> Table(string language) =>
             tables.TryGetValue(language ?? "", out var table) ? table : new Dictionary<string, string>();
 
         public string Text(string key, string language) =>
-            Table(language).TryGetValue(key, out string text) || Table("English").TryGetValue(key, out text) ? text : key;
+            Find(key, language ?? "") ?? Find(key, "English") ?? key;
 
         public string Format(string key, string language, params object[] arguments) => Translations.Fill(Text(key, language), arguments);
+
+        private string Find(string key, string language) =>
+            Overrides.TryGetValue(language, out var own) && own.TryGetValue(key, out string text) || Table(language).TryGetValue(key, out text) ? text : null;
     }
 
     /// <summary>A product's texts in this machine's language, with overrides from &lt;Language&gt;.json files that are read again when they change.</summary>
     public sealed class CyribexTranslations : IDisposable
     {
+        private static readonly Dictionary<string, CyribexTranslations> byProduct = new Dictionary<string, CyribexTranslations>();
         private readonly ProductTranslations translations;
         private readonly string overridesDirectory;
         private readonly ManualLogSource log;
-        private Dictionary<string, string> overrides = new Dictionary<string, string>();
-        private DateTime stamp = DateTime.MinValue;
+        private string stamp = "";
 
         private CyribexTranslations(ProductTranslations translations, string overridesDirectory, ManualLogSource log)
         {
@@ -92,22 +102,35 @@ namespace ZalraRia.Cyribex.Crucible
         public static string Language { get; set; } = "English";
 
         public static CyribexTranslations Register(BepInPlugin metadata, ProductTranslations translations, string overridesDirectory, ManualLogSource log) =>
-            new CyribexTranslations(translations, overridesDirectory, log);
+            byProduct[translations.Product] = new CyribexTranslations(translations, overridesDirectory, log);
 
-        public string Text(string key) => overrides.TryGetValue(key, out string text) ? text : translations.Text(key, Language);
+        /// <summary>A registered product's texts, until it lets them go.</summary>
+        internal static CyribexTranslations Of(string product) => byProduct.TryGetValue(product, out var texts) ? texts : null;
+
+        public string Text(string key) => translations.Text(key, Language);
         public string Format(string key, params object[] arguments) => Translations.Fill(Text(key), arguments);
 
+        /// <summary>Reads the override files again when one of them came, went or changed.</summary>
         public void Update()
         {
-            string path = Path.Combine(overridesDirectory, Language + ".json");
-            DateTime now = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+            string[] files = Directory.Exists(overridesDirectory) ? Directory.GetFiles(overridesDirectory, "*.json") : Array.Empty<string>();
+            string now = string.Join("|", files.Select(f => f + File.GetLastWriteTimeUtc(f).Ticks));
             if (now == stamp) return;
             stamp = now;
-            try { overrides = now == DateTime.MinValue ? new Dictionary<string, string>() : TranslationJson.Parse(File.ReadAllText(path)).ToDictionary(p => p.Key, p => p.Value); }
-            catch (Exception e) when (e is IOException || e is FormatException) { log?.LogWarning(path + " unreadable: " + e.Message); }
+            var read = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (string path in files)
+            {
+                try { read[Path.GetFileNameWithoutExtension(path)] = TranslationJson.Parse(File.ReadAllText(path)).ToDictionary(p => p.Key, p => p.Value); }
+                catch (Exception e) when (e is IOException || e is FormatException) { log?.LogWarning(path + " unreadable: " + e.Message); }
+            }
+            translations.Overrides = read;
         }
 
-        public void Dispose() => overrides.Clear();
+        public void Dispose()
+        {
+            translations.Overrides = new Dictionary<string, Dictionary<string, string>>();
+            if (Of(translations.Product) == this) byProduct.Remove(translations.Product);
+        }
     }
 
     internal static class Translations

@@ -1,6 +1,6 @@
 // Stand-in for the game's networked world (the game's global types ZDO, ZDOID, ZPackage, ZDOMan,
 // ZNet, ZNetPeer, ZRpc): a server holding its objects (ZDOs with prefab, position, rotation, owner
-// and values), its peers and admins, and world time. Only what the mod and the host example call.
+// and values), its peers and admins, world time, and the world file it saves and loads. Only what the mod and the host example call.
 // Methods the mod patches are kept out of inlining so the patches reach them.
 using System;
 using System.Collections.Generic;
@@ -53,7 +53,9 @@ public class ZPackage
     public void Write(float value) => writer.Write(value);
     public void Write(string value) => writer.Write(value ?? "");
     public void Write(byte[] value) { writer.Write(value.Length); writer.Write(value); }
+    public void Write(double value) => writer.Write(value);
     public int ReadInt() => reader.ReadInt32();
+    public double ReadDouble() => reader.ReadDouble();
     public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
     public string ReadString() => reader.ReadString();
@@ -136,7 +138,10 @@ public class ZDO
 
     /// <summary>Takes the state a peer sent for this object.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Deserialize(ZPackage pkg)
+    public void Deserialize(ZPackage pkg) => Read(pkg);
+
+    /// <summary>The same state read back from the world file.</summary>
+    internal void Read(ZPackage pkg)
     {
         owner = pkg.ReadLong();
         position = new Vector3(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
@@ -201,6 +206,37 @@ public class ZDOMan
         zdo.SetOwner(sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
+    }
+
+    /// <summary>The persistent objects as the world file keeps them: id, prefab, kind, link, then the state.</summary>
+    internal void Save(ZPackage pkg)
+    {
+        List<ZDO> kept = m_objectsByID.Values.Where(z => z.Persistent).ToList();
+        pkg.Write(kept.Count);
+        foreach (ZDO zdo in kept)
+        {
+            ZDOConnection link = zdo.GetConnection();
+            pkg.Write(zdo.m_uid.UserID); pkg.Write((int)zdo.m_uid.ID); pkg.Write(zdo.GetPrefab()); pkg.Write((int)zdo.Type); pkg.Write(zdo.Distant ? 1 : 0);
+            pkg.Write((int)(link?.m_type ?? ZDOExtraData.ConnectionType.None)); pkg.Write(link?.m_target.UserID ?? 0L); pkg.Write((int)(link?.m_target.ID ?? 0u));
+            zdo.Serialize(pkg);
+        }
+    }
+
+    internal void Load(ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var zdo = new ZDO(new ZDOID(pkg.ReadLong(), (uint)pkg.ReadInt()), Vector3.zero) { Persistent = true };
+            zdo.SetPrefab(pkg.ReadInt());
+            zdo.Type = (ZDO.ObjectType)pkg.ReadInt();
+            zdo.Distant = pkg.ReadInt() != 0;
+            var type = (ZDOExtraData.ConnectionType)pkg.ReadInt();
+            var target = new ZDOID(pkg.ReadLong(), (uint)pkg.ReadInt());
+            if (type != ZDOExtraData.ConnectionType.None) zdo.SetConnection(type, target);
+            zdo.Read(pkg);
+            m_objectsByID[zdo.m_uid] = zdo;
+            if (zdo.m_uid.UserID == sessionID) nextID = Math.Max(nextID, zdo.m_uid.ID);
+        }
     }
 
     /// <summary>Only an object this server owns, or no one does, can be destroyed here.</summary>
@@ -306,6 +342,30 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static long GetUID() => ZDOMan.GetSessionID();
+
+    private static string WorldFile => Path.Combine(SaveSystem.GetWorldsSaveRootPath(World.m_fileSource), World.m_name + ".db");
+
+    /// <summary>Writes the world file: the world time, the generated zones and the persistent objects.</summary>
+    public void SaveWorld()
+    {
+        var pkg = new ZPackage();
+        pkg.Write(m_netTime);
+        pkg.Write(ZoneSystem.instance.m_generatedZones.Count);
+        foreach (Vector2s zone in ZoneSystem.instance.m_generatedZones) { pkg.Write(zone.x); pkg.Write(zone.y); }
+        ZDOMan.instance.Save(pkg);
+        File.WriteAllBytes(WorldFile, pkg.GetArray());
+    }
+
+    /// <summary>Reads the world file back, if the world was saved before.</summary>
+    public bool LoadWorld()
+    {
+        if (!File.Exists(WorldFile)) return false;
+        var pkg = new ZPackage(File.ReadAllBytes(WorldFile));
+        m_netTime = pkg.ReadDouble();
+        for (int n = pkg.ReadInt(); n > 0; n--) ZoneSystem.instance.m_generatedZones.Add(new Vector2s(pkg.ReadInt(), pkg.ReadInt()));
+        ZDOMan.instance.Load(pkg);
+        return true;
+    }
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_dedicated;
     public double GetTimeSeconds() => m_netTime;

@@ -147,9 +147,10 @@ public class Room : MonoBehaviour
 }
 
 /// <summary>
-/// Builds a dungeon's rooms in a row from its origin, as many as the room counts allow for the
-/// Dungeon algorithm (one of each room for the camps), and notes each placed room in s_roomData:
-/// a count, then each room's name hash, position and euler angles.
+/// Builds a dungeon's rooms on a grid around its origin that stays inside its zone (five by five,
+/// eight metres apart, then a level lower), as many as the room counts allow for the Dungeon
+/// algorithm (one of each room for the camps), and notes each placed room in s_roomData: a count,
+/// then each room's name hash, position and euler angles.
 /// </summary>
 public class DungeonGenerator : MonoBehaviour
 {
@@ -187,7 +188,7 @@ public class DungeonGenerator : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             Room room = m_rooms[i % m_rooms.Count];
-            Vector3 origin = transform.position + transform.rotation * new Vector3(0f, 0f, i * 20f);
+            Vector3 origin = transform.position + transform.rotation * new Vector3(((i % 5 + 2) % 5 - 2) * 8f, -(i / 25) * 12f, ((i / 5 % 5 + 2) % 5 - 2) * 8f);
             placed.Add((room.name.GetStableHashCode(), origin, transform.rotation.eulerAngles));
             foreach (var (prefab, offset) in room.m_pieces)
             {
