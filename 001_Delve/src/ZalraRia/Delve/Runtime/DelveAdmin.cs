@@ -88,7 +88,7 @@ namespace ZalraRia.Delve.Runtime
                     return Done(engine.WorldSites()
                         .Select(s => Line("site", s.Item2.ToString(), s.Item1, s.Item3,
                             Bit(s.Item5.Item5), Bit(s.Item5.Item3), s.Item5.Item2.HasValue ? R(s.Item5.Item2.Value) : "",
-                            s.Item5.Item1.ToString(), s.Item4.ToString(), Bit(s.Item5.Item4))).Skip(from));
+                            s.Item5.Item1.ToString(), R(Math.Sqrt(Math.Pow(s.Item4.X - (double)naturalX, 2) + Math.Pow(s.Item4.Z - (double)naturalZ, 2))), Bit(s.Item5.Item4))).Skip(from));
                 case "nearest":
                     // A remote caller must supply the platform option, because Nearest compares it
                     // with the peer's socket host name.
