@@ -9,24 +9,40 @@ namespace ZalraRia.Delve.Runtime.Tests;
 [CollectionDefinition(nameof(HostTests), DisableParallelization = true)]
 public sealed class HostCollection { }
 
-/// <summary>The plugin started by the host example, as the loader and the game start it.</summary>
+/// <summary>The plugin started by the host example, as the loader and the game start it, in a folder of its own.</summary>
 [Collection(nameof(HostTests))]
-public sealed class HostTests : IDisposable
+public abstract class HostTest : IDisposable
 {
-    private readonly string root = Path.Combine(Path.GetTempPath(), "delve-host-" + Guid.NewGuid().ToString("N"));
-    private readonly List<string> printed = new();
-    private Host? host;
+    protected readonly string root = Path.Combine(Path.GetTempPath(), "delve-host-" + Guid.NewGuid().ToString("N"));
+    protected readonly List<string> printed = new();
+    protected Host? host;
 
-    private Host Start(string? cfg = null)
+    /// <summary>Files first (by path under the host's folder: the cfg, the mod's data files), then the world, the build step, and the first frames.</summary>
+    protected Host Start(string? cfg = null, Dictionary<string, string>? files = null, string[]? mods = null, Action<Host>? build = null)
     {
-        if (cfg != null)
-        {
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(root, "BepInEx", "config", Plugin.Guid + ".cfg"), cfg);
-        }
-        host = new Host(root, printed.Add);
+        if (cfg != null) Write("BepInEx/config/" + Plugin.Guid + ".cfg", cfg);
+        foreach (var (path, text) in files ?? new()) Write(path, text);
+        host = new Host(root, printed.Add, mods ?? Array.Empty<string>());
+        build?.Invoke(host);
         host.Wait(0.2);
         return host;
+    }
+
+    protected void Write(string path, string text)
+    {
+        string full = Path.Combine(root, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        File.WriteAllText(full, text);
+    }
+
+    protected string Read(string path) => File.ReadAllText(Path.Combine(root, path));
+
+    /// <summary>The server stops, saving its world, and starts again.</summary>
+    protected Host Restart(string[]? mods = null)
+    {
+        host!.Dispose();
+        host = null;
+        return Start(mods: mods);
     }
 
     public void Dispose()
@@ -35,9 +51,21 @@ public sealed class HostTests : IDisposable
         Directory.Delete(root, true);
     }
 
-    private static bool Stands(string prefab, Vector3 spot) => ZDOMan.instance.m_objectsByID.Values.Any(z =>
-        z.GetPrefab() == prefab.GetStableHashCode() && new Vector2(z.GetPosition().x - spot.x, z.GetPosition().z - spot.z).magnitude < 0.75f);
+    protected static IEnumerable<ZDO> Of(string prefab) => ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPrefab() == prefab.GetStableHashCode());
 
+    protected static bool Stands(string prefab, Vector3 spot) => Of(prefab).Any(z => new Vector2(z.GetPosition().x - spot.x, z.GetPosition().z - spot.z).magnitude < 0.75f);
+
+    /// <summary>The last status line the server console printed for a kind.</summary>
+    protected string Status(string kind)
+    {
+        host!.Command("kick delve-status");
+        return printed.Last(line => line.StartsWith(kind + ":"));
+    }
+}
+
+[Collection(nameof(HostTests))]
+public sealed class HostTests : HostTest
+{
     [Fact]
     public void Started_the_engine_runs_its_six_services_and_answers_the_status_word()
     {
