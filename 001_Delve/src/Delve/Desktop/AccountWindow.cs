@@ -331,7 +331,7 @@ internal sealed class AccountWindow : Window
 
     private Button ActionButton(string title, Func<Task> action, bool prominent = false,
         string? operation = null) =>
-        new() { Content = title, IsEnabled = !busy, MinHeight = 28, FontSize = 12,
+        new Button { Content = title, IsEnabled = !busy, MinHeight = 28, FontSize = 12,
             HorizontalAlignment = HorizontalAlignment.Left, HorizontalContentAlignment = HorizontalAlignment.Center,
             Padding = new Thickness(10, 5) }
             .Also(button =>

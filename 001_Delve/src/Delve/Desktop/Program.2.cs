@@ -1,7 +1,10 @@
 namespace Delve.Desktop;
 
-internal static class Program
+internal static partial class Program
 {
+    /// <summary>The <c>delve://</c> return that <c>--callback</c> hands to the running instance.</summary>
+    internal static string? Callback { get; set; }
+
     internal static bool NativeSmokeMode { get; private set; }
 
     internal static bool UpdateRestarted { get; private set; }
