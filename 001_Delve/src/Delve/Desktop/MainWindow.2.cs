@@ -12,6 +12,8 @@ public partial class MainWindow : Window
 {
     void SetRoot(Entry entry, ScanIndex? preparedIndex = null, string excludedText = "")
     {
+        // Files of the replaced scan lose their index, so a menu captured for them acts on nothing.
+        foreach (var file in allFiles) file.Index = -1;
         root = entry;
         // A ready index from the caller is used as is; otherwise it is built from the entry tree,
         // which walks the whole scan.
@@ -186,12 +188,12 @@ public partial class MainWindow : Window
         if (progress.FastScanFallbackReason is { } reason) fastScanFallbackReason = reason;
         ScanLoadingPhase.Text = progress.Phase switch
         {
-            ScanPhase.MetadataSnapshot => "Reading drive metadata…",
-            ScanPhase.SlowScanFallback => "Fast drive scan unavailable · Scanning folders…",
-            ScanPhase.HardLinks => "Accounting for hard links…",
-            ScanPhase.Directories => "Calculating folder totals…",
-            ScanPhase.Preparing => "Preparing results…",
-            ScanPhase.Completing => "Preparing results…",
+            ScanPhase.ReadingMetadata => "Reading drive metadata…",
+            ScanPhase.FastScanFallback => "Fast drive scan unavailable · Scanning folders…",
+            ScanPhase.HardLinkAccounting => "Accounting for hard links…",
+            ScanPhase.Rollup => "Calculating folder totals…",
+            ScanPhase.PreparingResults => "Preparing results…",
+            ScanPhase.Complete => "Preparing results…",
             _ when fastScanFallbackReason is null => "Discovering files…",
             _ => "Scanning folders · Fast drive scan unavailable…",
         };

@@ -335,8 +335,8 @@ namespace Delve.Desktop
             Check(FilterBox.Focus(), "the filter field receives keyboard focus for the editing check");
             // The arrow is raised as real input while the filter box has focus, so the text box
             // handling is exercised.
-            this.KeyPressQwerty(PhysicalKey.ArrowDown);
-            this.KeyReleaseQwerty(PhysicalKey.ArrowDown);
+            this.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+            this.KeyReleaseQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
             FlushLogicalTreeForVerification();
             Check(ReferenceEquals(selected, inner), "arrows in a text field must not navigate the hierarchy");
 

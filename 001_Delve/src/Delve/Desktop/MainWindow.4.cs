@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             preferences.Save(preferencesPath);
             // The temp folder is set to null only after the installer starts, so a failed start
             // still deletes the download in the finally block.
-            await StartSilentUpdate(installer,temp);updateFailedThisSession=false;temp=null;Close();
+            await StartStagedUpdateAsync(temp,installer);updateFailedThisSession=false;temp=null;Close();
         }
         catch (OperationCanceledException) { if(manual&&!updateLifetime.IsCancellationRequested)Status.Text="Update check timed out. Try again later."; }
         catch(Exception ex) when(ex is HttpRequestException or IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or FormatException or ArgumentException or System.ComponentModel.Win32Exception){Status.Text="Could not download or start the update. Delve is still available; try Check for Updates later.";}

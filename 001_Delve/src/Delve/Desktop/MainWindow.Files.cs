@@ -114,52 +114,37 @@ public partial class MainWindow
         var menu = new ContextMenu();
         menu.Opening += (_, e) =>
         {
-            if (!(Tabs.SelectedItem as TabItem)?.Content?.Equals(List) ?? viewMode != ViewMode.Tree)
+            // The menu acts on the selection it opened for; with nothing selected it stays shut.
+            if (selected is not { } target || root is not { } scan)
             {
                 e.Cancel = true;
                 return;
             }
-            // The selection is reconciled before the items are built, so their enabled states
-            // reflect the current view.
-            ReconcileSelectionFromView();
             // Items are rebuilt on every opening, so the menu matches the current mode and
             // selection.
             menu.Items.Clear();
-            bool any = Selection.Any;
-            void Add(string header, string item, Action action, bool enabled = true)
+            void Add(string header, Action action, bool enabled = true)
             {
-                // Copy Entry and Reveal appear only in tree mode.
-                if (viewMode != ViewMode.Tree && item is "copy-entry" or "reveal")
-                {
-                    return;
-                }
                 var menuItem = new MenuItem
                 {
-                    Name = viewMode == ViewMode.Tree ? "Mi" + item.Replace("-", "") : item,
                     Header = header,
                     IsEnabled = enabled
                 };
-                menuItem.Click += (_, _) => action();
+                // A click rechecks cleanup and the scan: a menu left open from a replaced scan,
+                // or during cleanup, neither selects nor stages its target.
+                menuItem.Click += (_, _) => { if (!cleanupBusy && root == scan) action(); };
                 menu.Items.Add(menuItem);
             }
-            Add("Delve Into", "delve-into", () => DelveInto(Selection.Primary), Selection.Primary?.IsDirectory == true);
-            Add("Reveal in File Explorer", "reveal", () => RevealInExplorer(Selection.Primary!), Selection.Primary is not null);
-            Add("Copy Path", "copy-path", CopyPath, any);
-            Add("Copy Entry", "copy-entry", CopyEntry, any);
-            Add("Open with Default Application", "open", OpenWithShell, any);
-            Add("Open Containing Folder", "open-folder", OpenContainingFolder, any);
-            Add("Move to Recycle Bin…", "recycle", MoveSelectionToRecycleBin, any);
-            if (viewMode == ViewMode.Tree)
-            {
-                menu.Items.Add(new Separator { Name = "MiSep1" });
-                Add("Next Folder in Metric Order…", "next", AdvanceSelection);
-                Add("Clear Selection", "clear", () => { Selection = new();SelectRow(null); }, any);
-                Add("Refresh Location", "refresh", () => console.Dispatch(AppCommand.Refresh));
-                menu.Items.Add(new Separator { Name = "MiSep2" });
-                Add("Back", "back", () => console.Dispatch(AppCommand.TraceBack), console.Current.CanTraceBack);
-                Add("Forward", "forward", () => console.Dispatch(AppCommand.TraceForward), console.Current.CanTraceForward);
-                Add("Up One Level", "up", () => console.Dispatch(AppCommand.ShallowerLevel), currentFiles is not null);
-            }
+            Add("Zoom into Folder", () => Navigate(target), target.IsDirectory);
+            Add("Reveal in File Explorer", () => { Select(target); RevealSelected(this, new()); }, !demo);
+            Add("Copy Path", () => { Select(target); CopySelected(this, new()); });
+            Add("Open with Default Application", () => { Select(target); OpenSelected(); }, !demo);
+            Add("Add to Collector", () => { Select(target); AddToCollector(target); }, !demo);
+            Add("Move to Recycle Bin…", () => RecycleEntries([target]), !demo && preferences.AllowFileOperations);
+            menu.Items.Add(new Separator());
+            Add("Back", () => GoBack(this, new()), historyPosition > 0);
+            Add("Forward", () => GoForward(this, new()), historyPosition < history.Count - 1);
+            Add("Up One Level", () => GoUp(this, new()), current?.Parent is not null);
         };
         return menu;
     }

@@ -115,15 +115,12 @@ namespace Delve.Desktop
                 typeCacheExclude != excludeTokens)
             {
                 // With no filters and an index built from the same file list, the precomputed
-                // per-type totals are reused; otherwise files are grouped here. In that grouping
-                // ".jpg" and "jpg" both become "JPG", an empty extension gets its own named group,
-                // and a lone "." is kept as ".".
+                // per-type totals are reused; otherwise files are grouped here by the same key
+                // (".jpg", or "" for none), so hidden types, colours and the highlight match both.
                 typeCache = includeTokens.Length == 0 && excludeTokens.Length == 0 && scanIndex is {} index && index.Files == allFiles
                     ? index.FileTypes.Select(file => ToRow(file.Extension, file.Count, file.Bytes, file.AllocatedBytes, file.BlockType)).ToArray()
                     : allFiles.Where(MatchesFilter)
-                        .GroupBy(e=>e.Extension.Length==0?"Files without extension":
-                                 e.Extension.Length>1&&e.Extension[0]=='.'?e.Extension[1..].ToUpperInvariant():
-                                 e.Extension.ToUpperInvariant())
+                        .GroupBy(e=>e.Extension)
                         .Select(group => ToRow(group.Key, group.LongCount(),
                             group.Sum(file => file.Bytes),
                             group.Select(file => file.AllocatedBytes).Nullable().Sum(),

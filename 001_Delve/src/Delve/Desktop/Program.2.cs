@@ -13,7 +13,7 @@ internal static partial class Program
 
     internal static bool NonAdminStartupFallback { get; private set; }
 
-    internal static string InitialDriveScan { get; private set; }
+    internal static string? InitialDriveScan { get; private set; }
 
     internal static string InitialExclusions { get; private set; } = "";
 

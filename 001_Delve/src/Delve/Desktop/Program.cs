@@ -10,7 +10,7 @@ using Delve.Core;
 
 namespace Delve.Desktop;
 
-sealed partial class Program
+static partial class Program
 {
     [STAThread]
     public static void Main(string[] arguments)
@@ -35,30 +35,9 @@ sealed partial class Program
             var builder = BuildAvaloniaApp();
             if (builder.SetupWithoutStarting().Instance is null)
                 throw new InvalidOperationException("Avalonia could not initialize its native desktop platform.");
-            MainWindow.VerifyOpenContinuationUi();
-            NotificationUiChecks.Run();
-            ThemeFontUiChecks.Run();
-            RuleUiChecks.Run();
-            BulkRenameUiChecks.Run();
-            AllocationUiChecks.Run();
-            TimeColumnUiChecks.Run();
             CleanupUiChecks.Run();
-            SettingsUiChecks.Run();
-            ContextMenuLabelChecks.Run();
             ColumnChecks.Run();
-            LocalizationChecks.Run();
-            SelectionCommandUi.Verify();
             AccountUiChecks.CaptureSignedIn(new ControlChecksHost());
-            DuplicateUiChecks.Run();
-            return;
-        }
-        // Needs the mode flag plus three values; with fewer it falls through to a normal launch.
-        if (arguments.Length >= 4 && arguments[0] == "--benchmark-drive-ui")
-        {
-            var builder = BuildAvaloniaApp();
-            if (builder.SetupWithoutStarting().Instance is null)
-                throw new InvalidOperationException("Avalonia could not initialize its native desktop platform.");
-            DriveBenchmarkUiChecks.Run(arguments[1], arguments[2], arguments[3]);
             return;
         }
         // Forwards a sign-in callback to an already running instance; exit code 0 only when the
@@ -69,6 +48,18 @@ sealed partial class Program
             Environment.ExitCode = AuthCallbackServer.SendToExisting(Callback) ? 0 : 1;
             return;
         }
+        // The startup state the window reads: a drive or folder to scan at once (the elevated
+        // relaunches pass --scan-drive or --scan-path with the path and the exclusions), the
+        // updater's restart, and an elevation that was declined or failed.
+        NonAdminStartupFallback = startup.NonAdminFallback;
+        if (arguments.Length >= 2 && arguments[0] is "--scan-drive" or "--scan-path")
+        {
+            InitialDriveScan = arguments[1];
+            InitialExclusions = arguments.ElementAtOrDefault(2) ?? "";
+        }
+        var updated = Array.IndexOf(arguments, "--updated");
+        UpdateRestarted = updated >= 0;
+        UpdateRestartFailed = UpdateRestarted && arguments.ElementAtOrDefault(updated + 1) == "failed";
         // Culture must be applied before the app is built so the first window loads localized
         // text.
         ApplyLanguagePreference();

@@ -21,7 +21,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using Delve.Core;
-using Platform = Delve.Core.Platform;
 
 namespace Delve.Desktop;
 
