@@ -1,22 +1,14 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(Delve.Desktop.Tests.TestApp))]
 
 namespace Delve.Desktop.Tests;
 
-// Headless Avalonia application for the window tests.
-public sealed class TestApp : Application
+// Starts the app itself headless (App.axaml: Fluent, the app's brushes and styles); without a
+// desktop lifetime App opens no window of its own, so each test opens the windows it needs.
+public static class TestApp
 {
-    public override void Initialize()
-    {
-        Styles.Add(new FluentTheme());
-        // The app's brushes (App.axaml includes the same dictionary).
-        Resources.MergedDictionaries.Add(new ResourceInclude((Uri?)null) { Source = new Uri("avares://Delve/Themes/MacTheme.axaml") });
-    }
-
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
