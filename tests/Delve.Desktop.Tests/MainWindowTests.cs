@@ -81,14 +81,15 @@ public sealed class MainWindowTests : IDisposable
         Pump();
 
         Assert.Equal("src", window.Map.Root!.Name);
-        Assert.Equal(["app", "readme.md"], Rows());
+        Assert.Equal(["app"], window.TopFoldersPanel.Children.OfType<Button>().Select(row => ((Entry)row.Tag!).Name));
+        Assert.Equal("src", ((FileBrowserRow)window.Files.SelectedItem!).Entry.Name);
         Assert.True(window.BackButton.IsEnabled && window.UpButton.IsEnabled && !window.ForwardButton.IsEnabled);
 
         Click(window.BackButton);
         Pump();
 
         Assert.Equal(tree.Folder, window.Map.Root!.Path);
-        Assert.Equal(["movie.mp4", "docs", "src", "small"], Rows());
+        Assert.Equal(["docs", "src", "small"], window.TopFoldersPanel.Children.OfType<Button>().Select(row => ((Entry)row.Tag!).Name));
         Assert.True(window.ForwardButton.IsEnabled && !window.BackButton.IsEnabled && !window.UpButton.IsEnabled);
     }
 
