@@ -183,7 +183,7 @@ namespace Delve.Desktop
                         });
                         var extension = new TextBlock
                         {
-                            Text = group.Extension, TextTrimming = TextTrimming.CharacterEllipsis,
+                            Text = group.Extension.Length == 0 ? "No extension" : group.Extension, TextTrimming = TextTrimming.CharacterEllipsis,
                             VerticalAlignment = VerticalAlignment.Center
                         };
                         Grid.SetColumn(extension, 1);
