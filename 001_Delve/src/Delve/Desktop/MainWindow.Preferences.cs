@@ -51,7 +51,7 @@ public partial class MainWindow
             {
                 // A ticked box means the extension is shown; the set tracks hidden ones, hence the
                 // inversion.
-                var check = new CheckBox { Content = extension, IsChecked = !hidden.Contains(extension) };
+                var check = new CheckBox { Content = extension.Length == 0 ? "No extension" : extension, IsChecked = !hidden.Contains(extension) };
                 check.IsCheckedChanged += (_, _) =>
                 {
                     if (check.IsChecked == true) hidden.Remove(extension);
