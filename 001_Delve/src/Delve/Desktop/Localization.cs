@@ -11,7 +11,7 @@ namespace Delve.Desktop;
 static class SettingsStore
 {
     public static string Folder { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Velrivel Studios", "Delve");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Velrivel Studios", "Delve");
 
     public static string SettingsPath { get; } = Path.Combine(Folder, "preferences.json");
 }
