@@ -40,10 +40,11 @@ public class App : Application
             {
                 window.Opened += async (_, _) =>
                 {
-                    // Exit code is 0 only when the checks finish; any exception goes to stderr
+                    // Exit code is 0 only when both checks finish; any exception goes to stderr
                     // and gives 1.
                     try
                     {
+                        await NativeUiChecks.Run(window);
                         // Passes 0 when the window has no platform handle.
                         await NativeTrashChecks.RunAsync(window.TryGetPlatformHandle()?.Handle ?? 0);
                         desktop.Shutdown(0);
