@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Styling;
 using Delve.Core;
@@ -32,12 +34,18 @@ static partial class Program
         // fixed order, and stop at the first check that throws.
         if (arguments.Contains("--native-ui-smoke"))
         {
-            var builder = BuildAvaloniaApp();
-            if (builder.SetupWithoutStarting().Instance is null)
+            // The checks drive Avalonia's headless platform (input, render ticks, captured frames).
+            var builder = BuildAvaloniaApp().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+            NativeSmokeMode = true;
+            // The lifetime ends only when App shuts it down, not when a check's own window closes.
+            if (builder.SetupWithClassicDesktopLifetime(arguments, desktop => desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown).Instance is null)
                 throw new InvalidOperationException("Avalonia could not initialize its native desktop platform.");
+            Directory.CreateDirectory("artifacts");
             CleanupUiChecks.Run();
             ColumnChecks.Run();
             AccountUiChecks.CaptureSignedIn(new ControlChecksHost());
+            // App then opens the main window and runs NativeUiChecks on it; it shuts down with 0 or 1.
+            Environment.ExitCode = ((ClassicDesktopStyleApplicationLifetime)builder.Instance.ApplicationLifetime!).Start();
             return;
         }
         // Forwards a sign-in callback to an already running instance; exit code 0 only when the
