@@ -1,4 +1,4 @@
-// Stand-in: starts the sign-in backend and licence service stand-ins on one local web server,
+// Stand-in: starts the sign-in backend, licence service and analytics receiver stand-ins on one local web server,
 // e.g. `dotnet run --project stubs/AccountServices -- --urls http://127.0.0.1:5071` (README).
 using System.Text.Json;
 
@@ -17,6 +17,7 @@ public static class AccountServices
         var app = builder.Build();
         new SignInBackend().Map(app);
         LicenseService.Map(app);
+        new AnalyticsReceiver().Map(app);
         return app;
     }
 }
