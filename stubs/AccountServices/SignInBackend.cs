@@ -1,4 +1,4 @@
-// Stand-in for the Velrivel Studios sign-in backend: emailed sign-in links, Apple/Discord sign-in
+// Stand-in for the account's sign-in backend: emailed sign-in links, Apple/Discord sign-in
 // and linking, sessions, and the account's referral calls, with the accounts kept in memory.
 // No email is sent: each sign-in link is printed and can be read back from GET /outbox?email=.
 // Each provider has one stand-in person, signed in without a password page.
