@@ -9,9 +9,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Delve.Core;
 using Delve.StandIns;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Delve.Desktop.Tests;
 
@@ -19,12 +16,7 @@ namespace Delve.Desktop.Tests;
 // a free loopback port.
 public sealed class AccountTests
 {
-    static readonly Lazy<Uri> Services = new(() =>
-    {
-        var app = AccountServices.Build(["--urls", "http://127.0.0.1:0"]);
-        Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
-        return new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
-    });
+    static readonly Lazy<Uri> Services = StandInServices.Shared;
     static readonly HttpClient Browser = new(new HttpClientHandler { AllowAutoRedirect = false });
 
     static VelrivelAccount Account(ISecretStore store) =>
@@ -212,12 +204,6 @@ public sealed class AccountTests
         Assert.Null(store.Read("license"));
         Assert.False(window.GetVisualDescendants().OfType<LicenseCelebration>().Single().IsVisible);
         window.Close();
-    }
-
-    sealed class Clock(DateTimeOffset now) : TimeProvider
-    {
-        public DateTimeOffset Now = now;
-        public override DateTimeOffset GetUtcNow() => Now;
     }
 
     [Fact]

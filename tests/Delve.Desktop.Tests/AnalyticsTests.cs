@@ -1,10 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
 using Delve.Core;
-using Delve.StandIns;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Delve.Desktop.Tests;
 
@@ -16,9 +12,8 @@ public sealed class AnalyticsTests
     [Fact]
     public async Task TheStartReportsInstallAndLaunchToTheSetReceiverAndNothingWhenUnset()
     {
-        var app = AccountServices.Build(["--urls", "http://127.0.0.1:0"]);
-        await app.StartAsync();
-        var receiver = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/analytics/");
+        var (app, address) = await StandInServices.Start();
+        var receiver = new Uri(address, "analytics/");
         using var http = new HttpClient();
         try
         {

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -9,26 +8,8 @@ using Delve.Core;
 namespace Delve.Desktop.Tests;
 
 /// <summary>The main window as a user drives it: scan a folder the test writes, move around, filter, demo, licence gate.</summary>
-public sealed class MainWindowTests : IDisposable
+public sealed class MainWindowTests : ShownMainWindow
 {
-    private readonly ScannedTree tree = new();
-    private readonly MainWindow window = new(smokeMode: true);
-
-    public MainWindowTests() => window.Show();
-
-    public void Dispose()
-    {
-        window.Close();
-        tree.Dispose();
-    }
-
-    private void Pump()
-    {
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick(2);
-        Dispatcher.UIThread.RunJobs();
-    }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

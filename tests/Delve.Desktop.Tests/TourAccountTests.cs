@@ -10,9 +10,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Delve.Core;
 using Delve.StandIns;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Delve.Desktop.Tests;
 
@@ -20,34 +17,10 @@ namespace Delve.Desktop.Tests;
 /// The main window's tour, its profile menu with the licence badge and gate, and what elevation and
 /// the update check do on a system other than Windows.
 /// </summary>
-public sealed class TourAccountTests : IDisposable
+public sealed class TourAccountTests : ShownMainWindow
 {
     // The stand-in services (stubs/AccountServices) on a free loopback port.
-    static readonly Lazy<Uri> Services = new(() =>
-    {
-        var app = AccountServices.Build(["--urls", "http://127.0.0.1:0"]);
-        Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
-        return new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/");
-    });
-
-    private readonly ScannedTree tree = new();
-    private readonly MainWindow window = new(smokeMode: true);
-
-    public TourAccountTests() => window.Show();
-
-    public void Dispose()
-    {
-        window.Close();
-        tree.Dispose();
-    }
-
-    private void Pump()
-    {
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick(2);
-        Dispatcher.UIThread.RunJobs();
-    }
+    static readonly Lazy<Uri> Services = StandInServices.Shared;
 
     private void Until(Func<bool> done)
     {
@@ -128,12 +101,6 @@ public sealed class TourAccountTests : IDisposable
         Menu("Quick Tour");
         Click(window.ActiveTutorial!.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "TutorialSkip"));
         Assert.Null(window.ActiveTutorial);
-    }
-
-    sealed class Clock(DateTimeOffset now) : TimeProvider
-    {
-        public DateTimeOffset Now = now;
-        public override DateTimeOffset GetUtcNow() => Now;
     }
 
     [AvaloniaFact]
