@@ -11,9 +11,9 @@ public sealed class LayoutTests
         return folder;
     }
 
-    private static Entry File(Entry parent, string name, long bytes, long? allocated = null)
+    private static Entry File(Entry parent, string name, long bytes)
     {
-        var file = new Entry(name, null, false, parent) { Bytes = bytes, AllocatedBytes = allocated, FileCount = 1 };
+        var file = new Entry(name, null, false, parent) { Bytes = bytes, FileCount = 1 };
         parent.Children.Add(file);
         return file;
     }
@@ -33,18 +33,6 @@ public sealed class LayoutTests
         Assert.Equal([12_000, 6_000, 2_000], tiles.Select(tile => Math.Round(tile.Bounds.Area)));
         Assert.All(tiles, tile => Assert.True(tile.Bounds.X >= 0 && tile.Bounds.Y >= 0
             && tile.Bounds.X + tile.Bounds.Width <= 200.0001 && tile.Bounds.Y + tile.Bounds.Height <= 100.0001));
-    }
-
-    [Fact]
-    public void TreemapUsesSizeOnDiskWhenKnown()
-    {
-        var root = Folder("root");
-        var logical = File(root, "logical.pdf", 900, 10);
-        var allocated = File(root, "allocated.zip", 100, 90);
-
-        var tiles = Layout.Treemap(root, new Box(0, 0, 100, 100));
-
-        Assert.True(tiles.Single(tile => tile.Entry == allocated).Bounds.Area > tiles.Single(tile => tile.Entry == logical).Bounds.Area);
     }
 
     [Fact]

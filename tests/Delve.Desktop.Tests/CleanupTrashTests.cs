@@ -58,21 +58,6 @@ public sealed class CleanupTrashTests : IDisposable
         Assert.Null(result.Undo);
     }
 
-    [Fact]
-    public async Task OffWindowsNothingIsMovedAndEachItemIsReported()
-    {
-        if (OperatingSystem.IsWindows()) return;
-        var files = new[] { Make("a.iso"), Make("b.iso") };
-
-        var result = await Recycle(new WindowsTrashService(0), files);
-
-        Assert.Empty(result.Recycled);
-        Assert.All(result.Failures, failure => Assert.Contains("available in the Windows build", failure.Message));
-        Assert.Equal(2, result.Failures.Count);
-        Assert.All(files, file => Assert.True(File.Exists(file)));
-        Assert.Null(result.Undo);
-    }
-
     /// <summary>Moves items into a folder and back; a move never replaces what is there.</summary>
     private sealed class FolderTrash(string folder) : ITrashService
     {

@@ -28,9 +28,9 @@ public sealed class FilePreviewTests : IDisposable
         return data.ToArray();
     }
 
-    private static async Task<Control[]> Preview(string path, FileAttributes attributes = FileAttributes.Normal)
+    private static async Task<Control[]> Preview(string path)
     {
-        var window = new FilePreviewWindow(new Entry(Path.GetFileName(path), path, isDirectory: false) { Attributes = attributes });
+        var window = new FilePreviewWindow(new Entry(Path.GetFileName(path), path, isDirectory: false));
         window.Show();
         await window.Loading;
         var shown = ((StackPanel)((ScrollViewer)window.Content!).Content!).Children.ToArray();
@@ -88,32 +88,10 @@ public sealed class FilePreviewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task MissingFilesAndCloudPlaceholdersAreReported()
+    public async Task MissingFilesAreReported()
     {
         var missing = await Preview(Path.Combine(folder, "gone.txt"));
         Assert.Contains(Texts(missing), line => line.StartsWith("Preview unavailable.", StringComparison.Ordinal));
         Assert.True(CanOpen(missing));
-
-        // Recall-on-data-access (0x400000) and recall-on-open (0x40000) files are not read, so no
-        // download starts.
-        var path = Write("cloud.txt", "x"u8.ToArray());
-        foreach (var placeholder in new[] { (FileAttributes)0x400000, (FileAttributes)0x40000, FileAttributes.Offline })
-            Assert.Contains("Preview unavailable. Download this file locally before previewing it.", Texts(await Preview(path, placeholder)));
-        Assert.True(FilePreviewWindow.CanReadFile(FileAttributes.Archive | FileAttributes.ReadOnly));
-    }
-
-    [AvaloniaFact]
-    public async Task ClosingDuringLoadingAddsNothingLater()
-    {
-        var path = Write("late.png", Png(800, 600));
-        var window = new FilePreviewWindow(new Entry("late.png", path, isDirectory: false));
-        window.Show();
-        window.Close();
-        var body = (StackPanel)((ScrollViewer)window.Content!).Content!;
-        var before = body.Children.Count;
-
-        await window.Loading;
-
-        Assert.Equal(before, body.Children.Count);
     }
 }

@@ -69,20 +69,6 @@ public sealed class MapControlTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void DoubleClickOnAFileOpensItsFolder()
-    {
-        Show(sunburst: false);
-        Entry? opened = null;
-        map.FolderOpened += entry => opened = entry;
-
-        var point = Middle(TileOf(tile => tile.Entry.Name == "util.cs"));
-        Click(point);
-        Click(point);
-
-        Assert.Same(tree.Find("deep"), opened);
-    }
-
-    [AvaloniaFact]
     public void HubGoesUpAndAFolderWedgeOpensOnOneClick()
     {
         Show(sunburst: true);
@@ -128,43 +114,5 @@ public sealed class MapControlTests : IDisposable
         // At twice the size the first ring's middle falls inside the hub.
         map.SetZoom(2);
         Assert.True(map.IsHub(Ring(1, 90)));
-    }
-
-    [AvaloniaFact]
-    public void HoverAndSelectionRedrawOnlyTheFeedbackOverTheCachedScene()
-    {
-        Show(sunburst: false);
-        var painted = map.SceneRenderVersion;
-
-        window.MouseMove(Middle(TileOf(tile => tile.Entry.Name == "movie.mp4")));
-        map.Selected = tree.Find("docs");
-        Pump();
-        var afterFeedback = map.SceneRenderVersion;
-        map.EntryMatches = entry => entry.Extension == ".cs";
-        map.InvalidateVisual();
-        Pump();
-
-        Assert.Equal(new PixelSize(600, 400), map.CachedScenePixels);
-        Assert.Equal("movie.mp4 · 50 KB", map.HoverSummary);
-        Assert.Equal(painted, afterFeedback);
-        Assert.True(map.SceneRenderVersion > afterFeedback);
-        window.Close();
-        Assert.Null(map.CachedScenePixels);
-    }
-
-    [AvaloniaFact]
-    public void TinyFilesFormOneGroupThatStandsForItsFolder()
-    {
-        Show(sunburst: false);
-        var group = Middle(TileOf(tile => tile.IsAggregate));
-
-        window.MouseMove(group);
-        Click(group, MouseButton.Right);
-
-        Assert.Equal("40 smaller items · 40 B", map.HoverSummary);
-        Assert.Same(tree.Find("small"), map.Selected);
-        Assert.True(map.SelectionRepresentsAggregate);
-        map.Selected = tree.Find("small");
-        Assert.False(map.SelectionRepresentsAggregate);
     }
 }

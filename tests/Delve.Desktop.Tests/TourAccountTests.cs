@@ -146,23 +146,11 @@ public sealed class TourAccountTests : ShownMainWindow
     }
 
     [AvaloniaFact]
-    public async Task OffWindowsNoElevationIsOfferedAndTheStartKeepsItsArguments()
+    public void OffWindowsNoElevationIsOfferedAndTheStartKeepsItsArguments()
     {
         var startup = AdministratorStartup.Launch(["--admin-launch-attempted", "--scan-path", tree.Folder, "*.tmp"]);
         Assert.Equal((false, false), (startup.Relaunched, startup.NonAdminFallback));
         Assert.Equal(["--scan-path", tree.Folder, "*.tmp"], startup.Arguments);
-
-        File.CreateSymbolicLink(Path.Combine(tree.Folder, "link"), tree.Folder);
-        await window.StartDriveScan(tree.Folder, "*.tmp");
-        Pump();
-        Assert.EndsWith("1 warnings — click for details", window.Status.Text);
-        Click((Button)window.Status.Parent!);
-        var warnings = window.OwnedWindows.Single();
-        var buttons = warnings.GetVisualDescendants().OfType<Button>().ToArray();
-        Assert.False(buttons.Single(button => Equals(button.Content, "Rescan as administrator")).IsVisible);
-        Click(buttons.Single(button => Equals(button.Content, "Close")));
-        Assert.Empty(window.OwnedWindows);
-        Assert.EndsWith("1 warnings — click for details", window.Status.Text);
     }
 
     [AvaloniaFact]

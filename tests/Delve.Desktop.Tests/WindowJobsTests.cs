@@ -166,9 +166,7 @@ public sealed class WindowJobsTests : IDisposable
         Click(stop);
         Until(window, () => window.ScanLabel.Text == "Scan");
 
-        // The stop nearly always lands before the scan ends; either way the toolbar names the results shown.
-        if (window.Status.Text!.StartsWith("Scanned ")) Assert.StartsWith(window.Map.Root!.MetricSize + " · ", window.ScopeSummary.Text);
-        else Assert.Equal(("Scan cancelled · Previous results retained", kept), (window.Status.Text, window.ScopeSummary.Text));
+        Assert.Equal(("Scan cancelled · Previous results retained", kept), (window.Status.Text, window.ScopeSummary.Text));
         Assert.False(window.ScanLoading.IsVisible || window.ScanStrip.IsVisible);
     }
 

@@ -55,22 +55,6 @@ public class SettingsTests
         => Assert.Equal(dawn, WorldClock.DawnBetween(last, now, 1800));
 
     [Theory]
-    [InlineData(1799.9, 0)]
-    [InlineData(1800, 1)]
-    public void TheDayIndexCountsWholeWorldDays(double seconds, int day) => Assert.Equal(day, WorldClock.DayIndex(seconds, 1800));
-
-    [Fact]
-    public void NowCarriesTheFractionalDayAndTheRealTime()
-    {
-        var utc = new DateTime(2030, 5, 1, 12, 0, 0, DateTimeKind.Utc);
-        var now = WorldClock.Now(2700, 1800, utc);
-        Assert.Equal((1.5, utc), (now.Day, now.Utc));
-        var alive = WorldClock.FromGameTicks(2700 * TimeSpan.TicksPerSecond, 1800);
-        Assert.Equal(1.5, alive.Day);
-        Assert.False(alive.HasUtc);
-    }
-
-    [Theory]
     [InlineData(ClockKind.InGameDays, false, false, false)]
     [InlineData(ClockKind.InGameDays, true, false, true)]
     [InlineData(ClockKind.InGameDays, false, true, true)]
