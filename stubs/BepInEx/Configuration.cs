@@ -1,7 +1,6 @@
 // Stand-in for the plugin loader's settings (BepInEx.Configuration): a ConfigFile that reads and
-// writes its .cfg file for real ("[Section]" headers, "## description" and "# ..." comments,
-// "Key = value" lines), entries bound into it, and value ranges. Only what the mod and the host
-// example call.
+// writes its .cfg file for real ("[Section]" headers, "## description" comments, "Key = value"
+// lines), entries bound into it, and value ranges. Only what the mod and the host example call.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,18 +33,15 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -62,18 +58,15 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-        public override string ToDescriptionString() => "# Acceptable value range: From " + Text.Write(MinValue) + " to " + Text.Write(MaxValue);
     }
 
     public abstract class ConfigEntryBase
     {
-        private protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
+        private protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, ConfigDescription description)
         {
             ConfigFile = file;
             Definition = definition;
             SettingType = type;
-            DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
 
@@ -81,7 +74,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
         public string GetSerializedValue() => Text.Write(BoxedValue);
@@ -98,10 +90,6 @@ namespace BepInEx.Configuration
         internal void Write(StringBuilder text)
         {
             foreach (string line in Description.Description.Split('\n')) text.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
-            text.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
-            text.Append("# Default value: ").Append(Text.Write(DefaultValue)).Append('\n');
-            if (Description.AcceptableValues != null) text.Append(Description.AcceptableValues.ToDescriptionString()).Append('\n');
-            else if (SettingType.IsEnum) text.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(SettingType))).Append('\n');
             text.Append(Definition.Key).Append(" = ").Append(GetSerializedValue()).Append("\n\n");
         }
     }
@@ -111,12 +99,10 @@ namespace BepInEx.Configuration
         private T value;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description)
+            : base(file, definition, typeof(T), description)
         {
             value = Clamped(defaultValue);
         }
-
-        public event EventHandler SettingChanged;
 
         public T Value
         {
@@ -126,7 +112,6 @@ namespace BepInEx.Configuration
                 T next = Clamped(value);
                 if (Equals(this.value, next)) return;
                 this.value = next;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
@@ -141,14 +126,10 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         // Values read from the file for keys nothing has bound yet; they are written back as they are.
         private readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
-        private readonly BepInPlugin owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
-            owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
@@ -206,9 +187,6 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            if (owner != null)
-                text.Append("## Settings file was created by plugin ").Append(owner.Name).Append(" v").Append(owner.Version)
-                    .Append("\n## Plugin GUID: ").Append(owner.GUID).Append("\n\n");
             var sections = entries.Keys.Select(d => d.Section).Concat(orphans.Keys.Select(d => d.Section)).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (string section in sections)
             {

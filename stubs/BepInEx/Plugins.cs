@@ -33,27 +33,18 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
-        {
-            this.DependencyGUID = DependencyGUID;
-            MinimumVersion = new Version(MinimumDependencyVersion);
-        }
-
-        public string DependencyGUID { get; }
-        public Version MinimumVersion { get; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
 
         public static PluginInfo From(Type type) => new PluginInfo
         {
             Metadata = type.GetCustomAttribute<BepInPlugin>() ?? throw new ArgumentException(type + " carries no BepInPlugin."),
-            Dependencies = type.GetCustomAttributes<BepInDependency>(),
             Location = type.Assembly.Location,
         };
     }
@@ -72,7 +63,7 @@ namespace BepInEx
             info.Instance = this;
             Info = info;
             Logger = Logging.Logger.CreateLogSource(info.Metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false, info.Metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.Metadata.GUID + ".cfg"), false);
         }
 
         public PluginInfo Info { get; }
@@ -90,7 +81,7 @@ namespace BepInEx.Bootstrap
 
         /// <summary>Lists a plugin found in the plugins folder that is not started here.</summary>
         public static void List(BepInPlugin metadata) =>
-            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Dependencies = Array.Empty<BepInDependency>() };
+            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
     }
 }
 
@@ -107,7 +98,6 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Logger.Write(this, level, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

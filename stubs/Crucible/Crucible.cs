@@ -88,22 +88,16 @@ namespace ZalraRia.Cyribex.Crucible
         public bool AuthorityReady => ZNet.instance != null && ZNet.World != null && ZNet.instance.IsServer();
     }
 
-    public enum MultiplayerPolicy { OptionalClient, RequiredClient, ServerOnly }
+    public enum MultiplayerPolicy { OptionalClient }
 
     public sealed class ProductMetadata
     {
         public ProductMetadata(string guid, string name, Version version, Version minimumCrucible, Version minimumClient, MultiplayerPolicy policy, string family)
         {
-            Guid = guid; Name = name; Version = version; MinimumCrucible = minimumCrucible; MinimumClient = minimumClient; Policy = policy; Family = family;
+            Guid = guid;
         }
 
         public string Guid { get; }
-        public string Name { get; }
-        public Version Version { get; }
-        public Version MinimumCrucible { get; }
-        public Version MinimumClient { get; }
-        public MultiplayerPolicy Policy { get; }
-        public string Family { get; }
     }
 
     public sealed class ProductRegistration : IDisposable

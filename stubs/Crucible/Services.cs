@@ -174,11 +174,10 @@ namespace ZalraRia.Cyribex.Crucible
         public ConversionRegistration(string id, string productGuid, string sourceGuid, string sourceName,
             Func<bool> available, Func<object> preview, Func<object, object, bool, object> apply)
         {
-            Id = id; ProductGuid = productGuid; SourceGuid = sourceGuid; SourceName = sourceName; Available = available; Preview = preview; Apply = apply;
+            Id = id; SourceGuid = sourceGuid; SourceName = sourceName; Available = available; Preview = preview; Apply = apply;
         }
 
         public string Id { get; }
-        public string ProductGuid { get; }
         public string SourceGuid { get; }
         public string SourceName { get; }
         public Func<bool> Available { get; }

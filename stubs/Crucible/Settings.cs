@@ -20,10 +20,7 @@ namespace ZalraRia.Cyribex.Crucible
     /// <summary>A condition that greys an option out, and why.</summary>
     public sealed class ConfigDependency
     {
-        public ConfigDependency(Func<bool> condition, Func<string> reason, object extra) { Condition = condition; Reason = reason; }
-
-        public Func<bool> Condition { get; }
-        public Func<string> Reason { get; }
+        public ConfigDependency(Func<bool> condition, Func<string> reason, object extra) { }
     }
 
     public sealed class AuthorityDecision

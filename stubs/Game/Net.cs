@@ -78,7 +78,7 @@ public class ZDOConnection
 /// <summary>One object of the world as the server keeps it.</summary>
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default }
 
     public ZDOID m_uid;
     private int prefab;

@@ -114,7 +114,7 @@ public class ZoneSystem : MonoBehaviour
 
     public class ZoneData { public GameObject m_root; }
 
-    public class ZoneLocation { public string m_prefabName; public float m_exteriorRadius; }
+    public class ZoneLocation { public float m_exteriorRadius; }
 
     public class LocationInstance { public ZoneLocation m_location; public Vector3 m_position; }
 
@@ -183,7 +183,7 @@ public class EnvMan : MonoBehaviour
 
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None, Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth, Ocean }
+    public enum Biome { None, Meadows, Mountain, Mistlands, AshLands, DeepNorth }
 }
 
 /// <summary>Which biome each zone lies in; a zone nobody painted is meadow.</summary>
@@ -210,11 +210,9 @@ public static class SaveSystem
         Path.Combine(Application.persistentDataPath, source == FileHelpers.FileSource.Local ? "worlds_local" : "worlds");
 }
 
-public class Character : MonoBehaviour { }
+public class Humanoid : MonoBehaviour { }
 
-public class Humanoid : Character { }
-
-public class Player : Humanoid
+public class Player : MonoBehaviour
 {
     /// <summary>The player at this machine's keyboard; none on a dedicated server.</summary>
     public static Player m_localPlayer;

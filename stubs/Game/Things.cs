@@ -148,13 +148,12 @@ public class Room : MonoBehaviour
 
 /// <summary>
 /// Builds a dungeon's rooms on a grid around its origin that stays inside its zone (five by five,
-/// eight metres apart, then a level lower), as many as the room counts allow for the Dungeon
-/// algorithm (one of each room for the camps), and notes each placed room in s_roomData: a count,
-/// then each room's name hash, position and euler angles.
+/// eight metres apart, then a level lower), as many as the room counts allow, and notes each placed
+/// room in s_roomData: a count, then each room's name hash, position and euler angles.
 /// </summary>
 public class DungeonGenerator : MonoBehaviour
 {
-    public enum Algorithm { Dungeon, CampGrid, CampRadial }
+    public enum Algorithm { Dungeon }
 
     public Algorithm m_algorithm;
     public int m_minRooms = 3;
@@ -184,7 +183,7 @@ public class DungeonGenerator : MonoBehaviour
     public void GenerateRooms(ZoneSystem.SpawnMode mode)
     {
         if (m_rooms.Count == 0) return;
-        int count = m_algorithm == Algorithm.Dungeon ? DropTable.Random.Next(m_minRooms, m_maxRooms + 1) : m_rooms.Count;
+        int count = DropTable.Random.Next(m_minRooms, m_maxRooms + 1);
         for (int i = 0; i < count; i++)
         {
             Room room = m_rooms[i % m_rooms.Count];
@@ -207,7 +206,7 @@ public class PrivateArea : MonoBehaviour
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4 }
+    public enum Type { None = 0, PlayerBase = 4 }
 
     public Type m_type;
 }

@@ -69,9 +69,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject != null ? gameObject.GetComponent<T>() : default;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
