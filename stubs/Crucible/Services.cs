@@ -31,7 +31,7 @@ namespace ZalraRia.Cyribex.Crucible
             Plugin.Log?.LogInfo(CyribexTranslations.Of(product)?.Format(key, source.Name) ?? product + ": the " + module + " module steps aside for " + source.Name + ".");
     }
 
-    public enum ServerNoticePlacement { BottomLeft, Center, Console }
+    public enum ServerNoticePlacement { BottomLeft, Center, Console, Material }
 
     public static class CyribexServerNotices
     {

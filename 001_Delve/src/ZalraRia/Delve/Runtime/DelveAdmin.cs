@@ -238,8 +238,8 @@ namespace ZalraRia.Delve.Runtime
                     peer.m_socket.GetHostName() == platform && net.IsAdmin(platform))) return false;
                 ZDO current = peer == null ? Player.m_localPlayer?.GetComponent<ZNetView>()?.GetZDO() : ZDOMan.instance?.GetZDO(peer.m_characterID);
                 if (!ReferenceEquals(current, character) || (peer != null && current.GetOwner() != peer.m_uid)) return false;
-                // A reset that was queued without skipping stays allowed; one queued as Retain is
-                // allowed only while the verdict is still Retain.
+                // A reset that was queued without skipping stays allowed; one queued as Allowed is
+                // allowed only while the verdict is still Allowed.
                 return !skip || settings.RegenerateFor(true, Locked(peer)) == RegenerateVerdict.Allowed;
             })) return Line("refused", site.Id);
             return Line("queued", site.Generator, site.Id);

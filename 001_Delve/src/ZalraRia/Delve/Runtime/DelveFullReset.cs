@@ -165,7 +165,7 @@ public sealed class DelveFullReset : IDelveService
             if (site == null) { welcomed.Leave(player.Uid); continue; }
             // The notice level is 2 inside and 1 at the entrance, so moving inward warns again
             // while standing still does not.
-            if (warn && welcomed.Enter(player.Uid, site.Value.zdo.m_uid.ToString(), inside ? 2 : 1)) { var clock = e.ClockOf(DelveKind.FullReset); int left = DungeonRegrowRules.UnitsLeft(LastVisit(site.Value.zdo), e.Now, clock.Clock, clock.Delay, inside); var kind = inside ? SiteNotice.Inside : left > 0 ? SiteNotice.Entrance : SiteNotice.Due; string text = NoticeText.Site(DelveKind.FullReset, kind); DelveNotices.Tell(player, kind == SiteNotice.Due ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock.Clock, left)), ServerNoticePlacement.Center); }
+            if (warn && welcomed.Enter(player.Uid, site.Value.zdo.m_uid.ToString(), inside ? 2 : 1)) { var clock = e.ClockOf(DelveKind.FullReset); int left = DungeonRegrowRules.UnitsLeft(LastVisit(site.Value.zdo), e.Now, clock.Clock, clock.Delay, inside); var kind = inside ? SiteNotice.Inside : left > 0 ? SiteNotice.Entrance : SiteNotice.Due; string text = NoticeText.Site(DelveKind.FullReset, kind); DelveNotices.Tell(player, kind == SiteNotice.Due ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock.Clock, left)), ServerNoticePlacement.Material); }
         }
         // Players who logged out are dropped from the welcome memory so they are warned again when
         // they return.
@@ -208,7 +208,7 @@ public sealed class DelveFullReset : IDelveService
             if (immediate && result != FullResetOutcome.Reset) e.Record(DelveKind.FullReset, "site request " + z.m_uid + " not reset: " + result + "; no retry queued", false);
             switch (result)
             {
-                // Recorded means the site had no stored visit yet, so the current time becomes its
+                // FirstSight means the site had no stored visit yet, so the current time becomes its
                 // first visit.
                 case FullResetOutcome.FirstSight: SetVisit(z, e.Now); continue;
                 case FullResetOutcome.Waiting: ++waiting; continue;
