@@ -21,7 +21,7 @@ public sealed class ScanIndex
         // A type's size on disk is known only when every one of its files has one, as for folders.
         var types = files.GroupBy(file => file.Extension)
             .Select(group => new FileTypeTotal(group.Key, group.LongCount(), group.Sum(file => file.Bytes),
-                group.All(file => file.AllocatedBytes is not null) ? group.Sum(file => file.AllocatedBytes!.Value) : null,
+                group.Select(file => file.AllocatedBytes).Nullable().Sum(),
                 group.GroupBy(file => file.BlockType).OrderByDescending(blockType => blockType.LongCount()).First().Key))
             .OrderByDescending(type => type.AllocatedBytes ?? type.Bytes).ThenBy(type => type.Extension, StringComparer.Ordinal)
             .ToArray();
