@@ -36,7 +36,7 @@ public sealed class LicenseCelebration : Control
     {
         Stop();
         var random = new Random();
-        var colors = new[] { brand, Blend(brand, Colors.White, 0.45), Blend(brand, Colors.Black, 0.25), Color.Parse("#F5B83D"), Color.Parse("#36A766") };
+        var colors = new[] { brand, MapControl.Mix(brand, Colors.White, 0.45), MapControl.Mix(brand, Colors.Black, 0.25), Color.Parse("#F5B83D"), Color.Parse("#36A766") };
         var width = Math.Max(Bounds.Width, 1);
         for (var index = 0; index < 90; index++)
         {
@@ -87,7 +87,4 @@ public sealed class LicenseCelebration : Control
             context.FillRectangle(piece.Brush, new Rect(-piece.Width / 2, -piece.Height / 2, piece.Width, piece.Height));
         }
     }
-
-    private static Color Blend(Color from, Color to, double amount) => Color.FromRgb(
-        (byte)(from.R + (to.R - from.R) * amount), (byte)(from.G + (to.G - from.G) * amount), (byte)(from.B + (to.B - from.B) * amount));
 }
