@@ -70,7 +70,6 @@ namespace DelveHost
         public ZNet Net { get; }
         public ZNetPeer Admin { get; }
         public ZNetPeer Bob { get; }
-        public IReadOnlyList<BaseUnityPlugin> Plugins => plugins;
 
         /// <summary>Where a felled tree stood: near the server's spot, and beside the ward.</summary>
         public List<Vector3> Felled { get; } = new List<Vector3>();
@@ -332,7 +331,7 @@ namespace DelveHost
             ZDO stone = Place("guard_stone", ward);
             stone.Set(ZDOVars.s_creator, 1L);
             stone.Set(ZDOVars.s_enabled, true);
-            List<ZDO> trees = ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPrefab() == "Beech1".GetStableHashCode()).ToList();
+            List<ZDO> trees = Of("Beech1").ToList();
             foreach (ZDO tree in trees.Where(t => ZoneSystem.GetZone(t.GetPosition()) == new Vector2s(0, 0)).OrderBy(t => t.GetPosition().x).Take(3)
                          .Append(trees.OrderBy(t => Vector3.Distance(t.GetPosition(), ward)).First()))
             {
