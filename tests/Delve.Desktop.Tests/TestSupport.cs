@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Delve.StandIns;
@@ -43,7 +44,13 @@ public abstract class ShownMainWindow : IDisposable
         tree.Dispose();
     }
 
-    protected void Pump()
+    protected void Pump() => Ui.Pump(window);
+}
+
+static class Ui
+{
+    // Runs the queued UI work, lays the window out and renders, so a test sees the current state.
+    public static void Pump(Window window)
     {
         Dispatcher.UIThread.RunJobs();
         window.UpdateLayout();

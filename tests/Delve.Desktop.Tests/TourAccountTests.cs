@@ -162,10 +162,7 @@ public sealed class TourAccountTests : ShownMainWindow
             .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Equal("Install Delve using the Windows installer to enable automatic updates.", own.Status.Text);
         // The status shows below the welcome page.
-        Dispatcher.UIThread.RunJobs();
-        own.UpdateLayout();
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick(2);
-        Dispatcher.UIThread.RunJobs();
+        Ui.Pump(own);
         var status = own.Status.TranslatePoint(own.Status.Bounds.Center - own.Status.Bounds.Position, own)!.Value;
         Assert.Same(own.Status, own.GetVisualsAt(status).First());
         own.Close();

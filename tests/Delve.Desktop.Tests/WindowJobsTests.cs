@@ -12,6 +12,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Delve.Core;
+using static Delve.Desktop.Tests.Ui;
 
 namespace Delve.Desktop.Tests;
 
@@ -80,14 +81,6 @@ public sealed class WindowJobsTests : IDisposable
         window.Show();
         Pump(window);
         return window;
-    }
-
-    static void Pump(Window window)
-    {
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick(2);
-        Dispatcher.UIThread.RunJobs();
     }
 
     static void Until(Window window, Func<bool> done)
