@@ -24,8 +24,18 @@ public struct Vector2s : IEquatable<Vector2s>
 
 public static class StringExtensionMethods
 {
-    /// <summary>The same hash on every run: the mod's own copy of the algorithm (Data/StableHash.cs, linked into this stand-in).</summary>
-    public static int GetStableHashCode(this string text) => ZalraRia.Delve.Data.StableHash.Of(text);
+    /// <summary>The same hash on every run: two interleaved multiply-by-33 xor accumulators.</summary>
+    public static int GetStableHashCode(this string text)
+    {
+        int even = 5381, odd = 5381;
+        for (int i = 0; i < text.Length && text[i] != '\0'; i += 2)
+        {
+            even = ((even << 5) + even) ^ text[i];
+            if (i + 1 == text.Length || text[i + 1] == '\0') break;
+            odd = ((odd << 5) + odd) ^ text[i + 1];
+        }
+        return even + odd * 1566083941;
+    }
 }
 
 public static class Utils
