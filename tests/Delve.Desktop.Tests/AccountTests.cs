@@ -172,9 +172,8 @@ public sealed class AccountTests
     [AvaloniaFact]
     public async Task RefusedActivationLeavesTheAppOnItsTrial()
     {
-        Environment.SetEnvironmentVariable("DELVE_LICENSE_URL", Services.Value.AbsoluteUri);
         var store = new WindowsSecretStore(true);
-        var license = new DelveLicense(new HttpClient(), store);
+        var license = new DelveLicense(new HttpClient(new ToStandIn()), store);
         var window = Show(Account(store), license);
         window.ShowSection(AccountSection.License);
         Find<TextBox>(window, box => box.Name == "LicenseKey").Text = "ANY-KEY-1234";
@@ -189,5 +188,15 @@ public sealed class AccountTests
         Assert.Null(store.Read("license"));
         Assert.False(window.GetVisualDescendants().OfType<LicenseCelebration>().Single().IsVisible);
         window.Close();
+    }
+
+    // Sends each of the licence client's requests to the licence stand-in instead of the service it names.
+    sealed class ToStandIn() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
+        {
+            request.RequestUri = new UriBuilder(request.RequestUri!) { Scheme = Services.Value.Scheme, Host = Services.Value.Host, Port = Services.Value.Port }.Uri;
+            return base.SendAsync(request, cancellation);
+        }
     }
 }

@@ -19,8 +19,6 @@ public interface ISecretStore
 /// </summary>
 public sealed class DelveLicense(HttpClient http, ISecretStore store, TimeProvider? time = null)
 {
-    /// <summary>The licence service; the DELVE_LICENSE_URL environment variable points it elsewhere (README).</summary>
-    private static Uri Service => new(Environment.GetEnvironmentVariable("DELVE_LICENSE_URL") ?? "https://api.lemonsqueezy.com/");
     public static readonly Uri Checkout = new("https://khaosstudios.lemonsqueezy.com/checkout/buy/e9f09189-bc49-4468-ba68-a6a31fb23fbb");
     public LicenseReceipt? Receipt { get; private set; } = Load(store);
     private DateTimeOffset Now => (time ?? TimeProvider.System).GetUtcNow();
@@ -103,7 +101,7 @@ public sealed class DelveLicense(HttpClient http, ISecretStore store, TimeProvid
     private async Task<JsonDocument> Request(string action, Dictionary<string, string> values, CancellationToken cancellation)
     {
         using var content = new FormUrlEncodedContent(values);
-        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(Service, $"v1/licenses/{action}")) { Content = content };
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"https://api.lemonsqueezy.com/v1/licenses/{action}") { Content = content };
         request.Headers.Accept.ParseAdd("application/json");
         using var response = await http.SendAsync(request, cancellation);
         if (!response.IsSuccessStatusCode) throw new HttpRequestException("The license service could not complete this request. Check your connection and license key.");
