@@ -86,15 +86,50 @@ public sealed class CleanupTests : IDisposable
         Assert.Throws<ArgumentException>(() => collector.Add(new CleanupItem("relative/path", 1, false)));
     }
 
-    /// <summary>Moves items into a folder and back, as a recycle bin would.</summary>
+    [Fact]
+    public async Task UndoRefusedByAnOccupiedPathKeepsTheReceiptForARetry()
+    {
+        var file = Make("report.pdf");
+        var collector = new CleanupCollector(new CleanupSafetyPolicy());
+        collector.Add(Item(file));
+        var result = await collector.ExecuteAsync(collector.Prepare(), true, trash);
+        File.WriteAllText(file, "someone else");
+
+        var refused = await result.Undo!.UndoAsync(trash);
+        Assert.Empty(refused.Restored);
+        Assert.Equal(file, refused.Failures.Single().Path);
+        Assert.Equal("someone else", File.ReadAllText(file));
+        Assert.Equal(1, result.Undo.Count);
+
+        File.Delete(file);
+        var retried = await result.Undo.UndoAsync(trash);
+        Assert.Equal([file], retried.Restored);
+        Assert.False(result.Undo.CanUndo);
+    }
+
+    [Fact]
+    public async Task AReceiptThatCannotUndoCountsAsAFailure()
+    {
+        var collector = new CleanupCollector(new CleanupSafetyPolicy());
+        collector.Add(Item(Make("video.mp4")));
+        var result = await collector.ExecuteAsync(collector.Prepare(), true, new FolderTrash(Path.Combine(root, ".bin")) { TokenLess = true });
+
+        Assert.Empty(result.Recycled);
+        Assert.Contains("did not return an undo record", result.Failures.Single().Message);
+        Assert.Null(result.Undo);
+    }
+
+    /// <summary>Moves items into a folder and back, as a recycle bin would; a move never replaces what is there.</summary>
     private sealed class FolderTrash(string folder) : ITrashService
     {
+        public bool TokenLess { get; init; }
+
         public Task<TrashReceipt> RecycleAsync(CleanupItem item, CancellationToken cancellation = default)
         {
             Directory.CreateDirectory(folder);
             var target = Path.Combine(folder, Guid.NewGuid().ToString("N"));
             if (item.IsDirectory) Directory.Move(item.Path, target); else File.Move(item.Path, target);
-            return Task.FromResult(new TrashReceipt(item.Path, target));
+            return Task.FromResult(new TrashReceipt(item.Path, TokenLess ? "" : target));
         }
 
         public Task RestoreAsync(TrashReceipt receipt, CancellationToken cancellation = default)

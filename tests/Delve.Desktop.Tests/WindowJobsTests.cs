@@ -280,6 +280,29 @@ public sealed class WindowJobsTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void FiltersRepaintTheMapAndTheTypeHeadersShowTheOptionalColumns()
+    {
+        var window = Open();
+        Scan(window, folder);
+        window.FiltersExpander.IsExpanded = true;
+        window.FilterBox.Text = "*.cs";
+        Pump(window);
+        foreach (var button in new[] { "Apply", "Clear" })
+        {
+            var painted = window.Map.SceneRenderVersion;
+            Click(Labelled(window.FiltersExpander, button));
+            Pump(window);
+            Assert.True(window.Map.SceneRenderVersion > painted, button);
+        }
+
+        void Show(string column, string toggle) => window.TypesHeader.Children.Single(cell => Equals(cell.Tag, column)).ContextMenu!.Items
+            .OfType<MenuItem>().Single(item => Equals(item.Header, toggle) && item.IsEnabled).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Show("Size", "Show Files Column");
+        Show("Count", "Show Percent Column");
+        Assert.Equal(["Type", "Size", "Count", "Percent", "Share"], window.TypesHeader.Children.Select(cell => cell.Tag).OfType<string>());
+    }
+
+    [AvaloniaFact]
     public async Task CopyPathAndPreviewActOnTheSelection()
     {
         var window = Open();

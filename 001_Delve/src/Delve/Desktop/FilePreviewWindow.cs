@@ -177,11 +177,11 @@ internal sealed class FilePreviewWindow : Window
         }
     }
     /// <summary>
-    /// Offline, recall (0x40000 on open, 0x400000 on data access) and reparse-point attributes mark
-    /// files whose data may not be stored locally. Opening them could start a download.
+    /// Offline and recall (0x40000 on open, 0x400000 on data access) attributes mark files whose
+    /// data is not stored locally. Opening them could start a download.
     /// </summary>
     internal static bool CanReadFile(FileAttributes attributes) =>
-        (attributes & (FileAttributes.Offline | FileAttributes.ReparsePoint | (FileAttributes)0x40000 | (FileAttributes)0x400000)) == 0;
+        (attributes & (FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000)) == 0;
     internal static async Task<byte[]> ReadBoundedAsync(string path, int maximum, CancellationToken cancellation)
     {
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 81_920, FileOptions.SequentialScan | FileOptions.Asynchronous);

@@ -152,9 +152,9 @@ public partial class MainWindow
         AddItem(Strings.Get(preferences.PreferredLanguage, "ColumnWider"), () => SetTypeColumnWidth(key, CurrentWidth() + 20, true));
         // Removing the stored width makes the column fall back to its default.
         AddItem(Strings.Get(preferences.PreferredLanguage, "ColumnReset"), () => { preferences.TypeColumnWidths.Remove(key); ApplyTypeColumnWidths(); SavePreferences(); });
-        // Each toggle is offered only from the menu of the column it affects.
-        AddItem(Strings.Get(preferences.PreferredLanguage, "ColumnShowPercent"), () => { preferences.ShowTypePercent = !preferences.ShowTypePercent; SavePreferences(); UpdateTypes(); }, key == "Files");
-        AddItem(Strings.Get(preferences.PreferredLanguage, "ColumnShowCount"), () => { preferences.ShowTypeCount = !preferences.ShowTypeCount; SavePreferences(); UpdateTypes(); }, key == "Actual");
+        // Each toggle is offered only from the menu of the column that comes before the one it shows.
+        AddItem(Strings.Get(preferences.PreferredLanguage, "ColumnShowPercent"), () => { preferences.ShowTypePercent = !preferences.ShowTypePercent; SavePreferences(); UpdateTypes(); }, key == "Count");
+        AddItem(Strings.Get(preferences.PreferredLanguage, "ColumnShowCount"), () => { preferences.ShowTypeCount = !preferences.ShowTypeCount; SavePreferences(); UpdateTypes(); }, key == "Size");
         return menu;
     }
 

@@ -238,7 +238,7 @@ namespace Delve.Desktop
                 };
                 Avalonia.Automation.AutomationProperties.SetName(
                     row,$"Highlight {group.Extension}, {group.Files.Length:N0} files, {Delve.Core.Format.Bytes(group.Bytes)}, {share*100:0.0}%");
-                ToolTip.SetTip(row, group.Extension);
+                ToolTip.SetTip(row, group.Extension.Length == 0 ? "No extension" : group.Extension);
                 row.Click+=(_,_)=>{
                     // Clicking the highlighted type again clears the highlight. The panel is
                     // rebuilt so the row backgrounds show the new state before the map transition

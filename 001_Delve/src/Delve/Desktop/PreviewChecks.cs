@@ -60,9 +60,9 @@ internal static class PreviewChecks
             catch (OperationCanceledException) { }
         }
         Require(FilePreviewWindow.CanReadFile(FileAttributes.Normal), "local files are eligible");
-        // This pairs raw attribute bits with the named Offline and ReparsePoint flags, so each
-        // placeholder marker is rejected alone.
-        foreach (var placeholder in new[] { FileAttributes.Offline, FileAttributes.ReparsePoint, (FileAttributes)0x40000, (FileAttributes)0x400000 })
+        // This pairs raw attribute bits with the named Offline flag, so each placeholder marker is
+        // rejected alone.
+        foreach (var placeholder in new[] { FileAttributes.Offline, (FileAttributes)0x40000, (FileAttributes)0x400000 })
             Require(!FilePreviewWindow.CanReadFile(placeholder), "offline and recall placeholders are not read");
         Require(FilePreviewWindow.DecodeText(Encoding.Unicode.GetPreamble()
             .Concat(Encoding.Unicode.GetBytes("hello Ω")).ToArray()).Text == "hello Ω", "text preview honors byte-order marks");

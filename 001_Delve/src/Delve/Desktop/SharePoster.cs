@@ -101,7 +101,7 @@ internal static class SharePoster
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Background = new SolidColorBrush(MapControl.ColorFor(type.Type), 1),
                 });
-                var label = Text(type.Type == "No extension" ? "(no extension)" : type.Type,
+                var label = Text(type.Type.Length == 0 ? "No extension" : type.Type,
                     32, "#E0E0E0", FontWeight.Medium);
                 Grid.SetColumn(label, 1);
                 row.Children.Add(label);

@@ -36,7 +36,7 @@ internal static class NtfsVolumeScanner
         {
             fallbackReason = "Reading the drive's file table needs administrator access.";
         }
-        catch (Exception error) when (error is IOException or OverflowException or NotSupportedException or ArgumentException)
+        catch (Exception error) when (error is IOException or InvalidDataException or OverflowException or NotSupportedException or ArgumentException)
         {
             fallbackReason = "The drive's file table could not be read: " + error.Message;
         }
