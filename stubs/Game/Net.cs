@@ -208,10 +208,11 @@ public class ZDOMan
         return zdo;
     }
 
-    /// <summary>The persistent objects as the world file keeps them: id, prefab, kind, link, then the state.</summary>
+    /// <summary>The persistent objects as the world file keeps them: the last id given (never given again), then each one's id, prefab, kind, link and state.</summary>
     internal void Save(ZPackage pkg)
     {
         List<ZDO> kept = m_objectsByID.Values.Where(z => z.Persistent).ToList();
+        pkg.Write((int)nextID);
         pkg.Write(kept.Count);
         foreach (ZDO zdo in kept)
         {
@@ -224,6 +225,7 @@ public class ZDOMan
 
     internal void Load(ZPackage pkg)
     {
+        nextID = (uint)pkg.ReadInt();
         for (int n = pkg.ReadInt(); n > 0; n--)
         {
             var zdo = new ZDO(new ZDOID(pkg.ReadLong(), (uint)pkg.ReadInt()), Vector3.zero) { Persistent = true };
@@ -235,7 +237,6 @@ public class ZDOMan
             if (type != ZDOExtraData.ConnectionType.None) zdo.SetConnection(type, target);
             zdo.Read(pkg);
             m_objectsByID[zdo.m_uid] = zdo;
-            if (zdo.m_uid.UserID == sessionID) nextID = Math.Max(nextID, zdo.m_uid.ID);
         }
     }
 

@@ -63,11 +63,13 @@ public sealed class JobTests : HostTest
     [Fact]
     public void Services_bring_back_what_players_took_on_their_clocks()
     {
-        Host started = Start("[Creature Respawn]\nCamps = true\n");
+        Start();
+        Write("BepInEx/config/" + Plugin.Guid + ".cfg", "[Creature Respawn]\nCamps = true\n");
+        Host started = Restart();
         started.Command("go 12 20");
         started.Command("loot");
         foreach (var (at, taken) in new[] { ("400 0 5000", "Pickable_MountainCaveCrystal 2"), ("-400 0 4990", "SeekerQueen"), ("-400 0 4990", "SeekerEgg 2"),
-                     ("0 -600 5000", "FrozenKing"), ("0 256 40", "MineRock_Obsidian 2") })
+                     ("-50 -400 5000", "FrozenKing"), ("0 256 40", "MineRock_Obsidian 2") })
         {
             started.Command("go " + at);
             started.Wait(31);
