@@ -160,6 +160,7 @@ namespace Delve.Desktop
             foreach(var group in rows)
             {
                 var c = MapControl.ColorFor(group.Extension);
+                var name = group.Extension.Length == 0 ? "No extension" : group.Extension;
                 // A zero total gives a share of 0 instead of dividing by zero. For example, 250 MB
                 // of JPG under a 1000 MB root shows as 25.0%.
                 var share = snapshotRoot.MetricBytes > 0
@@ -183,7 +184,7 @@ namespace Delve.Desktop
                         });
                         var extension = new TextBlock
                         {
-                            Text = group.Extension.Length == 0 ? "No extension" : group.Extension, TextTrimming = TextTrimming.CharacterEllipsis,
+                            Text = name, TextTrimming = TextTrimming.CharacterEllipsis,
                             VerticalAlignment = VerticalAlignment.Center
                         };
                         Grid.SetColumn(extension, 1);
@@ -238,7 +239,7 @@ namespace Delve.Desktop
                 };
                 Avalonia.Automation.AutomationProperties.SetName(
                     row,$"Highlight {group.Extension}, {group.Files.Length:N0} files, {Delve.Core.Format.Bytes(group.Bytes)}, {share*100:0.0}%");
-                ToolTip.SetTip(row, group.Extension.Length == 0 ? "No extension" : group.Extension);
+                ToolTip.SetTip(row, name);
                 row.Click+=(_,_)=>{
                     // Clicking the highlighted type again clears the highlight. The panel is
                     // rebuilt so the row backgrounds show the new state before the map transition
