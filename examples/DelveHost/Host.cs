@@ -188,7 +188,9 @@ namespace DelveHost
                 if (!name.Equals(source, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!conversion.Available()) { output($"(nothing to import from {conversion.SourceName})"); return; }
                 object plan = conversion.Preview();
-                output(apply ? "(" + conversion.Apply(plan, null, true) + ")" : $"(preview written to config/Cyribex/delve/import-{name}.txt)");
+                // As the framework's import screen does, a failed apply is shown to the owner.
+                try { output(apply ? "(" + conversion.Apply(plan, null, true) + ")" : $"(preview written to config/Cyribex/delve/import-{name}.txt)"); }
+                catch (Exception e) when (e is InvalidDataException || e is IOException || e is InvalidOperationException) { output("(import failed: " + e.Message + ")"); }
                 return;
             }
             if (source != null) output("Unknown import source: " + source);

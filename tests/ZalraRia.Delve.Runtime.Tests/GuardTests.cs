@@ -76,8 +76,10 @@ public sealed class GuardTests : HostTest
             ["BepInEx/config/Cyribex/delve/Delve.Sites.yml"] = "sites:\n  DG_Cave: {entrance: oops\n",
             ["BepInEx/config/Cyribex/delve/Delve.Rooms.yml"] = "overrides:\n  DG_Hole: {min: many}\n",
             ["BepInEx/config/Cyribex/delve/localization/English.json"] = "[not an object]",
+            ["BepInEx/config/liekos47.restockregen.cfg"] = "[General]\nNotifyText = Back in {days}.\n",
         });
         started.Sleep(1);
+        started.Import("restockregen", true);
 
         Assert.Contains(printed, line => line.StartsWith("[Warning:   BepInEx] Config value of Chests.Chest Delay could not be read"));
         Assert.Contains(printed, line => line.StartsWith("[Warning:     Delve] Delve Delve.Dungeons.yml: line 2: 'DG_Cave' needs Off, Resources or Full"));
@@ -86,5 +88,27 @@ public sealed class GuardTests : HostTest
         Assert.Contains(printed, line => line.Contains("English.json unreadable"));
         Assert.Equal(modes, Read("BepInEx/config/Cyribex/delve/Delve.Dungeons.yml"));
         Assert.StartsWith("Chests: 3 tracked, ", Status("Chests"));
+        Assert.Contains(printed, line => line.StartsWith("(import failed: ") && line.Contains("English.json is unreadable"));
+        Assert.Equal("[not an object]", Read("BepInEx/config/Cyribex/delve/localization/English.json"));
+    }
+
+    [Fact]
+    public void A_sidecar_that_cannot_be_read_at_start_is_not_written_over()
+    {
+        const string sidecar = "save/worlds_local/Example.delve.json";
+        Host started = Start();
+        started.Command("go 0 256 40");
+        started.Command("destroy MineRock_Obsidian");
+        started = Restart();
+        string saved = Read(sidecar);
+
+        using (new FileStream(Path.Combine(root, sidecar), FileMode.Open, FileAccess.Read, FileShare.None)) started = Restart();
+        started.Command("destroy MineRock_Obsidian");
+        started.Wait(31);
+        host!.Dispose();
+        host = null;
+
+        Assert.Contains(printed, line => line.Contains("Delve sidecar unavailable: IOException"));
+        Assert.Equal(saved, Read(sidecar));
     }
 }

@@ -19,8 +19,8 @@ public partial class MainWindow : Window
 {
     void ChooseFileTypes(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        // Edits go to this copy only; nothing in this method writes it back to preferences, and
-        // the comparer makes ".LOG" and ".log" one type.
+        // Edits go to this copy until Done writes it back to preferences; the comparer makes
+        // ".LOG" and ".log" one type.
         var hidden = preferences.HiddenExtensions.ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Options come from every scanned file, not the visible folder, and differ only by case
         // once, sorted case-insensitively.
@@ -84,7 +84,13 @@ public partial class MainWindow : Window
         hideAll.Click += (_, _) => { foreach (var option in options) hidden.Add(option); Refresh(); };
         actions.Children.Add(hideAll);
         var done = new Button { Content = "Done", IsDefault = true };
-        done.Click += (_, _) => dialog.Close();
+        done.Click += (_, _) =>
+        {
+            preferences.HiddenExtensions = hidden.Order(StringComparer.OrdinalIgnoreCase).ToArray();
+            SavePreferences();
+            UpdateTypes();
+            dialog.Close();
+        };
         actions.Children.Add(done);
         Grid.SetRow(actions, 3);
         root.Children.Add(actions);

@@ -80,8 +80,8 @@ public partial class MainWindow : Window
             // still deletes the download in the finally block.
             await StartStagedUpdateAsync(temp,installer);updateFailedThisSession=false;temp=null;Close();
         }
-        catch (OperationCanceledException) { if(manual&&!updateLifetime.IsCancellationRequested)Status.Text="Update check timed out. Try again later."; }
-        catch(Exception ex) when(ex is HttpRequestException or IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or FormatException or ArgumentException or System.ComponentModel.Win32Exception){Status.Text="Could not download or start the update. Delve is still available; try Check for Updates later.";}
+        catch (OperationCanceledException) { if(!updateLifetime.IsCancellationRequested){updateFailedThisSession=true;if(manual)Status.Text="Update check timed out. Try again later.";} }
+        catch(Exception ex) when(ex is HttpRequestException or IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or FormatException or ArgumentException or System.ComponentModel.Win32Exception){updateFailedThisSession=true;Status.Text="Could not download or start the update. Delve is still available; try Check for Updates later.";}
         finally{if(temp!=null){try{Directory.Delete(temp,true);}catch(Exception cleanup) when(cleanup is IOException or UnauthorizedAccessException){}}updateBusy=false;IsEnabled=true;}
     }
     /// <summary>

@@ -168,7 +168,7 @@ public partial class MainWindow
             Background = Brushes.Transparent,
             Width = 18,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Cursor = new Cursor(StandardCursorType.DragMove),
+            Cursor = new Cursor(StandardCursorType.SizeWestEast),
             ZIndex = 1,
         };
         ToolTip.SetTip(resize, Strings.Get(preferences.PreferredLanguage, "ColumnDragTip"));

@@ -278,15 +278,15 @@ public sealed class DelveDungeons : IDelveService
             DelveNotices.Tell(player, message == SiteNotice.Due ? DelveText.ServerText(text) : DelveText.ServerFormat(text, DelveNotices.Duration(clock, left)), ServerNoticePlacement.Center);
         }
 
-        public void Flush()
+        public void Flush(bool stopping = false)
         {
             foreach (var site in sitesById.Values)
             {
                 if (!site.SpotsDirty && !site.VisitDirty) continue;
                 var zdo = ZDOMan.instance?.GetZDO(site.Generator);
                 // A generator held by a player is not written to; the dirty flags stay set and the
-                // write is retried on a later Flush.
-                if (zdo == null || DelveWorld.HeldByPlayer(zdo)) continue;
+                // write is retried on a later Flush. At stop there is none, so it is written.
+                if (zdo == null || !stopping && DelveWorld.HeldByPlayer(zdo)) continue;
                 if (site.VisitDirty)
                 {
                     zdo.Set(visitDay, DelveKeys.EncodeDay(site.LastVisit));
@@ -525,10 +525,10 @@ public sealed class DelveDungeons : IDelveService
 
     /// <summary>
     /// Flush comes before Clear, so dirty visits and spots are written while the sites are still in
-    /// memory.
+    /// memory, on held generators too, since no later flush comes.
     /// </summary>
     public void Stop(DelveEngine e)
-    { foreach (var kind in kinds) kind.Flush(); foreach (var kind in kinds) kind.Clear(); if (ReferenceEquals(current, this)) current = null; engine = null; }
+    { foreach (var kind in kinds) kind.Flush(true); foreach (var kind in kinds) kind.Clear(); if (ReferenceEquals(current, this)) current = null; engine = null; }
 
     public void Check(DelveEngine e, ISet<DelveKind> sweeping)
     {

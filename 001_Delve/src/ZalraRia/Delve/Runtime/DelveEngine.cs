@@ -410,8 +410,9 @@ namespace ZalraRia.Delve.Runtime
             }
             catch (Exception exception)
             {
-                // On failure sidecarPath may still be null, and SaveSidecar then never writes.
-                // State lives only in memory for this world.
+                // On failure sidecarPath is cleared, so SaveSidecar never writes over a file that could
+                // not be read. State lives only in memory for this world.
+                sidecarPath = null;
                 Log.Warning("Delve sidecar unavailable: " + exception.GetType().Name
                     + ": " + exception.Message + "; world object spots are kept in memory only.");
             }

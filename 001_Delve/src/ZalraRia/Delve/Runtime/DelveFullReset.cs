@@ -74,9 +74,10 @@ public sealed class DelveFullReset : IDelveService
 
     public void Start(DelveEngine e) { engine = e; pendingVisits.Clear(); requests.Clear(); }
     /// <summary>
-    /// Pending visits are written before the engine reference is dropped.
+    /// Pending visits are written before the engine reference is dropped, held generators too,
+    /// since no later flush comes.
     /// </summary>
-    public void Stop(DelveEngine e) { Flush(); pendingVisits.Clear(); requests.Clear(); engine = null; }
+    public void Stop(DelveEngine e) { Flush(true); pendingVisits.Clear(); requests.Clear(); engine = null; }
 
     static Vec3 V(Vector3 v) { return DelveWorld.ToVec(v); }
     static readonly int visitDay = (ZalraRia.Delve.Engine.DelveKeys.VisitDay(DelveKind.FullReset)).GetStableHashCode();
@@ -191,8 +192,9 @@ public sealed class DelveFullReset : IDelveService
             // generator, its placement or the permission may have changed in between.
             if (immediate && !RequestCurrent(z.m_uid, request)) { e.Record(DelveKind.FullReset, "site request " + z.m_uid + " refused before guard evaluation; no retry queued", false); continue; }
             due++; bool skip = force || retry || (immediate && request.SkipDelay); var box = InteriorOf(z);
-            // The search radius is half the larger horizontal side of the footprint, which still
-            // misses corners of a square box; the box test then keeps only objects inside it.
+            // The search radius is half the larger horizontal side of the footprint; the search
+            // takes whole square sectors around the generator's zone, so the box's corners are
+            // covered, and the box test then keeps only objects inside it.
             var objects = DelveWorld.ObjectsNear(z.GetPosition(), Math.Max(box.Max.X - box.Min.X, box.Max.Z - box.Min.Z) / 2f).Where(o => box.Contains(V(o.GetPosition()))).ToList();
             bool players = e.Players.Any(p => box.Contains(V(p.Position))) || objects.Any(o => o.GetPrefab() == player);
             bool tombs = objects.Any(o => o.GetPrefab() == tombstone);
@@ -328,14 +330,14 @@ public sealed class DelveFullReset : IDelveService
         catch (Exception ex) { engine?.Log.Error("Delve full reset remove failed: " + ex.GetType().Name + ": " + ex.Message); }
     }
 
-    private void Flush()
+    private void Flush(bool stopping = false)
     {
         foreach (var uid in pendingVisits.Keys.ToList())
         {
             var z = ZDOMan.instance?.GetZDO(uid); if (z == null) { pendingVisits.Remove(uid); continue; }
             // A generator currently owned by a player is left unwritten and its stamp stays queued
-            // for a later flush.
-            if (DelveWorld.HeldByPlayer(z)) continue;
+            // for a later flush, unless the service is stopping.
+            if (!stopping && DelveWorld.HeldByPlayer(z)) continue;
             var stamp = pendingVisits[uid]; z.Set(visitDay, DelveKeys.EncodeDay(stamp)); z.Set(visitUtc, DelveKeys.EncodeUtc(stamp)); pendingVisits.Remove(uid);
         }
     }

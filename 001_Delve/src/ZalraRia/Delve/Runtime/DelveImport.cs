@@ -159,10 +159,10 @@ namespace ZalraRia.Delve.Runtime
             Dictionary<string, string> merged = new Dictionary<string, string>(StringComparer.Ordinal);
             if (File.Exists(path))
             {
-                // An unreadable override file is treated as empty and then overwritten with only
-                // the imported texts.
+                // An unreadable override file stops the import of texts, so the owner's overrides
+                // are never overwritten.
                 try { foreach (KeyValuePair<string, string> pair in TranslationJson.Parse(File.ReadAllText(path))) merged[pair.Key] = pair.Value; }
-                catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException) { }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException) { throw new InvalidDataException(path + " is unreadable, so the imported texts were not written: " + e.Message, e); }
             }
             foreach (KeyValuePair<string, string> pair in texts) merged[pair.Key] = pair.Value;
             Directory.CreateDirectory(DelveText.OverridesDirectory);

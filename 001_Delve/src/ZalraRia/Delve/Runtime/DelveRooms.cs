@@ -30,8 +30,9 @@ public static class DelveRooms
             // is reused on every lookup.
             if (stamp == fileStamp)
                 return file;
-            fileStamp = stamp;
             file = RoomsFile.Parse(System.IO.File.ReadAllText(path));
+            // Taken after the read, so a failed read is tried again on the next lookup.
+            fileStamp = stamp;
             foreach (string error in file.Errors)
                 Plugin.Log?.Warning($"{FileName} {error}");
             // A fresh parse allows unknown entries to be reported again.
@@ -75,13 +76,15 @@ public static class DelveRooms
     {
         if (reported || ZNetScene.instance == null)
             return;
-        // Set before the scan, so a failure partway through still does not report twice.
+        // Read first, since a fresh parse clears the flag; the flag is set before the scan, so a
+        // failure partway through still does not report twice.
+        RoomsFile rooms = File();
         reported = true;
         var known = new System.Collections.Generic.List<string>();
         foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
             if (prefab != null && prefab.GetComponent<DungeonGenerator>() != null)
                 known.Add(prefab.name);
-        foreach (string line in RoomRules.Unknown(File(), known))
+        foreach (string line in RoomRules.Unknown(rooms, known))
             Plugin.Log?.Info($"{FileName}: {line} is not a dungeon generator in this game; ignored.");
     }
 
