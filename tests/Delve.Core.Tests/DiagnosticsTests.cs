@@ -55,6 +55,22 @@ public sealed class DiagnosticsTests : IDisposable
     }
 
     [Fact]
+    public void ACancelRequestNamesTheOneOpenScan()
+    {
+        var journal = Journal();
+        using var first = journal.BeginScan(Resources, periodicSampling: false);
+        journal.Record(DiagnosticEventKind.ScanCancelRequested);
+        first.Cancel();
+        using var second = journal.BeginScan(Resources, periodicSampling: false);
+        journal.Record(DiagnosticEventKind.ScanCancelRequested);
+
+        var events = journal.Snapshot();
+        Assert.Equal(events[0].ScanId, events[1].ScanId);
+        Assert.NotNull(events[3].ScanId);
+        Assert.Equal(events[2].ScanId, events[3].ScanId);
+    }
+
+    [Fact]
     public void ScanLeftOpenIsMarkedInterruptedOnTheNextStart()
     {
         Journal().BeginScan(Resources, periodicSampling: false).Report(new ScanProgress(1, "/x", ScanPhase.Enumerating, 0, 0, 0, 0, 0));

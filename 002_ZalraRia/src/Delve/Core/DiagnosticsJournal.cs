@@ -116,7 +116,7 @@ public sealed partial class DiagnosticsJournal
         {
             // A cancel is tied to a scan only when exactly one scan is open; with zero or several
             // open, ScanId stays null rather than guessing.
-            var openIds = events.Where(entry => entry.Kind is DiagnosticEventKind.ScanProgress or DiagnosticEventKind.ScanCancelRequested).ToArray();
+            var openIds = events.Where(entry => entry.Kind is DiagnosticEventKind.ScanProgress && entry.ScanId is not null).ToArray();
             var scanId = kind is DiagnosticEventKind.ScanCancelRequested or DiagnosticEventKind.CancelAcknowledged && openIds.Length == 1 ? openIds[0].ScanId : null;
             events.Add(Sanitize(new DiagnosticEvent(
                 clock.GetUtcNow(), kind, AppVersion, OsVersion, error?.GetType().FullName, files, logicalBytes, allocatedBytes, warnings, scanId)));
