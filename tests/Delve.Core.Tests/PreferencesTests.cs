@@ -38,6 +38,11 @@ public sealed class PreferencesTests : IDisposable
         Assert.Equal(new Dictionary<string, double> { ["Size"] = 32 }, loaded.FileTable(false).ColumnWidths);
         Assert.Empty(loaded.FileTable(false).Columns);
 
+        File.WriteAllText(FilePath, """{"SpaceSaved":{"Bytes":2048,"Items":3}}""");
+        var tally = WorkspacePreferences.Load(FilePath).SpaceSaved;
+        tally.BindAccount(null);
+        Assert.Equal((2048L, 3), (tally.Bytes, tally.Items));
+
         File.WriteAllText(FilePath, "{ not json");
         Assert.Equal("System", WorkspacePreferences.Load(FilePath).Appearance);
         Assert.True(WorkspacePreferences.Load(Path.Combine(folder, "missing.json")).AllowReveal);

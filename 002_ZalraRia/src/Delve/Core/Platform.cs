@@ -153,7 +153,7 @@ public sealed class SpaceSavedTally
         Items = Math.Max(0, Items);
         GuestClaims ??= new();
         // Data without Accounts seeds the guest bucket from the top-level totals.
-        Accounts ??= new()
+        if (Accounts is not { Count: > 0 }) Accounts = new()
         {
             ["guest"] = new SpaceSavedBucket { Totals = new()
             { Bytes = Bytes, Items = Items, Since = Since?.ToUnixTimeMilliseconds() / 1_000.0 } }
