@@ -40,9 +40,9 @@ public sealed class WorkspacePreferences
     public Dictionary<string, double> FileColumnWidths { get; set; } = [];
     public void Save(string path)
     {
-        // A bare file name gives an empty directory, not null, so only a root path reaches this
+        // A bare file name is saved in the current directory, so only a root path reaches this
         // throw.
-        var directory = Path.GetDirectoryName(path)
+        var directory = Path.GetDirectoryName(Path.GetFullPath(path))
             ?? throw new ArgumentException("A settings directory is required.");
         Directory.CreateDirectory(directory);
         var temporary = Path.Combine(directory, ".preferences-" + Guid.NewGuid().ToString("N"));
