@@ -60,13 +60,14 @@ namespace ZalraRia.Delve.Data
 
         static string StripComment(string line)
         {
-            bool quoted = false;
+            char quote = '\0';
             for (int i = 0; i < line.Length; i++)
             {
-                // Either quote character toggles one shared flag, so a '"' inside single quotes
-                // also flips it.
-                if (line[i] == '"' || line[i] == '\'') quoted = !quoted;
-                else if (line[i] == '#' && !quoted && (i == 0 || char.IsWhiteSpace(line[i - 1])))
+                // A quote opens only where a value starts (line start, space, ':', '{' or ',') and
+                // only its own character closes it, so an apostrophe inside a word is plain text.
+                if (quote == '\0' && (line[i] == '"' || line[i] == '\'') && (i == 0 || " \t:{,".IndexOf(line[i - 1]) >= 0)) quote = line[i];
+                else if (quote != '\0' && line[i] == quote) quote = '\0';
+                else if (line[i] == '#' && quote == '\0' && (i == 0 || char.IsWhiteSpace(line[i - 1])))
                     return line.Substring(0, i);
             }
             return line;
