@@ -127,21 +127,21 @@ internal static class MapRenderingChecks
 
             var deep = new Entry("Deep", "Deep", true) { Bytes = 100 };
             var parent = deep;
-            Entry? ninth = null;
+            Entry? eighth = null;
             // This builds nine nested levels below Deep. Only level 9 is a file, because depth < 9
-            // marks the others as directories. The variable ninth holds the level-8 entry.
+            // marks the others as directories. The variable eighth holds the level-8 entry.
             for (var depth = 1; depth <= 9; depth++)
             {
                 var child = new Entry("Level " + depth, "Deep/" + depth, depth < 9, parent) { Bytes = 100 };
                 parent.Children.Add(child);
                 parent = child;
-                if (depth == 8) ninth = child;
+                if (depth == 8) eighth = child;
             }
             map.Root = deep;
             Pump();
             // Ring k is centred at inner + band * (k - 0.5), so 7.5 bands out is the eighth ring
             // and 8.5 is beyond the last.
-            Require(ReferenceEquals(map.Hit(Wedge(inner + (band * 7.5), 0)), ninth), "the eighth level remains visible");
+            Require(ReferenceEquals(map.Hit(Wedge(inner + (band * 7.5), 0)), eighth), "the eighth level remains visible");
             Require(map.Hit(Wedge(inner + (band * 8.5), 0)) is null, "the chart bounds its depth at eight rings");
             Entry? opened = null;
             map.FolderOpened += entry => opened = entry;
