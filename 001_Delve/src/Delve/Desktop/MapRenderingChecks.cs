@@ -332,7 +332,7 @@ internal static class MapRenderingChecks
             window.RequestedThemeVariant = ThemeVariant.Light;
             map.InvalidateVisual();
             Pump();
-            Require(((Avalonia.StyledElement)map).ActualThemeVariant == ThemeVariant.Light, "the light-mode color fixture uses the light theme");
+            Require(map.ActualThemeVariant == ThemeVariant.Light, "the light-mode color fixture uses the light theme");
             using var brandedLight = window.CaptureRenderedFrame() ?? throw new InvalidOperationException("No light branch colors frame");
             brandedLight.Save("artifacts/sunburst-branch-colors-light.png");
             window.RequestedThemeVariant = restoredTheme;
