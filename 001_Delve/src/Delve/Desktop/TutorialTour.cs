@@ -86,15 +86,15 @@ sealed partial class TutorialTour : Canvas {
         Canvas.SetLeft(card, left); Canvas.SetTop(card, top);
         spotlightLayer.InvalidateVisual();
     }
-    void skipClicked(object a, Avalonia.Interactivity.RoutedEventArgs b) => Finish("skipped");
-    void backClicked(object a, Avalonia.Interactivity.RoutedEventArgs b) { if(step > 0) { step--; ShowStep(); } }
-    void nextClicked(object a, Avalonia.Interactivity.RoutedEventArgs b) => Advance();
-    void pointerPressed(object a, Avalonia.Input.PointerPressedEventArgs e) {
+    void skipClicked(object sender, Avalonia.Interactivity.RoutedEventArgs e) => Finish("skipped");
+    void backClicked(object sender, Avalonia.Interactivity.RoutedEventArgs e) { if(step > 0) { step--; ShowStep(); } }
+    void nextClicked(object sender, Avalonia.Interactivity.RoutedEventArgs e) => Advance();
+    void pointerPressed(object sender, Avalonia.Input.PointerPressedEventArgs e) {
         // A left click inside the highlighted area acts like Next.
         if(e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && spotlight.Contains(e.GetPosition(this))) { Advance(); e.Handled = true; }
     }
-    static void SuppressContextMenu(object a, ContextRequestedEventArgs e) => e.Handled = true;
-    void OnKeyDown(object a, KeyEventArgs e) {
+    static void SuppressContextMenu(object sender, ContextRequestedEventArgs e) => e.Handled = true;
+    void OnKeyDown(object sender, KeyEventArgs e) {
         if(e.Key == Key.Escape) Finish("skipped");
         else if((e.Key == Key.Enter || e.Key == Key.Space) && e.Source is Button button) button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         else if(e.Key == Key.Right || e.Key == Key.Enter) Advance();
