@@ -120,10 +120,9 @@ internal sealed class FilePreviewWindow : Window
                 var bytes = await ReadBoundedAsync(entry.Path, MaxTextBytes, lifetime.Token);
                 lifetime.Token.ThrowIfCancellationRequested();
                 var decoded = DecodeText(bytes);
-                var text = decoded.Text;
                 if (decoded.Truncated)
                     body.Children.Add(new TextBlock { Text = $"Showing the first {MaxTextCharacters:N0} characters. Open the file to read the rest.", Opacity = .65, TextWrapping = TextWrapping.Wrap });
-                body.Children.Add(new TextBox { Text = text, IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontFamily = FontFamily.Parse("Cascadia Mono, Consolas, monospace"), MinHeight = 350 });
+                body.Children.Add(new TextBox { Text = decoded.Text, IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, FontFamily = FontFamily.Parse("Cascadia Mono, Consolas, monospace"), MinHeight = 350 });
             }
             else
             {
