@@ -369,9 +369,9 @@ namespace Delve.Desktop
             FlushLogicalTreeForVerification();
             foreach (var rowItem in Files.GetVisualDescendants().OfType<ListBoxItem>())
             {
-                if (((StyledElement)rowItem).DataContext is not FileBrowserRow semanticRow) continue;
+                if (rowItem.DataContext is not FileBrowserRow semanticRow) continue;
                 Check(rowItem.GetVisualDescendants().OfType<TextBlock>()
-                        .SingleOrDefault(text => ((StyledElement)text).Name == "FileRowName")?.Text
+                        .SingleOrDefault(text => text.Name == "FileRowName")?.Text
                     == semanticRow.Entry.Name, "sorted and scrolled visuals must refer to their current row");
             }
             optionalColumns.UnionWith(["Type", "Count", "Modified", "Path"]);
