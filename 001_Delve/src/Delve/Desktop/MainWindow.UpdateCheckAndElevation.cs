@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             {
                 // The feed is capped at 65536 bytes before verification, so a large or endless
                 // response fails fast instead of filling memory.
-                if((long)feedDownload.Length+read>65536)throw new InvalidDataException("Update feed is too large.");
+                if(feedDownload.Length+read>65536)throw new InvalidDataException("Update feed is too large.");
                 feedDownload.Write(chunk,0,read);
             }
             using var keyStream=AssetLoader.Open(new Uri("avares://Delve/Assets/windows-update-public.pem"));using var reader=new StreamReader(keyStream);
