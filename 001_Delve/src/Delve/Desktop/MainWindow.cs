@@ -156,7 +156,7 @@ internal void VerifyFileColumnCustomization(){
 	SetRoot(manyColumnFixture);UpdateFiles();Dispatcher.UIThread.RunJobs();
 	// The items source keeps all 500 rows while fewer than 100 list items exist in the visual
 	// tree, which shows that rows are realized on demand.
-	Require(((ItemsControl)Files).ItemsSource!.Cast<FileBrowserRow>().Count()==500&&Files.GetVisualDescendants().OfType<ListBoxItem>().Count()<100,"customizable columns preserve list virtualization");
+	Require(Files.ItemsSource!.Cast<FileBrowserRow>().Count()==500&&Files.GetVisualDescendants().OfType<ListBoxItem>().Count()<100,"customizable columns preserve list virtualization");
 	var contentScroll=FileTableContent.GetVisualAncestors().OfType<ScrollViewer>().First();
 	Require(FileHeader.GetVisualAncestors().OfType<ScrollViewer>().First()==contentScroll
 		&&Files.GetVisualAncestors().OfType<ScrollViewer>().Contains(contentScroll),"header and list share one horizontal scroll surface");
