@@ -94,8 +94,7 @@ public partial class MainWindow : Window
         if (volume == null && OperatingSystem.IsWindows()
             && Path.GetPathRoot( full ) is { } rootPath)
         {
-            var probed = await Task.Run( () => { try { var root = new DriveInfo( rootPath ); return ReadVolume( root ); } catch (IOException) { return null; } catch (UnauthorizedAccessException) { return null; } catch (System.Security.SecurityException) { return null; } } ).WaitAsync( cancellation );
-            volume = probed;
+            volume = await Task.Run( () => { try { return ReadVolume( new DriveInfo( rootPath ) ); } catch (IOException) { return null; } catch (UnauthorizedAccessException) { return null; } catch (System.Security.SecurityException) { return null; } } ).WaitAsync( cancellation );
         }
         cancellation.ThrowIfCancellationRequested();
         // If the account lifetime has ended, the scan is refused without raising an exception.
