@@ -127,11 +127,11 @@ public partial class MainWindow : Window
             .Where(MatchesFilter)
             .Take(60).ToArray();
         var rows = Rows(true);
-        var files = rows.Length > 0;
+        var hasFolders = rows.Length > 0;
         // Folders are tried first; files are listed only when no folder survives the filter, so
         // the header switches to "Top Files" and never mixes the two kinds.
-        if (!files) rows = Rows(false); // a drive root contributes files, not children
-        TopFoldersExpander.Header = files ? "Top Folders" : "Top Files";
+        if (!hasFolders) rows = Rows(false); // a drive root contributes files, not children
+        TopFoldersExpander.Header = hasFolders ? "Top Folders" : "Top Files";
         // The largest shown row defines a full bar, so bars are relative to it, e.g. 50 bytes
         // against a 200-byte first row gives a quarter bar. The floor of 1 keeps empty or
         // zero-byte lists from dividing by zero.
