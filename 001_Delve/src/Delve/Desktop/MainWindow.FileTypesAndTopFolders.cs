@@ -235,9 +235,9 @@ public partial class MainWindow : Window
         Draw();
         Require(FileTypeRows().Length == 400 && FileTypeRows()[0].Extension == ".t000",
             "size sorting must precede the 400-type cap");
-        Button TypeHeaderButton(string lane) => TypesHeader.GetVisualDescendants().OfType<Button>()
-            .Single(button => AutomationProperties.GetName(button) == $"Sort file types by {lane}");
-        // The header button is generated with the rows and reads the captured lane,
+        Button TypeHeaderButton(string title) => TypesHeader.GetVisualDescendants().OfType<Button>()
+            .Single(button => AutomationProperties.GetName(button) == $"Sort file types by {title}");
+        // The header button is generated with the rows and reads the captured column,
         // so a click resorts at once rather than showing a stale opposite direction.
         TypeHeaderButton("Type").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Draw();
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
         Require(TypesHeader.Children.Count == 4 && TypesHeader.GetVisualDescendants().OfType<Button>()
             .Any(button => AutomationProperties.GetName(button) == "Sort file types by Files"),
             "optional Files column has an accessible sortable header");
-        // Headers share a grid with rows, so each enabled optional lane needs its own cell.
+        // Headers share a grid with rows, so each enabled optional column needs its own cell.
         var headerFrames = TypesHeader.Children.Select(control => control.Bounds).ToArray();
         // Adjacent header cells may touch within one unit but must not overlap, and none may be
         // collapsed to zero width.
