@@ -58,7 +58,7 @@ public partial class MainWindow
                 var glyph = new PathIcon
                 {
                     Data = Geometry.Parse(row.Entry.IsDirectory
-                        ? "F0 M1,2 L6,2 L8,4 L15,4 L15,14 L1,14 Z M2.3,5.3 L2.3,12.7 L13.7,12.7 L13.7,5.3 Z M2.3,3.3 L2.3,4 L6.1,4 L5.4,3.3 Z"
+                        ? WorkspaceIcons.Folder
                         : FileGlyph),
                     Width = 13,
                     Height = 13,

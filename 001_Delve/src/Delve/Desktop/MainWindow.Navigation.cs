@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         TotalSize.Text = $"{entry.MetricSize}{(entry.UsesAllocatedMetric ? " on disk" : " logical")}";
         TotalCount.Text = $"{scanIndex.TotalItemCount:N0} items";
         ScopeSummary.Text = $"{entry.MetricSize} · {scanIndex.TotalItemCount:N0} items";
-        LocationButton.Content = WorkspaceIcons.Label(entry.Name, "F0 M1,2 L6,2 L8,4 L15,4 L15,14 L1,14 Z M2.3,5.3 L2.3,12.7 L13.7,12.7 L13.7,5.3 Z M2.3,3.3 L2.3,4 L6.1,4 L5.4,3.3 Z", 14);
+        LocationButton.Content = WorkspaceIcons.Label(entry.Name, WorkspaceIcons.Folder, 14);
         PathBox.Text = demo ? "" : entry.Path;
         ToolTip.SetTip(LocationButton, entry.Path);
         Title = ScanWindowTitle(entry.Name + " — Delve");
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         // root like "/" trims to empty, and the full path is shown instead.
         var label = path.TrimEnd('\\', '/').Split(['\\', '/']).LastOrDefault() ?? path;
         if (string.IsNullOrEmpty(label)) label = path;
-        LocationButton.Content = WorkspaceIcons.Label(label, "F0 M1,2 L6,2 L8,4 L15,4 L15,14 L1,14 Z M2.3,5.3 L2.3,12.7 L13.7,12.7 L13.7,5.3 Z M2.3,3.3 L2.3,4 L6.1,4 L5.4,3.3 Z", 14);
+        LocationButton.Content = WorkspaceIcons.Label(label, WorkspaceIcons.Folder, 14);
         ToolTip.SetTip(LocationButton, path);
         Title = ScanWindowTitle("Scanning " + label + " — Delve");
         ScopeSummary.Text = "Scan in progress";
