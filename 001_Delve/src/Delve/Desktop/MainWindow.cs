@@ -89,7 +89,7 @@ internal void VerifyFileColumnCustomization(){
 	Require(!VisibleColumns.Any(column=>column.Key=="ParentShare"),"% of Parent starts hidden");
 	FileHeader.ContextMenu!.Items.OfType<MenuItem>().Single(item=>Equals(item.Header,"% of Parent")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 	Dispatcher.UIThread.RunJobs();
-	Require(Files.GetVisualDescendants().OfType<ListBoxItem>().Single(IsMounted)
+	Require(Files.GetVisualDescendants().OfType<ListBoxItem>().Single(IsExpandedFolderItem)
 		.GetVisualDescendants().OfType<TextBlock>().Single(text=>Equals(text.Tag,"ParentShare")).Text=="25.0%"
 		&&ParentShare(large)==.75,"% of Parent uses the immediate parent's allocated metric");
 	var sizeResizeHandle=HeaderFor("OnDisk").GetVisualDescendants().OfType<Control>().Single(control=>control.Name=="ColumnResizeHandle");
