@@ -118,7 +118,7 @@ namespace Delve.Desktop
                 // per-type totals are reused; otherwise files are grouped here by the same key
                 // (".jpg", or "" for none), so hidden types, colours and the highlight match both.
                 typeCache = includeTokens.Length == 0 && excludeTokens.Length == 0 && scanIndex is {} index && index.Files == allFiles
-                    ? index.FileTypes.Select(file => ToRow(file.Extension, file.Count, file.Bytes, file.AllocatedBytes, file.BlockType)).ToArray()
+                    ? index.FileTypes.Select(type => ToRow(type.Extension, type.Count, type.Bytes, type.AllocatedBytes, type.BlockType)).ToArray()
                     : allFiles.Where(MatchesFilter)
                         .GroupBy(e=>e.Extension)
                         .Select(group => ToRow(group.Key, group.LongCount(),
