@@ -89,7 +89,7 @@ internal void VerifyFileColumnCustomization(){
 	Require(!VisibleColumns.Any(column=>column.Key=="ParentShare"),"% of Parent starts hidden");
 	FileHeader.ContextMenu!.Items.OfType<MenuItem>().Single(item=>Equals(item.Header,"% of Parent")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 	Dispatcher.UIThread.RunJobs();
-	Require(Files.GetVisualDescendants().OfType<ListBoxItem>().Single(IsMounted)
+	Require(Files.GetVisualDescendants().OfType<ListBoxItem>().Single(IsExpandedFolderItem)
 		.GetVisualDescendants().OfType<TextBlock>().Single(text=>Equals(text.Tag,"ParentShare")).Text=="25.0%"
 		&&ParentShare(large)==.75,"% of Parent uses the immediate parent's allocated metric");
 	var sizeResizeHandle=HeaderFor("OnDisk").GetVisualDescendants().OfType<Control>().Single(control=>control.Name=="ColumnResizeHandle");
@@ -156,7 +156,7 @@ internal void VerifyFileColumnCustomization(){
 	SetRoot(manyColumnFixture);UpdateFiles();Dispatcher.UIThread.RunJobs();
 	// The items source keeps all 500 rows while fewer than 100 list items exist in the visual
 	// tree, which shows that rows are realized on demand.
-	Require(((ItemsControl)Files).ItemsSource!.Cast<FileBrowserRow>().Count()==500&&Files.GetVisualDescendants().OfType<ListBoxItem>().Count()<100,"customizable columns preserve list virtualization");
+	Require(Files.ItemsSource!.Cast<FileBrowserRow>().Count()==500&&Files.GetVisualDescendants().OfType<ListBoxItem>().Count()<100,"customizable columns preserve list virtualization");
 	var contentScroll=FileTableContent.GetVisualAncestors().OfType<ScrollViewer>().First();
 	Require(FileHeader.GetVisualAncestors().OfType<ScrollViewer>().First()==contentScroll
 		&&Files.GetVisualAncestors().OfType<ScrollViewer>().Contains(contentScroll),"header and list share one horizontal scroll surface");

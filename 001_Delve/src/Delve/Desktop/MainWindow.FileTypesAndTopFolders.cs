@@ -127,11 +127,11 @@ public partial class MainWindow : Window
             .Where(MatchesFilter)
             .Take(60).ToArray();
         var rows = Rows(true);
-        var files = rows.Length > 0;
+        var hasFolders = rows.Length > 0;
         // Folders are tried first; files are listed only when no folder survives the filter, so
         // the header switches to "Top Files" and never mixes the two kinds.
-        if (!files) rows = Rows(false); // a drive root contributes files, not children
-        TopFoldersExpander.Header = files ? "Top Folders" : "Top Files";
+        if (!hasFolders) rows = Rows(false); // a drive root contributes files, not children
+        TopFoldersExpander.Header = hasFolders ? "Top Folders" : "Top Files";
         // The largest shown row defines a full bar, so bars are relative to it, e.g. 50 bytes
         // against a 200-byte first row gives a quarter bar. The floor of 1 keeps empty or
         // zero-byte lists from dividing by zero.
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
             var content = new StackPanel { Spacing = 4 };
             var title = new Grid { ColumnDefinitions = new("*,Auto") };
             title.Children.Add(WorkspaceIcons.Label(entry.Name, entry.IsDirectory
-                ? "F0 M1,2 L6,2 L8,4 L15,4 L15,14 L1,14 Z M2.3,5.3 L2.3,12.7 L13.7,12.7 L13.7,5.3 Z M2.3,3.3 L2.3,4 L6.1,4 L5.4,3.3 Z"
+                ? WorkspaceIcons.Folder
                 : FileGlyph, 14));
             var size = new TextBlock
             {
@@ -235,9 +235,9 @@ public partial class MainWindow : Window
         Draw();
         Require(FileTypeRows().Length == 400 && FileTypeRows()[0].Extension == ".t000",
             "size sorting must precede the 400-type cap");
-        Button TypeHeaderButton(string lane) => TypesHeader.GetVisualDescendants().OfType<Button>()
-            .Single(button => AutomationProperties.GetName(button) == $"Sort file types by {lane}");
-        // The header button is generated with the rows and reads the captured lane,
+        Button TypeHeaderButton(string title) => TypesHeader.GetVisualDescendants().OfType<Button>()
+            .Single(button => AutomationProperties.GetName(button) == $"Sort file types by {title}");
+        // The header button is generated with the rows and reads the captured column,
         // so a click resorts at once rather than showing a stale opposite direction.
         TypeHeaderButton("Type").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Draw();
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
         Require(TypesHeader.Children.Count == 4 && TypesHeader.GetVisualDescendants().OfType<Button>()
             .Any(button => AutomationProperties.GetName(button) == "Sort file types by Files"),
             "optional Files column has an accessible sortable header");
-        // Headers share a grid with rows, so each enabled optional lane needs its own cell.
+        // Headers share a grid with rows, so each enabled optional column needs its own cell.
         var headerFrames = TypesHeader.Children.Select(control => control.Bounds).ToArray();
         // Adjacent header cells may touch within one unit but must not overlap, and none may be
         // collapsed to zero width.
