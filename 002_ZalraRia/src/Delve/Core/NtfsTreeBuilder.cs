@@ -173,20 +173,20 @@ internal static class NtfsTreeBuilder
                     }
                     // This flags sparse or compressed files whose physical allocation the table
                     // could not give; their size is queried from the file system instead.
-                    var xpress8KFile = !record.Directory && !record.PhysicalAllocationKnown &&
+                    var allocationUnknown = !record.Directory && !record.PhysicalAllocationKnown &&
                         (!record.ResidentData || (metadata.Attributes & FileAttributes.Compressed) == 0 ||
                          (metadata.Attributes & FileAttributes.SparseFile) != 0) &&
                         (metadata.Attributes & (FileAttributes.SparseFile | FileAttributes.Compressed)) != 0;
                     // A file-system query is made when the standard information or data is
                     // missing, for allocation-unknown files, and for the listed attribute flags.
                     // Each reason is counted by kind for diagnostics.
-                    if (!record.HasStandard || !record.Directory && !record.HasData || xpress8KFile ||
+                    if (!record.HasStandard || !record.Directory && !record.HasData || allocationUnknown ||
                         (metadata.Attributes & (FileAttributes.Offline | (FileAttributes)0x00040000 |
                                                 (FileAttributes)0x00400000)) != 0)
                     {
                         var query = !record.HasStandard ? "MissingStandard" :
                             !record.Directory && !record.HasData ? "MissingData" :
-                            xpress8KFile ? "PhysicalAllocation" :
+                            allocationUnknown ? "PhysicalAllocation" :
                             "Special-" + ((uint)metadata.Attributes).ToString("X") +
                             '-' + metadata.ReparseTag?.ToString("X");
                         nativeQueryKinds[query] = nativeQueryKinds.GetValueOrDefault(query) + 1;
