@@ -326,7 +326,7 @@ internal static class NtfsTreeBuilder
         };
         static FileMetadata Metadata(NtfsRecord record, ulong serial)
         {
-            var attributes = (FileAttributes)record.Attributes |
+            var attributes = record.Attributes |
                 (record.Directory ? FileAttributes.Directory : 0);
             // Directories report zero size. Resident compressed data reports its logical size as
             // allocated.
