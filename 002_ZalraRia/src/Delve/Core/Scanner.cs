@@ -57,7 +57,7 @@ public static class Scanner
             throw new IOException("Choose the original folder rather than a link or junction.");
 
         // A drive root has an empty Name, so its full path is used as the display name instead.
-        var root = new Entry(start.Name.Length == 0 ? start.FullName : start.Name, start.FullName, true, null!);
+        var root = new Entry(start.Name.Length == 0 ? start.FullName : start.Name, start.FullName, true, null);
         atomicPolicy ??= AtomicDirectoryPolicy.ForPath(start.FullName);
         SetMetadata(root, startFacts);
         var warnings = new List<string>();
