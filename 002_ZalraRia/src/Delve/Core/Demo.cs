@@ -4,7 +4,7 @@ public static class Demo
 {
     public static Entry Create()
     {
-        var root = new Entry("Preview disk", "Demo — no real files", true, null!);
+        var root = new Entry("Preview disk", "Demo — no real files", true, null);
         string[] folders = ["Documents", "Movies", "Developer", "Pictures", "Music", "Downloads"];
         string[] extensions = ["pdf", "mp4", "cs", "jpg", "flac", "zip"];
         string[] prefixes = ["Archive", "Project", "Collection", "Studio"];
