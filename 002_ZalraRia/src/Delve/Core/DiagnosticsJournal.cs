@@ -79,7 +79,7 @@ public sealed partial class DiagnosticsJournal
 
         // The last scan-related event is found before the loop below rewrites kinds, so an id-less
         // ScanProgress left by a shutdown can still be told apart afterwards.
-        var lastKind = events.LastOrDefault(entry => entry.Kind is DiagnosticEventKind.ScanProgress or DiagnosticEventKind.AccessError
+        var lastScanEvent = events.LastOrDefault(entry => entry.Kind is DiagnosticEventKind.ScanProgress or DiagnosticEventKind.AccessError
             or DiagnosticEventKind.FileError or DiagnosticEventKind.Cancellation or DiagnosticEventKind.ScanInterrupted);
         var convertedAnyInterruption = false;
         // Any ScanProgress that carries a ScanId was still open when the previous process stopped,
@@ -95,7 +95,7 @@ public sealed partial class DiagnosticsJournal
         }
         // Record persists by itself, so the else branch only persists when the loaded file changed
         // or holds more scan reports than allowed.
-        if (lastKind?.Kind == DiagnosticEventKind.ScanProgress && lastKind.ScanId is null)
+        if (lastScanEvent?.Kind == DiagnosticEventKind.ScanProgress && lastScanEvent.ScanId is null)
         {
             Record(DiagnosticEventKind.ScanInterrupted);
         }
