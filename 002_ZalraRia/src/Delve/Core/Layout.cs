@@ -101,24 +101,24 @@ public static class Layout {
                 children.Add(placeholder);
             }
 
-            foreach (var (entry, child) in Layout.Squarify(children, box, allocated)) {
+            foreach (var (entry, childBox) in Layout.Squarify(children, box, allocated)) {
                 // The placeholder tile is keyed to the parent and carries the grouped entries, so
                 // they stay reachable.
                 if (ReferenceEquals(entry, placeholder)) {
-                    tiles.Add(new Tile(parent, child, depth, false, aggregatedEntries: tiny));
+                    tiles.Add(new Tile(parent, childBox, depth, false, aggregatedEntries: tiny));
                     continue;
                 }
                 // A header needs room (110x70) and a sibling, so a lone child fills its box
                 // without a title strip.
                 bool hasHeader = directoryHeaders && children.Count > 1
                     && entry.IsDirectory && !entry.IsSummarized
-                    && child.Width >= 110 && child.Height >= 70;
-                tiles.Add(new Tile(entry, child, depth, hasHeader));
+                    && childBox.Width >= 110 && childBox.Height >= 70;
+                tiles.Add(new Tile(entry, childBox, depth, hasHeader));
                 // Boxes of 3 units or less are not recursed into, which bounds the work on very
                 // small tiles.
-                if (entry.IsDirectory && child.Width > 3 && child.Height > 3) {
-                    Squarify(entry, new Box(child.X, child.Y + (hasHeader ? 20 : 0),
-                        child.Width, child.Height - (hasHeader ? 20 : 0)), depth + 1);
+                if (entry.IsDirectory && childBox.Width > 3 && childBox.Height > 3) {
+                    Squarify(entry, new Box(childBox.X, childBox.Y + (hasHeader ? 20 : 0),
+                        childBox.Width, childBox.Height - (hasHeader ? 20 : 0)), depth + 1);
                 }
             }
         }
