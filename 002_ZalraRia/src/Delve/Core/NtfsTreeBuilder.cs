@@ -158,7 +158,7 @@ internal static class NtfsTreeBuilder
                 try
                 {
                     var metadata = Metadata(record, serial);
-                    // The first reparse check uses the table metadata; the check at 172 repeats it
+                    // The first reparse check uses the table metadata; a second check repeats it
                     // after the fallback read, since that read can return different attributes.
                     // Cloud placeholder files are kept, while cloud directories are skipped and
                     // their parent is marked partial.
