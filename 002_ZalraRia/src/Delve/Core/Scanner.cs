@@ -222,7 +222,7 @@ public static class Scanner
             claims.Sort((a, b) => StringComparer.Ordinal.Compare(a.Path, b.Path));
             // Allocation may be unknown for some links to the same file; the first known value is
             // charged once, so a file with links reporting null and 4096 is charged 4096.
-            var representative = claims.Select(entry => entry.AllocatedBytes).FirstOrDefault(value => value.HasValue);
+            var representative = claims.Select(claim => claim.AllocatedBytes).FirstOrDefault(value => value.HasValue);
             if (representative is { } repAllocated) claims[0].SetRepresentativeAllocation(repAllocated);
             // Every link after the first keeps its logical Bytes for display but contributes zero
             // unique and allocated bytes to the rollup.
