@@ -158,7 +158,7 @@ internal static class NtfsTreeBuilder
                 try
                 {
                     var metadata = Metadata(record, serial);
-                    // The first reparse check uses the table metadata; the check at 172 repeats it
+                    // The first reparse check uses the table metadata; a second check repeats it
                     // after the fallback read, since that read can return different attributes.
                     // Cloud placeholder files are kept, while cloud directories are skipped and
                     // their parent is marked partial.
@@ -173,20 +173,20 @@ internal static class NtfsTreeBuilder
                     }
                     // This flags sparse or compressed files whose physical allocation the table
                     // could not give; their size is queried from the file system instead.
-                    var xpress8KFile = !record.Directory && !record.PhysicalAllocationKnown &&
+                    var allocationUnknown = !record.Directory && !record.PhysicalAllocationKnown &&
                         (!record.ResidentData || (metadata.Attributes & FileAttributes.Compressed) == 0 ||
                          (metadata.Attributes & FileAttributes.SparseFile) != 0) &&
                         (metadata.Attributes & (FileAttributes.SparseFile | FileAttributes.Compressed)) != 0;
                     // A file-system query is made when the standard information or data is
                     // missing, for allocation-unknown files, and for the listed attribute flags.
                     // Each reason is counted by kind for diagnostics.
-                    if (!record.HasStandard || !record.Directory && !record.HasData || xpress8KFile ||
+                    if (!record.HasStandard || !record.Directory && !record.HasData || allocationUnknown ||
                         (metadata.Attributes & (FileAttributes.Offline | (FileAttributes)0x00040000 |
                                                 (FileAttributes)0x00400000)) != 0)
                     {
                         var query = !record.HasStandard ? "MissingStandard" :
                             !record.Directory && !record.HasData ? "MissingData" :
-                            xpress8KFile ? "PhysicalAllocation" :
+                            allocationUnknown ? "PhysicalAllocation" :
                             "Special-" + ((uint)metadata.Attributes).ToString("X") +
                             '-' + metadata.ReparseTag?.ToString("X");
                         nativeQueryKinds[query] = nativeQueryKinds.GetValueOrDefault(query) + 1;
@@ -326,7 +326,7 @@ internal static class NtfsTreeBuilder
         };
         static FileMetadata Metadata(NtfsRecord record, ulong serial)
         {
-            var attributes = (FileAttributes)record.Attributes |
+            var attributes = record.Attributes |
                 (record.Directory ? FileAttributes.Directory : 0);
             // Directories report zero size. Resident compressed data reports its logical size as
             // allocated.
