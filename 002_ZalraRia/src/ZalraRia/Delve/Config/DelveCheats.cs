@@ -2,7 +2,7 @@ namespace ZalraRia.Delve.Config;
 
 using System;
 
-/// <summary>The cheat settings' effective values and the regenerate-now check (CON-11).</summary>
+/// <summary>The cheat settings' effective values and the regenerate-now check.</summary>
 public static class DelveCheats
 {
     /// <summary>
@@ -23,7 +23,7 @@ public static class DelveCheats
         return locked ? setting.Safe : setting.Normalize(value);
     }
 
-    /// <summary>Whether a regenerate-now command may run, and why not (CON-11).</summary>
+    /// <summary>Whether a regenerate-now command may run, and why not.</summary>
     public static RegenerateVerdict Regenerate(bool isAdmin, bool locked, bool cheatValue)
     {
         // Checked in this order, so a non-admin sees NotAdmin even when the cheat is also locked
