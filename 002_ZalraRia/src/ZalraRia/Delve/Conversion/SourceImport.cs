@@ -10,13 +10,13 @@ using ZalraRia.Delve.Engine;
 using ZalraRia.Delve.Regrow;
 
 /// <summary>
-/// The read-only importers (CON-15): Delve reads each foreign settings file
+/// The read-only importers: Delve reads each foreign settings file
 /// into a plan. Four sources come as BepInEx configuration files; the fifth,
 /// Elite Creatures Reborn, comes as a YAML file.
 /// </summary>
 public static class SourceImport
 {
-    /// <summary>The file name each source comes with (CON-15).</summary>
+    /// <summary>The file name each source comes with.</summary>
     public static string FileName(ImportSource source) => source switch
     {
         ImportSource.MaxDungeonRooms => "digitalroot.mods.maxdungeonrooms.cfg",
@@ -27,7 +27,7 @@ public static class SourceImport
         _ => throw new ArgumentException("Unknown source.", nameof(source)),
     };
 
-    /// <summary>Reads one source text into a plan (CON-15): pure, the tested entry point.</summary>
+    /// <summary>Reads one source text into a plan: pure, the tested entry point.</summary>
     public static ImportPlan Plan(ImportSource source, string text)
     {
         // The plan starts with the source set and fills its settings, notes, mode, site and text
@@ -61,7 +61,7 @@ public static class SourceImport
     }
 
     /// <summary>
-    /// Elite Creatures Reborn's respawning block (CON-15): its camp and
+    /// Elite Creatures Reborn's respawning block: its camp and
     /// dungeon switches and intervals, keys compared case-insensitively.
     /// Empty when the file has no block; never null.
     /// </summary>
@@ -90,7 +90,7 @@ public static class SourceImport
     // --- Max Dungeon Rooms ---
 
     /// <summary>
-    /// Max Dungeon Rooms 3.0.2 (CON-15): the global and dungeon range
+    /// Max Dungeon Rooms 3.0.2: the global and dungeon range
     /// switches. NexusID is not imported.
     /// </summary>
     private static void MaxDungeonRooms(ImportPlan plan, CfgFile cfg)
@@ -125,7 +125,7 @@ public static class SourceImport
     // --- MoreDungeonResets ---
 
     /// <summary>
-    /// MoreDungeonResets 1.1.8 (CON-15): the global clocks and the named and
+    /// MoreDungeonResets 1.1.8: the global clocks and the named and
     /// per-room switches. A named switch beats the DG_ switch for the same
     /// dungeon, surface camps have no interior to reset, and the clocks start
     /// at the first evaluation after the import.
@@ -216,13 +216,13 @@ public static class SourceImport
         plan.NoteList.Add("Full resets start their clocks at the first evaluation after the import (MoreDungeonResets' own clocks are not readable).");
     }
 
-    /// <summary>The Delve text ids a RestockRegen import can override (CON-15).</summary>
+    /// <summary>The Delve text ids a RestockRegen import can override.</summary>
     public static IEnumerable<string> TextOverrideKeys => TextKeys.Select(t => t.Id);
 
     // --- RestockRegen ---
 
     /// <summary>
-    /// RestockRegen 1.5.033 (CON-15): the configuration switches, the chest
+    /// RestockRegen 1.5.033: the configuration switches, the chest
     /// and visit texts with their {days} placeholders, the per-site radius
     /// pairs, and the regrow kinds. Keys are looked up in whichever section
     /// holds them. The world data is copied at the first world load.
@@ -334,7 +334,7 @@ public static class SourceImport
     // --- Valheim_Admin_Tool ---
 
     /// <summary>
-    /// Valheim_Admin_Tool (CON-15): the whole-dungeon and resource automatic
+    /// Valheim_Admin_Tool: the whole-dungeon and resource automatic
     /// resets. Only automatic resets are imported; the dungeon types to reset
     /// are then set to Full in Delve.
     /// </summary>
@@ -381,7 +381,7 @@ public static class SourceImport
     // --- Elite Creatures Reborn ---
 
     /// <summary>
-    /// Elite Creatures Reborn 3.3.0 (CON-15): the respawning switches and
+    /// Elite Creatures Reborn 3.3.0: the respawning switches and
     /// intervals. Dungeon loot maps to Chest Delay, but Elite's leftover
     /// refill is not RestockRegen's regeneration, so its presence turns
     /// Reset Opened off.
@@ -437,7 +437,7 @@ public static class SourceImport
         ("Reset Howling Caverns", "DG_Hildir_Cave"), ("Reset Sealed Tower", "DG_Hildir_PlainsFortress"),
     };
 
-    /// <summary>Surface camps: no interior, so a full reset cannot apply (CON-15).</summary>
+    /// <summary>Surface camps: no interior, so a full reset cannot apply.</summary>
     public static readonly IReadOnlyList<string> SurfaceGenerators = Array.AsReadOnly(new[]
         { "DG_GoblinCamp", "DG_MeadowsVillage", "DG_MeadowsFarm", "DG_NorthVillage" });
 
@@ -451,14 +451,14 @@ public static class SourceImport
         ("Hole", "Hole", "Dungeon Resources", "hole"),
     };
 
-    // RestockRegen's enable keys for those five kinds (CON-15)
+    // RestockRegen's enable keys for those five kinds
     private static readonly (string Source, string Kind)[] RegrowSwitches =
     {
         ("MudPiles", "Mud Piles"), ("FrostCaveCrystals", "Frost Cave Crystals"),
         ("BlackCores", "Black Cores"), ("Morkhalla", "Morkhalla"), ("TheHole", "Hole"),
     };
 
-    // RestockRegen's site radius keys (CON-15): entrance / building clearance
+    // RestockRegen's site radius keys: entrance / building clearance
     private static readonly (string Radius, string Box, string Site)[] SiteKeys =
     {
         ("EntranceRadius", "CryptRadius", "DG_SunkenCrypt"),
@@ -469,7 +469,7 @@ public static class SourceImport
         ("CitadelEntranceRadius", "CitadelRadius", "DG_DvergrBoss"),
     };
 
-    // RestockRegen text key -> Delve text id (CON-15); {days} is its only
+    // RestockRegen text key -> Delve text id; {days} is its only
     // placeholder, and it maps to Delve's {0}
     private static readonly (string Key, string Id)[] TextKeys =
     {
@@ -487,7 +487,7 @@ public static class SourceImport
 }
 
 /// <summary>
-/// One world-data mapping (CON-15): foreign world-data key to Delve key,
+/// One world-data mapping: foreign world-data key to Delve key,
 /// with the value transformation.
 /// </summary>
 public sealed class WorldKeyMap
@@ -511,18 +511,18 @@ public sealed class WorldKeyMap
     public WorldValue Value { get; }
 }
 
-/// <summary>The RestockRegen keys worth copying, and where they land (CON-15).</summary>
+/// <summary>The RestockRegen keys worth copying, and where they land.</summary>
 public static class WorldDataMap
 {
     /// <summary>The day a chest's clock started.</summary>
     public const string ChestStampDay = "delve.chest.since_day";
     /// <summary>The UTC stamp, read during conversion only.</summary>
     public const string ChestStampUtc = "delve.chest.since_utc";
-    /// <summary>The named player of the first unlock (CON-15).</summary>
+    /// <summary>The named player of the first unlock.</summary>
     public const string ChestFirstBy = "delve.chest.first_by";
-    /// <summary>The day of the first unlock: one past the day the source stores (CON-15).</summary>
+    /// <summary>The day of the first unlock: one past the day the source stores.</summary>
     public const string ChestFirstDay = "delve.chest.first_day";
-    /// <summary>The named player of the last unlock (CON-15).</summary>
+    /// <summary>The named player of the last unlock.</summary>
     public const string ChestLastBy = "delve.chest.last_by";
     /// <summary>The day of the last unlock, one past the source's.</summary>
     public const string ChestLastDay = "delve.chest.last_day";
@@ -530,10 +530,10 @@ public static class WorldDataMap
     /// <summary>Every copyable key: the chest keys, then each kind's spots and visit day.</summary>
     public static IReadOnlyList<WorldKeyMap> All => all.Value;
 
-    /// <summary>The Delve spot key a kind's RestockRegen spots land in (CON-15).</summary>
+    /// <summary>The Delve spot key a kind's RestockRegen spots land in.</summary>
     public static string SpotsKey(KindInfo kind) => DelveKeys.Spots(kind.Kind);
 
-    /// <summary>The Delve visit-day key (CON-13).</summary>
+    /// <summary>The Delve visit-day key.</summary>
     public static string VisitKey(KindInfo kind) => DelveKeys.VisitDay(kind.Kind);
 
     /// <summary>The lookup by foreign key (tests).</summary>
