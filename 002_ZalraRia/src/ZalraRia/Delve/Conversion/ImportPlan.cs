@@ -38,7 +38,7 @@ namespace ZalraRia.Delve.Conversion
         /// <summary>Trigger radii, for Delve.Sites.yml.</summary>
         public IReadOnlyDictionary<string, (float entrance, float inside)> Sites
             => SiteMap.ToDictionary(p => p.Key, p => (p.Value.entrance, p.Value.inside));
-        /// <summary>Text overrides (C05), by key.</summary>
+        /// <summary>Text overrides, by key.</summary>
         public IReadOnlyDictionary<string, string> Texts => TextMap;
         public IReadOnlyList<string> Notes => NoteList;
 
