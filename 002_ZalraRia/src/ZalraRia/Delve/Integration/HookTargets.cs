@@ -60,54 +60,54 @@ namespace ZalraRia.Delve.Integration
         /// <summary>Everything a build is reference-compiled against.</summary>
         public static IReadOnlyList<HookTarget> All { get; } = Array.AsReadOnly(new[]
         {
-            // Rooms (R-S1; A1)
-            M("Rooms", "DungeonGenerator", "GenerateRooms", "ZoneSystem/SpawnMode", HookStatus.Wired, "prefix sets min and max rooms, postfix restores them (A1)"),
+            // Rooms
+            M("Rooms", "DungeonGenerator", "GenerateRooms", "ZoneSystem/SpawnMode", HookStatus.Wired, "prefix sets min and max rooms, postfix restores them"),
             F("Rooms", "DungeonGenerator", "m_minRooms", "Int32", HookStatus.Wired, "the generator's own min rooms"),
             F("Rooms", "DungeonGenerator", "m_maxRooms", "Int32", HookStatus.Wired, "the generator's own max rooms"),
             F("Rooms", "DungeonGenerator", "m_algorithm", "DungeonGenerator/Algorithm", HookStatus.Wired, "only the Dungeon algorithm is sized"),
 
-            // Full reset (RSEC-01, RSEC-04, RSEC-08, RSEC-10; DV09)
-            M("FullReset", "DungeonGenerator", "Generate", "ZoneSystem/SpawnMode", HookStatus.Wired, "generate a wiped interior again in ghost mode (DV09)"),
-            F("FullReset", "DungeonGenerator", "m_zoneSize", "Vector3", HookStatus.Wired, "the interior volume (DV09)"),
-            M("FullReset", "ZNetView", "StartGhostInit", "", HookStatus.Wired, "ghost spawning as ZoneSystem does (DV09)"),
-            M("FullReset", "ZNetView", "FinishGhostInit", "", HookStatus.Wired, "ghost spawning as ZoneSystem does (DV09)"),
-            M("FullReset", "ZoneSystem", "GetZonePos", "Vector2s", HookStatus.Wired, "the interior's zone center (DV09)"),
+            // Full reset
+            M("FullReset", "DungeonGenerator", "Generate", "ZoneSystem/SpawnMode", HookStatus.Wired, "generate a wiped interior again in ghost mode"),
+            F("FullReset", "DungeonGenerator", "m_zoneSize", "Vector3", HookStatus.Wired, "the interior volume"),
+            M("FullReset", "ZNetView", "StartGhostInit", "", HookStatus.Wired, "ghost spawning as ZoneSystem does"),
+            M("FullReset", "ZNetView", "FinishGhostInit", "", HookStatus.Wired, "ghost spawning as ZoneSystem does"),
+            M("FullReset", "ZoneSystem", "GetZonePos", "Vector2s", HookStatus.Wired, "the interior's zone center"),
 
-            // Block surface regrowth (4.12.0-4.12.4; parity 26, 27)
-            M("Surface", "ZoneSystem", "PlaceVegetation", "Vector2s,Vector3,Transform,Heightmap,List`1<ZoneSystem/ClearArea>,ZoneSystem/SpawnMode,List`1<GameObject>", HookStatus.Wired, "replay a generated zone's vegetation in ghost mode (parity 26, 27)"),
-            M("Surface", "ZoneSystem", "IsZoneGenerated", "Vector2s", HookStatus.Wired, "only generated zones are reset (parity 26, 27)"),
-            F("Surface", "ZoneSystem", "m_zones", "Dictionary`2<Vector2s,ZoneSystem/ZoneData>", HookStatus.Wired, "a loaded zone's own terrain (parity 26, 27)"),
-            F("Surface", "ZoneSystem", "m_zonePrefab", "GameObject", HookStatus.Wired, "terrain for a zone no one has loaded on the server (parity 26, 27)"),
-            F("Surface", "ZoneSystem", "m_locationInstances", "Dictionary`2<Vector2s,ZoneSystem/LocationInstance>", HookStatus.Wired, "location clear areas and exteriors (parity 26, 27)"),
-            M("Surface", "HeightmapBuilder", "IsTerrainReady", "Vector3,Int32,Single,Boolean,WorldGenerator", HookStatus.Wired, "wait for a zone's terrain (parity 26, 27)"),
-            F("Surface", "ZNetScene", "m_instances", "Dictionary`2<ZDO,ZNetView>", HookStatus.Wired, "loaded objects stand aside during the replay (parity 26, 27)"),
-            F("Surface", "TreeBase", "m_stubPrefab", "GameObject", HookStatus.Wired, "clear a stump where a tree returns (parity 26, 27)"),
-            F("Surface", "Destructible", "m_spawnWhenDestroyed", "GameObject", HookStatus.Wired, "a partly mined rock is the same rock (parity 26, 27)"),
+            // Block surface regrowth
+            M("Surface", "ZoneSystem", "PlaceVegetation", "Vector2s,Vector3,Transform,Heightmap,List`1<ZoneSystem/ClearArea>,ZoneSystem/SpawnMode,List`1<GameObject>", HookStatus.Wired, "replay a generated zone's vegetation in ghost mode"),
+            M("Surface", "ZoneSystem", "IsZoneGenerated", "Vector2s", HookStatus.Wired, "only generated zones are reset"),
+            F("Surface", "ZoneSystem", "m_zones", "Dictionary`2<Vector2s,ZoneSystem/ZoneData>", HookStatus.Wired, "a loaded zone's own terrain"),
+            F("Surface", "ZoneSystem", "m_zonePrefab", "GameObject", HookStatus.Wired, "terrain for a zone no one has loaded on the server"),
+            F("Surface", "ZoneSystem", "m_locationInstances", "Dictionary`2<Vector2s,ZoneSystem/LocationInstance>", HookStatus.Wired, "location clear areas and exteriors"),
+            M("Surface", "HeightmapBuilder", "IsTerrainReady", "Vector3,Int32,Single,Boolean,WorldGenerator", HookStatus.Wired, "wait for a zone's terrain"),
+            F("Surface", "ZNetScene", "m_instances", "Dictionary`2<ZDO,ZNetView>", HookStatus.Wired, "loaded objects stand aside during the replay"),
+            F("Surface", "TreeBase", "m_stubPrefab", "GameObject", HookStatus.Wired, "clear a stump where a tree returns"),
+            F("Surface", "Destructible", "m_spawnWhenDestroyed", "GameObject", HookStatus.Wired, "a partly mined rock is the same rock"),
 
-            // Admin commands (R-A1..R-A99, R-M6)
-            M("Commands", "ZNet", "RPC_Kick", "ZRpc,String", HookStatus.Wired, "kick fallback: delve-* words from a remote admin (DV11)"),
-            M("Commands", "ZNet", "Kick", "String", HookStatus.Wired, "kick fallback: the host's or single player's own kick (DV11)"),
-            M("Commands", "ZNet", "RemotePrint", "ZRpc,String", HookStatus.Wired, "reply in the admin's console (DV11)"),
+            // Admin commands
+            M("Commands", "ZNet", "RPC_Kick", "ZRpc,String", HookStatus.Wired, "kick fallback: delve-* words from a remote admin"),
+            M("Commands", "ZNet", "Kick", "String", HookStatus.Wired, "kick fallback: the host's or single player's own kick"),
+            M("Commands", "ZNet", "RemotePrint", "ZRpc,String", HookStatus.Wired, "reply in the admin's console"),
 
-            // Engine and ownership facts (DV03b)
-            M("Engine", "EnvMan", "GetDay", "Double", HookStatus.Pending, "in-game day for clocks (DV03b)"),
-            M("Engine", "ZNet", "GetTimeSeconds", "", HookStatus.Wired, "world time for fractional days and dawn (DV03b)"),
-            F("Engine", "EnvMan", "m_dayLengthSec", "Int64", HookStatus.Wired, "day length for the world day (DV03b)"),
-            M("Engine", "SaveSystem", "GetWorldsSaveRootPath", "FileHelpers/FileSource", HookStatus.Wired, "sidecar folder worlds_local (DV03b)"),
-            M("Engine", "ZDOMan", "FindSectorObjects", "Vector2s,SimulationDistance,List`1<ZDO>,List`1<ZDO>", HookStatus.Wired, "objects near a site for clearance and bases (DV03b)"),
-            F("Engine", "PrivateArea", "m_radius", "Single", HookStatus.Wired, "ward radius for the base guard (B6)"),
-            F("Engine", "EffectArea", "m_type", "EffectArea/Type", HookStatus.Wired, "player base areas for the base guard (B6)"),
+            // Engine and ownership facts
+            M("Engine", "EnvMan", "GetDay", "Double", HookStatus.Pending, "in-game day for clocks"),
+            M("Engine", "ZNet", "GetTimeSeconds", "", HookStatus.Wired, "world time for fractional days and dawn"),
+            F("Engine", "EnvMan", "m_dayLengthSec", "Int64", HookStatus.Wired, "day length for the world day"),
+            M("Engine", "SaveSystem", "GetWorldsSaveRootPath", "FileHelpers/FileSource", HookStatus.Wired, "sidecar folder worlds_local"),
+            M("Engine", "ZDOMan", "FindSectorObjects", "Vector2s,SimulationDistance,List`1<ZDO>,List`1<ZDO>", HookStatus.Wired, "objects near a site for clearance and bases"),
+            F("Engine", "PrivateArea", "m_radius", "Single", HookStatus.Wired, "ward radius for the base guard"),
+            F("Engine", "EffectArea", "m_type", "EffectArea/Type", HookStatus.Wired, "player base areas for the base guard"),
             F("Engine", "ZDOVars", "s_enabled", "Int32", HookStatus.Wired, "a disabled ward does not guard"),
-            M("Engine", "ZoneSystem", "GetZone", "Vector3", HookStatus.Wired, "visit zones and nearby objects (DV06b)"),
-            M("Engine", "ZNetScene", "InActiveArea", "Vector3,Vector3", HookStatus.Wired, "held rule (DV03b)"),
-            M("Engine", "ZDOMan", "DestroyZDO", "ZDO", HookStatus.Wired, "remove a damaged object (DV06b)"),
-            M("Engine", "ZDOMan", "CreateNewZDO", "Vector3,Int32", HookStatus.Wired, "create a restored object (DV06b)"),
+            M("Engine", "ZoneSystem", "GetZone", "Vector3", HookStatus.Wired, "visit zones and nearby objects"),
+            M("Engine", "ZNetScene", "InActiveArea", "Vector3,Vector3", HookStatus.Wired, "held rule"),
+            M("Engine", "ZDOMan", "DestroyZDO", "ZDO", HookStatus.Wired, "remove a damaged object"),
+            M("Engine", "ZDOMan", "CreateNewZDO", "Vector3,Int32", HookStatus.Wired, "create a restored object"),
 
-            // Chest reset (chest-reset evidence 02/05; DV05b; DV06b)
-            M("Chests", "ZDO", "Deserialize", "ZPackage", HookStatus.Wired, "openings and first sight (DV05b, DV06b)"),
-            M("Chests", "Container", "SetInUse", "Boolean", HookStatus.Wired, "the host's own chest opening and closing (R-Q4)"),
-            M("Chests", "Container", "Save", "", HookStatus.Wired, "the host's own chest emptying (R-Q4)"),
-            F("Chests", "Container", "m_defaultItems", "DropTable", HookStatus.Wired, "a loot chest has a loot table (DV05b)"),
+            // Chest reset
+            M("Chests", "ZDO", "Deserialize", "ZPackage", HookStatus.Wired, "openings and first sight"),
+            M("Chests", "Container", "SetInUse", "Boolean", HookStatus.Wired, "the host's own chest opening and closing"),
+            M("Chests", "Container", "Save", "", HookStatus.Wired, "the host's own chest emptying"),
+            F("Chests", "Container", "m_defaultItems", "DropTable", HookStatus.Wired, "a loot chest has a loot table"),
             F("Chests", "Container", "m_width", "Int32", HookStatus.Wired, "refill inventory size"),
             F("Chests", "Container", "m_height", "Int32", HookStatus.Wired, "refill inventory size"),
             M("Chests", "DropTable", "GetDropListItems", "", HookStatus.Wired, "roll the chest's own loot table"),
@@ -116,19 +116,19 @@ namespace ZalraRia.Delve.Integration
             F("Chests", "ZDOVars", "s_inUse", "Int32", HookStatus.Wired, "chest open"),
             F("Chests", "ZDOVars", "s_creator", "Int32", HookStatus.Wired, "player-built objects"),
 
-            // Resource picks (remote-access-plan, resource-piece-respawn; DV06b)
+            // Resource picks
             F("Resources", "ZDOVars", "s_picked", "Int32", HookStatus.Wired, "unpick black cores and Morkhalla eyes"),
             F("Resources", "ZDOVars", "s_pickedTime", "Int32", HookStatus.Wired, "clear the picked time with the mark"),
-            F("Resources", "ZDOVars", "s_roomData", "Int32", HookStatus.Wired, "the Queen's room from the generator's saved rooms (DV08)"),
-            F("Resources", "ZDOVars", "s_state", "Int32", HookStatus.Wired, "close the citadel's sealed door (DV08)"),
+            F("Resources", "ZDOVars", "s_roomData", "Int32", HookStatus.Wired, "the Queen's room from the generator's saved rooms"),
+            F("Resources", "ZDOVars", "s_state", "Int32", HookStatus.Wired, "close the citadel's sealed door"),
             F("Resources", "ZDOVars", "s_location", "Int32", HookStatus.Wired, "find the Deep North boss room by its location proxy (Kall's return)"),
             F("Resources", "ZDOVars", "s_dead", "Int32", HookStatus.Wired, "a flametal spire that is leaving"),
 
-            // Biome entry notices (DV07)
-            M("Resources", "WorldGenerator", "GetBiome", "Vector3", HookStatus.Wired, "biome entry notices (DV07)"),
+            // Biome entry notices
+            M("Resources", "WorldGenerator", "GetBiome", "Vector3", HookStatus.Wired, "biome entry notices"),
 
-            // Creature respawn (DV15b; R-CR1-R-CR15)
-            F("Respawn", "CreatureSpawner", "m_respawnTimeMinuts", "Single", HookStatus.Wired, "arm a one-shot spawner (DV15b)"),
+            // Creature respawn
+            F("Respawn", "CreatureSpawner", "m_respawnTimeMinuts", "Single", HookStatus.Wired, "arm a one-shot spawner"),
             M("Respawn", "CreatureSpawner", "HasSpawned", "", HookStatus.Wired, "only spawners that spawned before"),
             M("Respawn", "CreatureSpawner", "Awake", "", HookStatus.Wired, "arm on load (Elite Creatures Reborn hook)"),
             M("Respawn", "CreatureSpawner", "Spawn", "", HookStatus.Wired, "arm after the first spawn"),
