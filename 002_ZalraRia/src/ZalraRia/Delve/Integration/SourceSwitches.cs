@@ -73,9 +73,9 @@ namespace ZalraRia.Delve.Integration
     }
 
     /// <summary>One step-aside notice: the source's guid and name next to the module
-    /// it owned, which is what the announce, the login listing (DV11) and the per
-    /// module conversion issue (DV12) each read. The text itself is Localization's
-    /// step_aside_{module} key, one per module (DV13).</summary>
+    /// it owned, which is what the announce, the login listing and the per
+    /// module conversion issue each read. The text itself is Localization's
+    /// step_aside_{module} key, one per module.</summary>
     public sealed class StepAsideNotice
     {
         internal StepAsideNotice(DelveModule module, SourceInfo source)
@@ -91,7 +91,7 @@ namespace ZalraRia.Delve.Integration
         public string SourceGuid { get; }
         public string SourceName { get; }
         /// <summary>The stable key Localization carries the sentence under; what
-        /// translators work from and the cfg keys carry (DV13).</summary>
+        /// translators work from and the cfg keys carry.</summary>
         public string Key => ModuleStepAside.KeyOf(Module);
     }
 
