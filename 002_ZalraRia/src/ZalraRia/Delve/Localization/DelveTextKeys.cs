@@ -31,11 +31,11 @@ namespace ZalraRia.Delve.Localization
         public const string ChestRefill = "chest_refill";
         public const string ChestRefillLeftovers = "chest_refill_leftovers";
         public const string ChestDue = "chest_due";
-        // Everyone's history and a player's own (DV30b); 'last', 'lastago', 'first'
+        // Everyone's history and a player's own; 'last', 'lastago', 'first'
         // and 'firstago' are the named selectors.
         public const string HistoryMany = "history_many";
         public const string HistoryOnce = "history_once";
-        // The words a player's own history line is built from (DV30g).
+        // The words a player's own history line is built from.
         public const string HistoryYou = "history_you";
         public const string HistoryToday = "history_today";
         public const string HistoryYesterday = "history_yesterday";
@@ -94,7 +94,7 @@ namespace ZalraRia.Delve.Localization
                 new TextKey(ChestDue, 0),
                 new TextKey(HistoryMany, 0, "last", "lastago", "first", "firstago"),
                 new TextKey(HistoryOnce, 0, "last", "lastago"),
-                // A player's own history (DV30b).
+                // A player's own history.
                 new TextKey(HistoryYou, 0),
                 new TextKey(HistoryToday, 0),
                 new TextKey(HistoryYesterday, 0),
@@ -206,7 +206,7 @@ namespace ZalraRia.Delve.Localization
         }
         /// <summary>Forget a player's record of where he stood, with the key he is
         /// remembered under. Called when a player leaves, so players come and go for
-        /// the whole of a host's sitting (DV03) without the record growing with them,
+        /// the whole of a host's sitting without the record growing with them,
         /// and a new player's first step inside a biome is a first stepping, not a
         /// re-entry on a name that a departed player happened to share.</summary>
         public void Forget(long player)
