@@ -9,7 +9,7 @@ namespace ZalraRia.Delve.Regrow
     /// Spots are keyed by their position on a ten-centimetre grid: two identical spots
     /// in one position share a key, and a grid is the ordinary hash for finding near
     /// keys. Position is the whole identity, because every near-duplicate of a spot
-    /// sits centimetres away (the 4.12.1 evidence) while neighbours sit metres away.
+    /// sits centimetres away while neighbours sit metres away.
     /// </summary>
     public sealed class SpotIndex
     {
@@ -36,7 +36,7 @@ namespace ZalraRia.Delve.Regrow
         /// <summary>
         /// The key of a spot this index already remembers here. Exact keys answer one
         /// dictionary lookup. A worldgen module's spots move each place pass by up to
-        /// the six-metre drift allowance (4.12.2 & 4.13.2), so a whole-prefab
+        /// the six-metre drift allowance, so a whole-prefab
         /// registration searches that module's remembered spots by distance instead.
         /// </summary>
         public (int, int, int)? KeyAt(Vec3 p, string wholePrefab, bool drifts)
@@ -80,7 +80,7 @@ namespace ZalraRia.Delve.Regrow
         // The near-duplicate tolerance of twenty centimetres, squared (0.2^2).
         private const float DuplicateRadiusSquared = 0.04F;
 
-        // Where a spot of a module whose spots drift can be (4.13.2), checked by
+        // Where a spot of a module whose spots drift can be, checked by
         // direct flat distance against that module's remembered spots.
         public const float DriftRadius = 6F;
 
