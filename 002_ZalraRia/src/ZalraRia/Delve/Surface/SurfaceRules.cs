@@ -231,7 +231,7 @@ namespace ZalraRia.Delve.Surface
             (int X, int Z) home = RegrowRules.Zone(center);
             // The extra 1 is there because the centre can sit anywhere inside its zone, so the
             // reach has to go one zone further.
-            var reach = (int)System.Math.Ceiling(radius / 64f) + 1;
+            var reach = (int)System.Math.Ceiling(radius / RegrowRules.ZoneSize) + 1;
             var zones = new List<(int X, int Z)>();
 
             for (var dx = -reach; dx <= reach; dx++)
