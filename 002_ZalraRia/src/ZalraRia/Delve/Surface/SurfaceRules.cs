@@ -179,14 +179,14 @@ namespace ZalraRia.Delve.Surface
             // A built piece inside the clearance and a listed base area both give Base. The
             // clearance check only applies when the clearance is above zero.
             if (BuiltWithin(facts.Spot, facts.BaseClearance, facts.Built) ||
-                System.Linq.Enumerable.Any(facts.Bases, a => a.Contains(facts.Spot)))
+                facts.Bases.Any(a => a.Contains(facts.Spot)))
                 return SurfaceSpot.Base;
 
-            if (System.Linq.Enumerable.Any(facts.Locations, a => a.Contains(facts.Spot)))
+            if (facts.Locations.Any(a => a.Contains(facts.Spot)))
                 return SurfaceSpot.Location;
 
             // Flat distance, so a player standing above or below the spot still holds it back.
-            if (System.Linq.Enumerable.Any(facts.Players, p => Vec3.Flat(p, facts.Spot) < PlayerRadius))
+            if (facts.Players.Any(p => Vec3.Flat(p, facts.Spot) < PlayerRadius))
                 return SurfaceSpot.Player;
 
             return SurfaceSpot.Restore;
