@@ -104,7 +104,7 @@ namespace ZalraRia.Delve.Regrow
             }
 
             // Visits are sorted by zone x then y, so the same data always writes the same text.
-            foreach (var v in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(visits, k => k.Key.Item1), k => k.Key.Item2))
+            foreach (var v in visits.OrderBy(k => k.Key.Item1).ThenBy(k => k.Key.Item2))
             {
                 o.Append(string.Format(c, "V {0} {1} {2}\n", v.Key.Item1, v.Key.Item2, v.Value));
             }
