@@ -103,7 +103,7 @@ namespace ZalraRia.Delve.Regrow
             // The arguments make the day check pass, so only state and guards decide from here.
             return Decide(state, 0, 1, 1, true, guard);
         }
-        public static bool ZoneNear(System.ValueTuple<int, int> zone, Vec3 p, float radius)
+        public static bool ZoneNear((int, int) zone, Vec3 p, float radius)
         {
             // distance from the point to the zone's square, which reaches half a zone either side of its centre
             const float Overlap = 32f;
@@ -113,7 +113,7 @@ namespace ZalraRia.Delve.Regrow
             float dz = Math.Max(0f, Math.Abs(p.Z - (zone.Item2 * ZoneSize)) - Overlap);
             return (dx * dx) + (dz * dz) <= radius * radius;
         }
-        public static System.ValueTuple<int, int> Zone(Vec3 p)
+        public static (int, int) Zone(Vec3 p)
         {
             // Adding half a zone puts each centre mid-cell; for example x 31.9 falls in zone 0 and
             // x 32 in zone 1.
