@@ -61,7 +61,7 @@ namespace ZalraRia.Delve.Rooms
     }
 
     /// <summary>
-    /// rooms.cfg:
+    /// Delve.Rooms.yml:
     /// <code>
     /// overrides:
     ///   - DG_GoblinCamp:
