@@ -16,8 +16,8 @@ namespace ZalraRia.Delve.Chests
                 // A leading value of 108 or more is followed by a two-byte count, and a smaller
                 // one by a four-byte count; in either case, data too short for the count gives
                 // null.
-                if (reader.ReadInt32() >= 108) return items.Length < 6 ? (int?)null : reader.ReadUInt16();
-                return items.Length < 8 ? (int?)null : reader.ReadInt32();
+                if (reader.ReadInt32() >= 108) return items.Length < 6 ? null : reader.ReadUInt16();
+                return items.Length < 8 ? null : reader.ReadInt32();
             }
         }
     }
