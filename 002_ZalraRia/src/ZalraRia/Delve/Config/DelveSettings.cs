@@ -322,7 +322,7 @@ namespace ZalraRia.Delve.Config
         /// Lookup trims the id and ignores case; a null or unknown id gives null instead of
         /// throwing.
         /// </summary>
-        public static DelveSetting? Find(string id) => id == null || !byId.Value.TryGetValue(id.Trim(), out var s) ? (DelveSetting?)null : s;
+        public static DelveSetting? Find(string id) => id == null || !byId.Value.TryGetValue(id.Trim(), out var s) ? null : s;
 
         /// <summary>
         /// The order of this list is the order settings are listed and saved in. Every setting must
