@@ -175,7 +175,7 @@ namespace ZalraRia.Delve.Regrow
 
         public static DelveKind? KindOf(string prefab)
         {
-            return prefab != null && byPrefab.Value.TryGetValue(prefab, out var hit) ? (DelveKind?)hit.Kind.Kind : null;
+            return prefab != null && byPrefab.Value.TryGetValue(prefab, out var hit) ? hit.Kind.Kind : null;
         }
 
         /// <summary>How a piece tracked here goes back. A prefab the catalog does not track throws rather than guess.</summary>
