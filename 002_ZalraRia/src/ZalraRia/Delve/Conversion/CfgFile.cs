@@ -54,19 +54,19 @@ namespace ZalraRia.Delve.Conversion
         {
             // bool.TryParse takes "true"/"false" in any case, but not "1", "yes" or "on"; those
             // read as null.
-            return bool.TryParse(Text(section, key), out bool parsed) ? (bool?)parsed : null;
+            return bool.TryParse(Text(section, key), out bool parsed) ? parsed : null;
         }
 
         public int? Int(string section, string key)
         {
-            return int.TryParse(Text(section, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? (int?)parsed : null;
+            return int.TryParse(Text(section, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : null;
         }
 
         public float? Float(string section, string key)
         {
             // NaN and infinities are treated as not set, so callers never get a non-finite number.
             return float.TryParse(Text(section, key), NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed)
-                && !float.IsNaN(parsed) && !float.IsInfinity(parsed) ? (float?)parsed : null;
+                && !float.IsNaN(parsed) && !float.IsInfinity(parsed) ? parsed : null;
         }
 
         /// <summary>The section holding entry `key`, for an unscoped lookup; null when absent or when a name is ambiguous.</summary>
