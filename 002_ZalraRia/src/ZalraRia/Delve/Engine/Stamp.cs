@@ -102,7 +102,7 @@ namespace ZalraRia.Delve.Engine
             bool haveStamp = since.HasValue && (clock == ClockKind.RealHours
                 ? since.Value.HasUtc && now.HasUtc
                 : since.Value.HasDay && now.HasDay);
-            double? remaining = haveStamp ? Remaining(clock, delay, since.Value, now) : (double?) null;
+            double? remaining = haveStamp ? Remaining(clock, delay, since.Value, now) : null;
             // A request makes the site due even when there is nothing to measure from.
             return (remaining, requested || (haveStamp && Due(clock, delay, since.Value, now)));
         }
