@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalraRia.Delve.Engine;
+using ZalraRia.Delve.Rooms;
 
 namespace ZalraRia.Delve.Config
 {
@@ -65,14 +66,14 @@ namespace ZalraRia.Delve.Config
             /// floor has corrupted worlds.
             /// </summary>
             private static DelveSetting<int> MinOf(string section, string key, int value, string what) => DelveSetting.Integer(
-                section, key, value, 10, 120, SettingScope.ServerAuthoritative,
+                section, key, value, RoomRules.MinFloor, RoomRules.MinCap, SettingScope.ServerAuthoritative,
                 "The generator stops placing rooms once all required rooms exist and more than this many are placed, in " + what + ". Capped at 120 (larger values have corrupted worlds).");
             /// <summary>
             /// Max is clamped to 10..1000 on its own; keeping it from falling below Min is left to
             /// whoever reads the pair.
             /// </summary>
             private static DelveSetting<int> MaxOf(string section, string key, int value, string what) => DelveSetting.Integer(
-                section, key, value, 10, 1000, SettingScope.ServerAuthoritative,
+                section, key, value, RoomRules.MinFloor, RoomRules.MaxCap, SettingScope.ServerAuthoritative,
                 "Attempts the generator makes to place rooms in " + what + ". Never below the Min.");
 
             /// <summary>
