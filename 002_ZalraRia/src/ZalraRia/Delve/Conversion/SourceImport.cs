@@ -72,13 +72,12 @@ public static class SourceImport
         var block = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (creatureRules is null)
             return block;
-        IReadOnlyList<YamlEntry> entries;
         // The list passed here is a fresh one that is dropped afterwards, so anything the reader
         // collects in it is never reported.
         var tree = MiniYaml.Read(creatureRules, new List<string>());
         // A file with no respawning key, or null text above, gives an empty dictionary, which
         // CreatureRules reads as "no block".
-        if (tree.TryGetValue("respawning", out entries!))
+        if (tree.TryGetValue("respawning", out var entries))
             foreach (var entry in entries)
                 if (entry.Scalar is not null)
                     block[entry.Name] = entry.Scalar;
