@@ -19,10 +19,9 @@ namespace ZalraRia.Delve.Data
 
         public (float entrance, float inside) RadiiOf(string generator, float entrance, float inside)
         {
-            (float, float) radii;
             // A null generator or one with no entry falls back to the caller's defaults; the file
             // never overrides only one of the two radii.
-            return generator != null && Radii.TryGetValue(generator, out radii) ? radii : (entrance, inside);
+            return generator != null && Radii.TryGetValue(generator, out var radii) ? radii : (entrance, inside);
         }
 
         public static SitesFile Parse(string text)
