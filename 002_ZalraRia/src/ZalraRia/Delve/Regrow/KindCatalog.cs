@@ -157,8 +157,8 @@ namespace ZalraRia.Delve.Regrow
                         map[w] = (w, kind);
                         foreach (string s in kind.DamagedSuffixes)
                         {
-                            // Damaged names map back to their whole prefab, such as mudpile2 with
-                            // _frac giant to mudpile2.
+                            // Damaged names map back to their whole prefab, such as mudpile2_frac
+                            // to mudpile2.
                             map[w + s] = (w, kind);
                         }
                     }

@@ -64,9 +64,7 @@ namespace ZalraRia.Delve.Rooms
     /// Delve.Rooms.yml:
     /// <code>
     /// overrides:
-    ///   - DG_GoblinCamp:
-    ///       min: 30
-    ///       max: 34
+    ///   DG_GoblinCamp: {min: 30, max: 34}
     /// </code>
     /// Entries for the generators the config sets, and for DG_Hildir_*, are
     /// reported and not used. Named overrides are arbitrary generator names,
