@@ -87,8 +87,7 @@ internal static class MapRenderingChecks
             map.Selected = large;
             Pump();
             Require(map.SceneRenderVersion == sceneVersion, "sunburst selection redraws only feedback");
-            // The filter delegate alone does not repaint, so the visual is invalidated explicitly
-            // before the scene version is compared.
+            // Setting the filter marks the retained scene dirty, so the next frame draws it again.
             map.EntryMatches = _ => false;
             map.InvalidateVisual();
             Pump();
