@@ -101,7 +101,7 @@ public sealed class DelveChests : IDelveService
     {
         // Deferred history is flushed before the maps are cleared, so records for chests no longer
         // held are written rather than lost.
-        FlushCommittedFirstOb();
+        FlushPendingHistory();
         if (ReferenceEquals(current, this))
         {
             current = null;
@@ -152,7 +152,7 @@ public sealed class DelveChests : IDelveService
     {
         // Pending history is written before sweeping; a chest still held by a player is retried
         // later.
-        FlushCommittedFirstOb();
+        FlushPendingHistory();
         // Exclusions are reread on every check, so a settings change applies without a restart.
         exclusions.Update(e.Settings.Get<string>(DelveSettings.Chests.Exclude));
         if (!sweeping.Contains(DelveKind.Chests))
@@ -378,7 +378,7 @@ public sealed class DelveChests : IDelveService
     /// Writes deferred chest history to each chest's ZDO once no player holds it, and forgets
     /// chests that no longer exist.
     /// </summary>
-    private void FlushCommittedFirstOb()
+    private void FlushPendingHistory()
     {
         // The keys are copied because entries are removed during the loop.
         foreach (ZDOID id in pending.Keys.ToList())
