@@ -119,10 +119,10 @@ public sealed class DelveChests : IDelveService
 
     private ChestOptions Options(DelveEngine e)
     {
-        (ClockKind clock, double clockDayHours) = e.ClockOf(DelveKind.Chests);
+        (ClockKind clock, double delay) = e.ClockOf(DelveKind.Chests);
         return new ChestOptions(
             clock,
-            clockDayHours,
+            delay,
             e.Settings.Get<bool>(DelveSettings.Chests.ResetOpened),
             e.Settings.Get<bool>(DelveSettings.Chests.RestockLoaded));
     }
