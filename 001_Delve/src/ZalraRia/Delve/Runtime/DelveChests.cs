@@ -162,7 +162,7 @@ public sealed class DelveChests : IDelveService
 
         bool dry = e.DryRun(DelveKind.Chests);
         ChestOptions options = Options(e);
-        int examined = 0, emptying = 0, waiting = 0, refilled = 0, guarded = 0, outOfFull = 0;
+        int examined = 0, waiting = 0, deferred = 0, refilled = 0, guarded = 0, outOfFull = 0;
 
         long snapshotStart = DelveCheckTiming.Start(e.CheckTiming);
         // The ZDO values are copied first, because Restock writes to ZDOs while the loop runs.
@@ -217,7 +217,7 @@ public sealed class DelveChests : IDelveService
                     break;
 
                 case ChestAction.Waiting:
-                    emptying++;
+                    waiting++;
                     break;
 
                 case ChestAction.Restock:
@@ -226,7 +226,7 @@ public sealed class DelveChests : IDelveService
                     // from the decision is still written so its countdown is kept.
                     if (e.Budget <= 0)
                     {
-                        waiting++;
+                        deferred++;
                         if (decision.NewStamp != null)
                         {
                             SetStamp(zdo, decision.NewStamp, dry);
@@ -263,8 +263,8 @@ public sealed class DelveChests : IDelveService
             }
         }
 
-        e.Swept(DelveKind.Chests, waiting);
-        e.Report(DelveKind.Chests, new KindReport(examined, emptying, waiting, refilled,
+        e.Swept(DelveKind.Chests, deferred);
+        e.Report(DelveKind.Chests, new KindReport(examined, waiting, deferred, refilled,
             new Dictionary<GuardResult, int> { [GuardResult.Held] = guarded }, active: true, dryRun: dry,
             outOfFull > 0
                 ? $"{outOfFull} in Full dungeons"
