@@ -487,9 +487,9 @@ public sealed class DelveChests : IDelveService
             ChestOpener.Remote => peer!.m_playerName,
             _ => "",
         };
-        // Remote is true only on the first observation of the current opening, since open.Add
+        // newOpening is true only on the first observation of the current opening, since open.Add
         // fails while the chest stays open.
-        bool remote = openedBy.HasValue && open.Add(id);
+        bool newOpening = openedBy.HasValue && open.Add(id);
         Stamp now = WorldClock.Now(
             ZNet.instance.GetTimeSeconds(),
             Math.Max(1L, EnvMan.instance.m_dayLengthSec),
@@ -500,7 +500,7 @@ public sealed class DelveChests : IDelveService
             GetStamp(zdo, dryRun).HasValue,
             seen.ContainsKey(id),
             openedBy.HasValue,
-            remote,
+            newOpening,
             e.Settings.Get<bool>(DelveSettings.Chests.ResetOpened));
 
         if (observed.Seen == SeenChange.Start)
