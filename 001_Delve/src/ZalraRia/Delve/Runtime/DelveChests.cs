@@ -273,13 +273,12 @@ public sealed class DelveChests : IDelveService
 
     private ChestFacts Facts(ZDO zdo, bool dryRun)
     {
-        // Named pending here, this is the opening seen since the last sweep, not the history map
-        // of the same name.
-        Stamp? pending = seen.TryGetValue(zdo.m_uid, out Stamp s) ? s : null;
+        // The opening seen since the last sweep, not the pending history map.
+        Stamp? opening = seen.TryGetValue(zdo.m_uid, out Stamp s) ? s : null;
         return new ChestFacts(
             ChestInventory.ItemCount(zdo.GetByteArray(ZDOVars.s_items)),
             GetStamp(zdo, dryRun),
-            pending,
+            opening,
             zdo.GetLong(ZDOVars.s_creator) != 0,
             DelveWorld.HeldByPlayer(zdo),
             zdo.GetInt(ZDOVars.s_inUse) == 1,
