@@ -65,14 +65,14 @@ public static class DelveKickCommands
                         "com.cyribex.delve", DelveSettings.Cheats.RegenerateWithoutWaiting.Id, ConfigScope.Local);
                 }
 
-                bool wait = DelveCommands.Mode(granted) == RegenerateMode.SkipDelay;
+                bool skipDelay = DelveCommands.Mode(granted) == RegenerateMode.SkipDelay;
                 // Regenerate the kinds this world is running. A core kind
                 // the world switched off is left switched off; naming one is
                 // said, not silently done.
-                IReadOnlyList<DelveKind> done = engine.Request(command.Kinds.Where(engine.Active), wait);
+                IReadOnlyList<DelveKind> done = engine.Request(command.Kinds.Where(engine.Active), skipDelay);
                 // Both the requested kinds and those actually done are passed, so a claim is
                 // cleared only by what ran.
-                engine.ConsiderClaimClear(command.Kinds, done, wait);
+                engine.ConsiderClaimClear(command.Kinds, done, skipDelay);
                 // An empty result means every named kind was switched off or stepped aside.
                 return done.Count == 0
                     ? ["Delve: none of those kinds is on (switched off or stepped aside)."]
