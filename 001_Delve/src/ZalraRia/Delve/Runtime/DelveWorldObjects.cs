@@ -76,10 +76,10 @@ public sealed class DelveWorldObjects : IDelveService
                 continue;
             if (!Finite(spot.Position.X) || !Finite(spot.Position.Y) || !Finite(spot.Position.Z))
                 continue; // a bad sidecar line — skip, never write NaN or infinity into a save
-            var (clock, last) = e.ClockOf(info.Kind);
+            var (clock, delay) = e.ClockOf(info.Kind);
             var bandOn = e.RegenerateNow(info.Kind);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var schedule = ClockRules.Inspect(clock, last, visit, now, bandOn);
+            var schedule = ClockRules.Inspect(clock, delay, visit, now, bandOn);
             // The id is built from the kind and the quantized key, formatted invariantly, so it
             // stays stable across cultures for as long as the spot does not move.
             var id = FormattableString.Invariant($"{info.Kind}:{key.Item1}_{key.Item2}_{key.Item3}");
@@ -445,9 +445,9 @@ public sealed class DelveWorldObjects : IDelveService
                 var fresh = cooldown.Enter(p.Uid, info.Biome, biome == wanted, now, cooldownMinutes);
                 if (!fresh)
                     continue;
-                var (clock, last) = e.ClockOf(kind);
+                var (clock, delay) = e.ClockOf(kind);
                 DelveNotices.Tell(p, DelveText.ServerFormat(NoticeText.Biome(kind),
-                    DelveNotices.Duration(clock, ClockRules.WholeUnitsLeft(ClockRules.Clamp(clock, last, 30)))),
+                    DelveNotices.Duration(clock, ClockRules.WholeUnitsLeft(ClockRules.Clamp(clock, delay, 30)))),
                     ServerNoticePlacement.Center);
             }
         }
@@ -499,11 +499,11 @@ public sealed class DelveWorldObjects : IDelveService
             t.think++;
             var found = liveOccupant.TryGetValue(key, out var zdo);
             var state = !found ? SpotState.Missing : IsWhole(zdo!) ? SpotState.Whole : SpotState.Damaged;
-            var (clock, last) = e.ClockOf(info.Kind);
+            var (clock, delay) = e.ClockOf(info.Kind);
             var bandOn = e.RegenerateNow(info.Kind);
             var at = DelveWorld.ToVector(spot.Position);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, last, bandOn, unvisitedGuard);
+            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, bandOn, unvisitedGuard);
 
             // The tally entry is a value tuple, so each branch writes its copy back. The guarded
             // dictionary inside it is shared by reference.
@@ -515,7 +515,7 @@ public sealed class DelveWorldObjects : IDelveService
             // This second pass uses the real guard. Only Near and Built carry over
             // from it, and an in-base result is recognised by the base areas containing the
             // centre.
-            var after = RegrowRules.DecideAt(state, visit, e.Now, clock, last, bandOn, guard);
+            var after = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, bandOn, guard);
             GuardResult? result = after switch
             {
                 SpotOutcome.Near => GuardResult.PlayerNear,
