@@ -77,15 +77,15 @@ public sealed class DelveWorldObjects : IDelveService
             if (!Finite(spot.Position.X) || !Finite(spot.Position.Y) || !Finite(spot.Position.Z))
                 continue; // a bad sidecar line — skip, never write NaN or infinity into a save
             var (clock, delay) = e.ClockOf(info.Kind);
-            var bandOn = e.RegenerateNow(info.Kind);
+            var regenerateNow = e.RegenerateNow(info.Kind);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var schedule = ClockRules.Inspect(clock, delay, visit, now, bandOn);
+            var schedule = ClockRules.Inspect(clock, delay, visit, now, regenerateNow);
             // The id is built from the kind and the quantized key, formatted invariantly, so it
             // stays stable across cultures for as long as the spot does not move.
             var id = FormattableString.Invariant($"{info.Kind}:{key.Item1}_{key.Item2}_{key.Item3}");
             var prefabName = ZNetScene.instance.GetPrefab(spot.Prefab)?.name ?? spot.Prefab.ToString(CultureInfo.InvariantCulture);
             yield return (id, info.Kind, prefabName, spot.Position,
-                (clock, schedule.Item1, schedule.Item2, e.DryRun(info.Kind), bandOn));
+                (clock, schedule.Item1, schedule.Item2, e.DryRun(info.Kind), regenerateNow));
         }
     }
 
@@ -500,10 +500,10 @@ public sealed class DelveWorldObjects : IDelveService
             var found = liveOccupant.TryGetValue(key, out var zdo);
             var state = !found ? SpotState.Missing : IsWhole(zdo!) ? SpotState.Whole : SpotState.Damaged;
             var (clock, delay) = e.ClockOf(info.Kind);
-            var bandOn = e.RegenerateNow(info.Kind);
+            var regenerateNow = e.RegenerateNow(info.Kind);
             var at = DelveWorld.ToVector(spot.Position);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, bandOn, unvisitedGuard);
+            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, regenerateNow, unvisitedGuard);
 
             // The tally entry is a value tuple, so each branch writes its copy back. The guarded
             // dictionary inside it is shared by reference.
@@ -515,7 +515,7 @@ public sealed class DelveWorldObjects : IDelveService
             // This second pass uses the real guard. Only Near and Built carry over
             // from it, and an in-base result is recognised by the base areas containing the
             // centre.
-            var after = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, bandOn, guard);
+            var after = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, regenerateNow, guard);
             GuardResult? result = after switch
             {
                 SpotOutcome.Near => GuardResult.PlayerNear,
@@ -554,7 +554,7 @@ public sealed class DelveWorldObjects : IDelveService
             }
             e.Record(info.Kind, $"restored {ZNetScene.instance.GetPrefab(spot.Prefab)?.name ?? "?"} at ({at.x:0}, {at.z:0})"
                 + (found ? " (replacing a damaged one)" : " (was gone)")
-                + (bandOn ? " (regenerate now)" : ""), dry);
+                + (regenerateNow ? " (regenerate now)" : ""), dry);
         }
 
         foreach (var kind in due)
