@@ -486,7 +486,7 @@ public sealed class DelveWorldObjects : IDelveService
                 liveOccupant[key] = zdo;
         }
 
-        var tally = due.ToDictionary(k => k, _ => (think: 0, refuse: 0, disabled: 0, restore: 0, guarded: new Dictionary<GuardResult, int>()));
+        var tally = due.ToDictionary(k => k, _ => (tracked: 0, waiting: 0, deferred: 0, restored: 0, guarded: new Dictionary<GuardResult, int>()));
         // The decision is made in two passes. Only outcomes that need the real guard pay for the
         // query, and Whole and Waiting never depend on it.
         var unvisitedGuard = new GuardInput(new Vec3(0, 0, 0), 0); // a placeholder; any outcome past the first two is decided again with the real guard
@@ -496,7 +496,7 @@ public sealed class DelveWorldObjects : IDelveService
             if (!kindOf.TryGetValue(spot.Prefab, out var info) || !tally.ContainsKey(info.Kind))
                 continue;
             var t = tally[info.Kind];
-            t.think++;
+            t.tracked++;
             var found = liveOccupant.TryGetValue(key, out var zdo);
             var state = !found ? SpotState.Missing : IsWhole(zdo!) ? SpotState.Whole : SpotState.Damaged;
             var (clock, delay) = e.ClockOf(info.Kind);
@@ -508,7 +508,7 @@ public sealed class DelveWorldObjects : IDelveService
             // The tally entry is a value tuple, so each branch writes its copy back. The guarded
             // dictionary inside it is shared by reference.
             if (decided == SpotOutcome.Whole) { tally[info.Kind] = t; continue; }
-            if (decided == SpotOutcome.Waiting) { t.refuse++; tally[info.Kind] = t; continue; }
+            if (decided == SpotOutcome.Waiting) { t.waiting++; tally[info.Kind] = t; continue; }
 
             var guard = e.Guard(at, e.Settings.Get(DelveSettings.Kind(info.Kind).VisitRadius),
                 e.Settings.Get(DelveSettings.Kind(info.Kind).BuildClearance), DelveWorld.HeldByPlayer(zdo));
@@ -529,20 +529,20 @@ public sealed class DelveWorldObjects : IDelveService
             // can be replaced even while its kind is blocked.
             if (info.Drifts && state == SpotState.Missing && blockedDrift.Contains(spot.Prefab))
             {
-                t.refuse++;
+                t.waiting++;
                 tally[info.Kind] = t;
                 continue;
             }
-            // Once the shared budget runs out, the remaining due spots are counted as disabled and
+            // Once the shared budget runs out, the remaining due spots are counted as deferred and
             // are left for a later sweep.
             if (e.Budget <= 0)
             {
-                t.disabled++;
+                t.deferred++;
                 tally[info.Kind] = t;
                 continue;
             }
             e.Budget--;
-            t.restore++;
+            t.restored++;
             tally[info.Kind] = t;
             var dry = e.DryRun(info.Kind);
             if (!dry)
@@ -560,10 +560,10 @@ public sealed class DelveWorldObjects : IDelveService
         foreach (var kind in due)
         {
             var t = tally[kind];
-            // Swept receives the disabled count, which is the number of restores held back by the
+            // Swept receives the deferred count, which is the number of restores held back by the
             // budget in this sweep.
-            e.Swept(kind, t.disabled);
-            e.Report(kind, new KindReport(t.think, t.refuse, t.disabled, t.restore, t.guarded, true, e.DryRun(kind), null));
+            e.Swept(kind, t.deferred);
+            e.Report(kind, new KindReport(t.tracked, t.waiting, t.deferred, t.restored, t.guarded, true, e.DryRun(kind), null));
         }
     }
 
