@@ -170,10 +170,10 @@ public sealed class DelveWorldObjects : IDelveService
             return;
         try
         {
-            var gw = ZNet.World;
+            var world = ZNet.World;
             // Steam-sourced worlds are looked up in the local save root instead.
-            var folder = gw.m_fileSource == FileHelpers.FileSource.Steam ? FileHelpers.FileSource.Local : gw.m_fileSource;
-            var path = Path.Combine(SaveSystem.GetWorldsSaveRootPath(folder), gw.m_name + ".restockregen.txt");
+            var folder = world.m_fileSource == FileHelpers.FileSource.Steam ? FileHelpers.FileSource.Local : world.m_fileSource;
+            var path = Path.Combine(SaveSystem.GetWorldsSaveRootPath(folder), world.m_name + ".restockregen.txt");
             if (!File.Exists(path))
                 return;
             var file = RecordFile.Parse(File.ReadAllText(path));
