@@ -131,7 +131,7 @@ public sealed class DelveWorldObjects : IDelveService
             if (!kindOf.ContainsKey(spot.Prefab))
                 continue;
             // A row that matches a spot already remembered is a duplicate; only the first is kept.
-            if (KeyAt(DelveWorld.ToVector(spot.Position), spot.Prefab) is { } nearKeep)
+            if (KeyAt(DelveWorld.ToVector(spot.Position), spot.Prefab) is not null)
                 continue;
             spots[SpotIndex.Key(spot.Position)] = spot;
         }
