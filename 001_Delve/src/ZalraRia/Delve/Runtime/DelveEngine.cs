@@ -514,7 +514,7 @@ namespace ZalraRia.Delve.Runtime
                 && CurrentWorld() == world
                 && DelveModules.ProductActive(out _);
 
-        public IReadOnlyList<(string Id, DelveKind Kind, string Option, Vec3 Position, (ClockKind Clock, double? DueIn, bool DryRun, bool Quarantined, bool Ready) Timing)> WorldSites()
+        public IReadOnlyList<(string Id, DelveKind Kind, string Prefab, Vec3 Position, (ClockKind Clock, double? DueIn, bool Due, bool DryRun, bool RegenerateNow) Timing)> WorldSites()
         {
             if (!CanReadSites())
                 return Array.Empty<(string, DelveKind, string, Vec3, (ClockKind, double?, bool, bool, bool))>();
