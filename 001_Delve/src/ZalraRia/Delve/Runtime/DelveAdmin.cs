@@ -86,9 +86,9 @@ namespace ZalraRia.Delve.Runtime
                 case "nature":
                     if (!TryXz(positional, out float naturalX, out float naturalZ)) return Unhandled;
                     return Done(engine.WorldSites()
-                        .Select(s => Line("site", s.Item2.ToString(), s.Item1, s.Item3,
-                            Bit(s.Item5.Item5), Bit(s.Item5.Item3), s.Item5.Item2.HasValue ? R(s.Item5.Item2.Value) : "",
-                            s.Item5.Item1.ToString(), R(Math.Sqrt(Math.Pow(s.Item4.X - (double)naturalX, 2) + Math.Pow(s.Item4.Z - (double)naturalZ, 2))), Bit(s.Item5.Item4))).Skip(from));
+                        .Select(s => Line("site", s.Kind.ToString(), s.Id, s.Prefab,
+                            Bit(s.Timing.RegenerateNow), Bit(s.Timing.Due), s.Timing.DueIn.HasValue ? R(s.Timing.DueIn.Value) : "",
+                            s.Timing.Clock.ToString(), R(Math.Sqrt(Math.Pow(s.Position.X - (double)naturalX, 2) + Math.Pow(s.Position.Z - (double)naturalZ, 2))), Bit(s.Timing.DryRun))).Skip(from));
                 case "nearest":
                     // A remote caller must supply the platform option, because Nearest compares it
                     // with the peer's socket host name.
