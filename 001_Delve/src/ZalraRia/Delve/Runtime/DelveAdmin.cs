@@ -116,12 +116,12 @@ namespace ZalraRia.Delve.Runtime
             foreach (DelveKind kind in Enum.GetValues(typeof(DelveKind)))
             {
                 KindReport report = engine.Status.Get(kind);
-                ValueTuple<ClockKind, double> clock = engine.ClockOf(kind);
+                (ClockKind Clock, double Delay) clock = engine.ClockOf(kind);
                 // When a kind has no report, its counters read 0, its note is empty and the second
                 // bit is 0.
                 yield return Line("kind", kind.ToString(), Bit(settings.Get<bool>(DelveSettings.Kind(kind).DryRun)), Bit(report != null),
                     I(report?.Tracked ?? 0), I(report?.Waiting ?? 0), I(report?.Deferred ?? 0), I(report?.Acted ?? 0),
-                    I(report == null ? 0 : report.Blocked.Values.Sum()), R(clock.Item2), clock.Item1.ToString(), Bit(engine.DryRun(kind)), Bit(engine.Active(kind)), report?.Note ?? "");
+                    I(report == null ? 0 : report.Blocked.Values.Sum()), R(clock.Delay), clock.Clock.ToString(), Bit(engine.DryRun(kind)), Bit(engine.Active(kind)), report?.Note ?? "");
             }
         }
 
