@@ -28,15 +28,15 @@ public sealed class DelveFullReset : IDelveService
         if (!ReferenceEquals(engine, e) || string.IsNullOrWhiteSpace(id) || id.Length > 128 || requests.Count >= 16) return false;
         foreach (var known in DelveDungeonIndex.KnownGenerators)
         {
-            ZDO uncached = known.Zdo;
-            if (uncached.m_uid.ToString() != id) continue;
+            ZDO generator = known.Zdo;
+            if (generator.m_uid.ToString() != id) continue;
             // The generator must still be the live instance with the same prefab and be configured
             // for full reset; a duplicate request for the same generator is refused.
-            if (!ReferenceEquals(ZDOMan.instance.GetZDO(uncached.m_uid), uncached)
-                || requests.ContainsKey(uncached.m_uid)
-                || DelveDungeonIndex.NameOf(uncached.GetPrefab()) != known.Name
+            if (!ReferenceEquals(ZDOMan.instance.GetZDO(generator.m_uid), generator)
+                || requests.ContainsKey(generator.m_uid)
+                || DelveDungeonIndex.NameOf(generator.GetPrefab()) != known.Name
                 || DelveDungeonIndex.ModeOf(known.Name) != DungeonMode.Full) return false;
-            requests.Add(uncached.m_uid, new SiteRequest { Native = uncached, Prefab = uncached.GetPrefab(), Position = uncached.GetPosition(), Rotation = uncached.GetRotation(), SkipDelay = skipDelay, Allowed = allowed });
+            requests.Add(generator.m_uid, new SiteRequest { Native = generator, Prefab = generator.GetPrefab(), Position = generator.GetPosition(), Rotation = generator.GetRotation(), SkipDelay = skipDelay, Allowed = allowed });
             return true;
         }
         return false;
