@@ -180,7 +180,7 @@ public sealed class DelveFullReset : IDelveService
         bool force = e.RegenerateNow(DelveKind.FullReset);
         bool clearance = e.Settings.Get(DelveSettings.Dungeons.BuildClearance);
         bool guard = e.Settings.Get(DelveSettings.General.PlayerBaseGuard);
-        int due = 0, waiting = 0, deferred = 0, wiped = 0; var skipped = new Dictionary<GuardResult, int>(); int postponedByTombstone = 0;
+        int due = 0, waiting = 0, acted = 0, deferred = 0; var skipped = new Dictionary<GuardResult, int>(); int postponedByTombstone = 0;
 
         foreach (var site in sites)
         {
@@ -203,10 +203,10 @@ public sealed class DelveFullReset : IDelveService
             bool unknown = objects.Any(o => o.GetPrefab() != tombstone && o.GetLong(ZDOVars.s_creator, 0L) != 0L);
             bool baseGuard = guard && DelveBases.Near(z.GetPosition()).Any(a => a.Contains(V(z.GetPosition())));
             var result = FullResetRules.Decide(LastVisit(z), e.Now, clock.Clock, clock.Delay, skip, players, tombs, unknown, clearance, baseGuard);
-            // The counter named wiped also counts sites that still needed a reset but did not get
-            // one, such as retries that were blocked or out of budget; that number is what Swept
+            // The deferred counter counts sites that still needed a reset but did not get one,
+            // such as retries that were blocked or out of budget; that number is what Swept
             // receives.
-            if (retry && result != FullResetOutcome.Reset) wiped++;
+            if (retry && result != FullResetOutcome.Reset) deferred++;
             if (immediate && result != FullResetOutcome.Reset) e.Record(DelveKind.FullReset, "site request " + z.m_uid + " not reset: " + result + "; no retry queued", false);
             switch (result)
             {
@@ -221,15 +221,15 @@ public sealed class DelveFullReset : IDelveService
             }
             // With no action budget left the site is skipped; a forced scheduled run marks the
             // generator for retry so a later check picks it up even without a schedule.
-            if (e.Budget <= 0) { wiped++; if (scheduled && force && !dry) z.Set(forcedRetry, true); if (immediate) e.Record(DelveKind.FullReset, "site request " + z.m_uid + " not reset: action budget; no retry queued", false); continue; }
-            --e.Budget; ++deferred;
+            if (e.Budget <= 0) { deferred++; if (scheduled && force && !dry) z.Set(forcedRetry, true); if (immediate) e.Record(DelveKind.FullReset, "site request " + z.m_uid + " not reset: action budget; no retry queued", false); continue; }
+            --e.Budget; ++acted;
             var removed = objects.Where(o => FullResetRules.Wipe(o.m_uid == z.m_uid, o.GetPrefab() == player, o.GetPrefab() == tombstone) == WipeAction.Remove).ToList();
             var center = z.GetPosition();
             if (dry)
             {
                 // A dry run changes nothing in the world; it only refreshes the visit stamp, or
                 // counts a retry as still pending.
-                if (retry) wiped++; else SetVisit(z, e.Now);
+                if (retry) deferred++; else SetVisit(z, e.Now);
                 e.Record(DelveKind.FullReset, "wiped " + removed.Count + " objects in " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") and generated it again" + (skip ? " (regenerate now)" : ""), true);
             }
             else
@@ -242,7 +242,7 @@ public sealed class DelveFullReset : IDelveService
                 {
                     RemoveIds(created);
                     e.Record(DelveKind.FullReset, "left " + site.name + " at (" + center.x.ToString("0") + ", " + center.z.ToString("0") + ") in place; generation failed (see the log)" + (skip ? " (regenerate now)" : ""), false);
-                    if (scheduled) { wiped++; if (force) z.Set(forcedRetry, true); e.NoteClaimFailure(DelveKind.FullReset); }
+                    if (scheduled) { deferred++; if (force) z.Set(forcedRetry, true); e.NoteClaimFailure(DelveKind.FullReset); }
                 }
                 else
                 {
@@ -265,8 +265,8 @@ public sealed class DelveFullReset : IDelveService
             }
         }
 
-        if (scheduled) e.Swept(DelveKind.FullReset, wiped);
-        e.Report(DelveKind.FullReset, new KindReport(due, waiting, wiped, deferred, skipped, true, dry, postponedByTombstone > 0 ? postponedByTombstone + " postponed by a tombstone" : null));
+        if (scheduled) e.Swept(DelveKind.FullReset, deferred);
+        e.Report(DelveKind.FullReset, new KindReport(due, waiting, deferred, acted, skipped, true, dry, postponedByTombstone > 0 ? postponedByTombstone + " postponed by a tombstone" : null));
     }
 
     static string Citadel(DelveEngine e, string name, ZDO generator, Box box, HashSet<ZDOID> wiped)
