@@ -279,8 +279,8 @@ public sealed class DelveFullReset : IDelveService
         // Queens listed for removal in this reset do not count as present, so the Queen can be
         // placed again.
         bool queenPresent = objects.Any(z => z.GetPrefab() == queen && !wiped.Contains(z.m_uid) && box.Contains(V(z.GetPosition())));
-        bool spot = DelveDungeons.CitadelBossSpot(generator, out var whole, out var facing);
-        if (FullResetRules.RestoreQueen(name, queenPresent, spot)) notes.Add(DelveWorld.Create(queen, whole, facing) != null ? "the Queen returned" : "the Queen could not be placed");
+        bool bossRoomFound = DelveDungeons.CitadelBossSpot(generator, out var position, out var facing);
+        if (FullResetRules.RestoreQueen(name, queenPresent, bossRoomFound)) notes.Add(DelveWorld.Create(queen, position, facing) != null ? "the Queen returned" : "the Queen could not be placed");
         else if (!queenPresent) notes.Add("the Queen's room was not found");
         // The sealed door is looked for within 108 of the generator, and only the nearest one is
         // relocked.
