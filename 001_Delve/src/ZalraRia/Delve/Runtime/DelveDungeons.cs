@@ -608,11 +608,11 @@ public sealed class DelveDungeons : IDelveService
         return true;
     }
 
-    private DungeonKind ce(DelveKind k) { return new DungeonKind(this, KindCatalog.Of(k)); }
+    private DungeonKind NewKind(DelveKind k) { return new DungeonKind(this, KindCatalog.Of(k)); }
 
     public DelveDungeons()
     {
-        kinds = new[] { DelveKind.MudPiles, DelveKind.FrostCaveCrystals, DelveKind.BlackCores, DelveKind.Morkhalla, DelveKind.Hole, DelveKind.Queen }.Select(ce).ToList();
+        kinds = new[] { DelveKind.MudPiles, DelveKind.FrostCaveCrystals, DelveKind.BlackCores, DelveKind.Morkhalla, DelveKind.Hole, DelveKind.Queen }.Select(NewKind).ToList();
         Kinds = kinds.Select(k => k.Kind).ToArray();
     }
 }
