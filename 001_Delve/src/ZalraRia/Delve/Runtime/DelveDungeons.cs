@@ -20,7 +20,7 @@ public sealed class DelveDungeons : IDelveService
 
     private sealed class Site
     {
-        public readonly Dictionary<(int Width, int Height, int Depth), RecordSpot> Spots = new Dictionary<(int, int, int), RecordSpot>();
+        public readonly Dictionary<(int X, int Y, int Z), RecordSpot> Spots = new Dictionary<(int, int, int), RecordSpot>();
         public string Id => Generator.ToString();
         public ZDOID Generator, Door = ZDOID.None;
         public Vector3 Position, Entrance;
@@ -40,7 +40,7 @@ public sealed class DelveDungeons : IDelveService
         private readonly HashSet<int> intact = new HashSet<int>();
         private readonly Dictionary<ZDOID, Site> sitesById = new Dictionary<ZDOID, Site>();
         private readonly List<Vector3> otherDungeons = new List<Vector3>();
-        private readonly Dictionary<(int Width, int Height, int Depth), RecordSpot> unassigned = new Dictionary<(int, int, int), RecordSpot>();
+        private readonly Dictionary<(int X, int Y, int Z), RecordSpot> unassigned = new Dictionary<(int, int, int), RecordSpot>();
         private readonly WelcomeMemory welcomed = new WelcomeMemory();
         private long geometryRevision;
         private bool ready;
@@ -267,7 +267,7 @@ public sealed class DelveDungeons : IDelveService
             // boss kind.
             if (!DelveNotices.On || (!BossKind && site.Spots.Count == 0)) return;
             var near = DelveWorld.ObjectsNear(site.Position, 256f);
-            var whole = new HashSet<(int Width, int Height, int Depth)>(near.Where(IsWhole).Select(z => SpotIndex.Key(V(z.GetPosition()))));
+            var whole = new HashSet<(int X, int Y, int Z)>(near.Where(IsWhole).Select(z => SpotIndex.Key(V(z.GetPosition()))));
             int missing = site.Spots.Keys.Count(k => !whole.Contains(k));
             // A welcome says something: at least one thing here will be restocked.
             if (BossKind ? near.Any(z => z.GetPrefab() == boss && SiteAt(z.GetPosition()) == site) : missing == 0) return;
