@@ -345,14 +345,14 @@ public sealed class DelveDungeons : IDelveService
             // this separately from player occupancy.
             var citadelOccupied = new HashSet<Site>(bosses.Select(b => SiteAt(b.GetPosition())).Where(s => s != null));
 
-            int regenerated = 0, timedOut = 0, budgetStopped = 0, rebuilt = 0;
+            int tracked = 0, bossAlive = 0, budgetStopped = 0, rebuilt = 0;
             var guards = new Dictionary<GuardResult, int>();
             SweepOccupancy<Site, DelvePlayer> occupancy = null;
             string problem = null;
             foreach (var site in sitesById.Values.ToList())
             {
                 if (!ModeAllows(site)) continue;
-                regenerated++;
+                tracked++;
                 var bossAt = default(RecordSpot);
                 // For non-boss kinds this is always true; for the boss kind it is false when the
                 // boss room cannot be found.
@@ -379,7 +379,7 @@ public sealed class DelveDungeons : IDelveService
                         site.VisitDirty = true;
                         continue;
                     case DungeonOutcome.BossAlive:
-                        timedOut++;
+                        bossAlive++;
                         continue;
                     case DungeonOutcome.NoBossPlace:
                         problem = "a citadel's boss room was not found";
@@ -460,7 +460,7 @@ public sealed class DelveDungeons : IDelveService
                     guards[GuardResult.Built] = guards.TryGetValue(GuardResult.Built, out int current) ? current + blockedByBuild : blockedByBuild;
             }
             E.Swept(Kind, budgetStopped);
-            E.Report(Kind, new KindReport(regenerated, timedOut, budgetStopped, rebuilt, guards, true, dry, problem));
+            E.Report(Kind, new KindReport(tracked, bossAlive, budgetStopped, rebuilt, guards, true, dry, problem));
         }
 
         // A dungeon generator does not record its entrance; the nearest door is taken as it.
