@@ -163,13 +163,13 @@ namespace ZalraRia.Delve.Runtime
                     }
                 }
 
-                var direction = room ?? EntranceOf(p.Position);
-                if (direction == null) { welcomed.Leave(p.Uid); continue; }
+                var nearRoom = room ?? EntranceOf(p.Position);
+                if (nearRoom == null) { welcomed.Leave(p.Uid); continue; }
 
                 // Entrance and inside use levels 1 and 2, so a player who walks on from the
                 // entrance into the room is told again with the inside notice.
-                if (welcomed.Enter(p.Uid, direction.Id, room != null ? 2 : 1))
-                    Welcome(p, direction, inside: room != null);
+                if (welcomed.Enter(p.Uid, nearRoom.Id, room != null ? 2 : 1))
+                    Welcome(p, nearRoom, inside: room != null);
             }
 
             // Players who left the world are forgotten, so they are told again when they come
