@@ -78,8 +78,8 @@ namespace ZalraRia.Delve.Runtime
         /// <summary>Every placed base that could reach the spot.</summary>
         public static List<Area> Near(Vector3 spot)
         {
-            var out_ = new List<Area>();
-            if (areas.Count == 0 || ZDOMan.instance == null) return out_;
+            var bases = new List<Area>();
+            if (areas.Count == 0 || ZDOMan.instance == null) return bases;
 
             // The 8 extra units widen the search beyond the largest radius.
             foreach (ZDO zdo in DelveWorld.ObjectsNear(spot, largest + 8f))
@@ -91,10 +91,10 @@ namespace ZalraRia.Delve.Runtime
                 // A ward counts only while it is switched on.
                 if (area.activates && !zdo.GetBool(ZDOVars.s_enabled, false)) continue;
 
-                out_.Add(new Area(DelveWorld.ToVec(zdo.GetPosition()), area.radius));
+                bases.Add(new Area(DelveWorld.ToVec(zdo.GetPosition()), area.radius));
             }
 
-            return out_;
+            return bases;
         }
     }
 }
