@@ -179,7 +179,7 @@ public sealed class DelveDungeons : IDelveService
         {
             // Dungeon interiors lie at or above a height of 3000; anything lower cannot be inside,
             // and EntranceAt uses the same line from the other side.
-            if (p.y < 3000f) return null;
+            if (p.y < DungeonSites.InteriorHeight) return null;
             var sites = sitesById.Values.ToList();
             var index = DungeonSites.InsideOf(V(p), sites.Select(s => V(s.Position)).ToList(), otherDungeons.Select(V).ToList(),
                 owner.Radii(info).Item2);
@@ -191,7 +191,7 @@ public sealed class DelveDungeons : IDelveService
         // Above ground, within the known radius of a front door.
         private Site EntranceAt(Vector3 p)
         {
-            if (p.y >= 3000f) return null;
+            if (p.y >= DungeonSites.InteriorHeight) return null;
             var sites = sitesById.Values.ToList();
             int? found = DungeonSites.EntranceOf(V(p), sites.Select(s => V(s.Entrance)).ToList(), owner.Radii(info).Item1);
             return found.HasValue ? sites[found.Value] : null;
@@ -248,7 +248,7 @@ public sealed class DelveDungeons : IDelveService
                     // Standing outside a front door is not leaving the dungeon; only
                     // walking away from that door is.
                     var near = welcomed.SiteOf(player.Uid);
-                    if (near != null && (player.Position.y >= 3000f
+                    if (near != null && (player.Position.y >= DungeonSites.InteriorHeight
                         || !sitesById.Values.Any(s => s.Id == near && Flat(player.Position, s.Entrance) < entranceRadius * 2f)))
                         welcomed.Leave(player.Uid);
                     continue;

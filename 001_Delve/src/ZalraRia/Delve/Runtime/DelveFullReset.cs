@@ -161,7 +161,7 @@ public sealed class DelveFullReset : IDelveService
                 // Players above height 3000 are excluded from the entrance test, and a site inside
                 // its footprint takes priority over a merely nearby one because of the break
                 // above.
-                if (player.Position.y < 3000f && new Vector2(player.Position.x - position.x, player.Position.z - position.z).magnitude < DefaultEntrance) site = candidate;
+                if (player.Position.y < DungeonSites.InteriorHeight && new Vector2(player.Position.x - position.x, player.Position.z - position.z).magnitude < DefaultEntrance) site = candidate;
             }
             if (site == null) { welcomed.Leave(player.Uid); continue; }
             // The notice level is 2 inside and 1 at the entrance, so moving inward warns again

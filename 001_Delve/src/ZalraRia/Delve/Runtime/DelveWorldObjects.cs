@@ -398,7 +398,7 @@ public sealed class DelveWorldObjects : IDelveService
         var reach = Mathf.CeilToInt(radius / 64f);
         foreach (var p in e.Players)
         {
-            if (p.Position.y >= 3000f) // the error sky: no ground to stand on, so no visit
+            if (p.Position.y >= DungeonSites.InteriorHeight) // the error sky: no ground to stand on, so no visit
                 continue;
             var centre = Zone(p.Position);
             for (var dx = -reach; dx <= reach; dx++)
@@ -436,7 +436,7 @@ public sealed class DelveWorldObjects : IDelveService
             alive.Add(p.Uid);
             // A player at the error height gets biome None, so any banding they held is closed
             // rather than re-entered.
-            var biome = p.Position.y < 3000f ? WorldGenerator.instance.GetBiome(p.Position) : Heightmap.Biome.None;
+            var biome = p.Position.y < DungeonSites.InteriorHeight ? WorldGenerator.instance.GetBiome(p.Position) : Heightmap.Biome.None;
             foreach (var kind in active)
             {
                 var info = KindCatalog.Of(kind);
