@@ -221,7 +221,7 @@ public sealed class DelveWorldObjects : IDelveService
         if (kindOf.TryGetValue(wholePrefab, out var info) && info.Drifts)
         {
             foreach (var (key, spot) in spots)
-                if (spot.Prefab == wholePrefab && Vec3.Flat(spot.Position, V(p)) < 6f)
+                if (spot.Prefab == wholePrefab && Vec3.Flat(spot.Position, V(p)) < SpotIndex.DriftRadius)
                     return key;
             return null;
         }
@@ -311,7 +311,7 @@ public sealed class DelveWorldObjects : IDelveService
 
         var moves = DriftRules.Settle(
             old.Select((s, i) => new DriftSpot(i, s.spot.Position)).ToList(),
-            zdos.Select((o, i) => new DriftObject(i, V(o.zdo.GetPosition()), o.whole)).ToList(), 6f);
+            zdos.Select((o, i) => new DriftObject(i, V(o.zdo.GetPosition()), o.whole)).ToList(), SpotIndex.DriftRadius);
         // When the settle reports lost original pieces, the kind stays blocked from
         // missing-restores until a later settle clears it. The pieces may simply be out of reach,
         // so restoring them would be a reset rather than a settle.
