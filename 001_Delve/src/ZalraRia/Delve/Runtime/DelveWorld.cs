@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZalraRia.Delve.Engine;
+using ZalraRia.Delve.Regrow;
 using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
@@ -167,7 +168,7 @@ public static class DelveWorld
 
         // One sector per started 64 units of radius, at least one; a radius of 100 searches 2
         // sectors around the spot's zone.
-        var sectors = Mathf.Max(1, Mathf.CeilToInt(radius / 64f));
+        var sectors = Mathf.Max(1, Mathf.CeilToInt(radius / RegrowRules.ZoneSize));
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(spot), new SimulationDistance(sectors, 0, true), nearby, null);
         // A copy is returned because the shared buffer is cleared on the next scan.
         return new List<ZDO>(nearby);

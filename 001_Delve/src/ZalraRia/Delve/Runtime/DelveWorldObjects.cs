@@ -395,7 +395,7 @@ public sealed class DelveWorldObjects : IDelveService
         var radius = active.Max(k => e.Settings.Get(DelveSettings.Kind(k).VisitRadius));
         // Reach counts zones on each side. For example, a radius of 100 gives ceil(100/64) = 2,
         // which scans a 5×5 block that ZoneNear then trims to the radius.
-        var reach = Mathf.CeilToInt(radius / 64f);
+        var reach = Mathf.CeilToInt(radius / RegrowRules.ZoneSize);
         foreach (var p in e.Players)
         {
             if (p.Position.y >= DungeonSites.InteriorHeight) // the error sky: no ground to stand on, so no visit
