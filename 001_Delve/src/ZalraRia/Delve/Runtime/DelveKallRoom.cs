@@ -135,7 +135,7 @@ namespace ZalraRia.Delve.Runtime
         Room EntranceOf(Vector3 p) => rooms.Values.FirstOrDefault(r => KallRoom.AtEntrance(V(p), V(r.Position)));
 
         static List<ZDO> InRoom(Room room) =>
-            DelveWorld.ObjectsNear(room.Spot, 40f).Where(z => KallRoom.Inside(V(z.GetPosition()), V(room.Spot))).ToList();
+            DelveWorld.ObjectsNear(room.Spot, KallRoom.InsideRadius).Where(z => KallRoom.Inside(V(z.GetPosition()), V(room.Spot))).ToList();
 
         // ----- players and notices -----
 
