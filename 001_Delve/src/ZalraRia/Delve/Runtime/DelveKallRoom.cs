@@ -269,7 +269,7 @@ namespace ZalraRia.Delve.Runtime
 
                         // A dry run counts as placed without creating anything. The boss is
                         // rotated 180 degrees from the room's yaw, e.g. yaw 270 gives 90.
-                        var placed = dry || DelveWorld.Create(boss, room.Spot, new Vector3(0f, (room.Yaw + 180f) % 360f, 0f)) != null;
+                        var placed = dry || DelveWorld.Create(boss, room.Spot, new Vector3(0f, (room.Yaw + KallRoom.BossYaw) % 360f, 0f)) != null;
 
                         // Stamp even when placement failed, so it is not retried every pass.
                         room.LastVisit = E.Now;
