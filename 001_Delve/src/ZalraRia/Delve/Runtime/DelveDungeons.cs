@@ -604,7 +604,7 @@ public sealed class DelveDungeons : IDelveService
         position = DelveWorld.ToVector(room.Value.Position) + rotation * DelveWorld.ToVector(KindCatalog.Citadel.BossOffset);
         // The boss faces the room's facing turned by a further 270 degrees about the vertical
         // axis.
-        euler = (rotation * Quaternion.Euler(0f, 270f, 0f)).eulerAngles;
+        euler = (rotation * Quaternion.Euler(0f, KindCatalog.Citadel.BossYaw, 0f)).eulerAngles;
         return true;
     }
 
