@@ -100,7 +100,7 @@ public sealed class DelveSpawners : IDelveService
             // Backdating the last-alive day by 3650 days makes any day-based wait long expired, so
             // only the other checks can keep the spawner.
             if (regenerateNow && lastAlive.HasDay)
-                lastAlive = Stamp.DayOnly(e.Now.Day - 3650d); // regenerate: waive the per-spawner timing
+                lastAlive = Stamp.DayOnly(e.Now.Day - ClockRules.MaxDays); // regenerate: waive the per-spawner timing
 
             GuardInput guard = e.Guard(pos, e.Settings.Get<float>(DelveSettings.CreatureRespawn.PlayerRadius),
                 0f, DelveWorld.HeldByPlayer(zdo), null);
