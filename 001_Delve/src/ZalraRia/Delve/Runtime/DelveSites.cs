@@ -15,6 +15,6 @@ namespace ZalraRia.Delve.Runtime
         /// <summary>
         /// A null site gives null instead of calling Crucible.
         /// </summary>
-        public static InstanceToken? Read(ZDO site) => site is null ? (InstanceToken?)null : CyribexInstanceIdentity.Read(site, "delve.instance");
+        public static InstanceToken? Read(ZDO site) => site is null ? null : CyribexInstanceIdentity.Read(site, "delve.instance");
     }
 }
