@@ -104,7 +104,7 @@ namespace ZalraRia.Delve.Runtime
                     return Done(DelveSurface.Begin(new Vector3(sx, sy, sz),
                         operation == "surface_nature" ? SurfaceScope.Nature : SurfaceScope.Resources,
                         peer != null ? peer.m_uid : ZNet.GetUID(), positional[3],
-                        peer == null ? (Action<string>)(line => Console.instance?.Print(line)) : null));
+                        peer == null ? line => Console.instance?.Print(line) : null));
                 }
             }
             return Unhandled;
