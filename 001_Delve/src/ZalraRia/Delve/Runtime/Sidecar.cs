@@ -57,7 +57,7 @@ namespace ZalraRia.Delve.Runtime
                         double? day = (double?)visit["day"];
                         string utc = (string)visit["utc"];
                         Stamp? stamp = day.HasValue && utc != null ? Stamp.At(day.Value, Utc(utc))
-                            : day.HasValue ? Stamp.DayOnly(day.Value) : utc != null ? Stamp.UtcOnly(Utc(utc)) : (Stamp?)null;
+                            : day.HasValue ? Stamp.DayOnly(day.Value) : utc != null ? Stamp.UtcOnly(Utc(utc)) : null;
                         if (stamp.HasValue) sidecar.Visits[((int)visit["x"], (int)visit["z"])] = stamp.Value;
                     }
                     catch (Exception e) when (e is InvalidOperationException || e is FormatException || e is ArgumentException || e is NullReferenceException) { notes.Add("a zone visit could not be read and was skipped"); }
