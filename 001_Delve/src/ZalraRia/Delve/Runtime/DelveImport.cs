@@ -33,14 +33,13 @@ namespace ZalraRia.Delve.Runtime
             this.log = log;
             foreach (ImportSource source in (ImportSource[])Enum.GetValues(typeof(ImportSource)))
             {
-                ImportSource captured = source;
-                SourceInfo info = Source(captured);
+                SourceInfo info = Source(source);
                 // The availability check runs on demand: a source is offered only while this
                 // object is alive, its file exists, and it has not been imported before.
                 registrations.Add(CyribexConversion.Register(new ConversionRegistration(
-                    $"delve.{captured.ToString().ToLowerInvariant()}", Plugin.Guid, info.Guid, info.Name,
-                    () => !disposed && File.Exists(SourcePath(captured)) && !Imported(captured),
-                    () => Preview(captured),
+                    $"delve.{source.ToString().ToLowerInvariant()}", Plugin.Guid, info.Guid, info.Name,
+                    () => !disposed && File.Exists(SourcePath(source)) && !Imported(source),
+                    () => Preview(source),
                     (document, resolutions, backup) => Apply(document as ImportPlan ?? throw new ArgumentException("Wrong Delve import preview."), backup))));
             }
         }
