@@ -94,7 +94,7 @@ public sealed class DelveSpawners : IDelveService
             // with that id exists any more.
             bool entityGone = live && !link!.m_target.IsNone() && ZDOMan.instance.GetZDO(link.m_target) is null;
 
-            (ClockKind clock, double respawnSeconds) = e.ClockOf(kind);
+            (ClockKind clock, double delay) = e.ClockOf(kind);
             bool regenerateNow = e.RegenerateNow(kind);
             Stamp lastAlive = SpawnerRules.LastAlive(zdo.GetLong(ZDOVars.s_aliveTime, 0L), e.DayLengthSeconds);
             // Backdating the last-alive day by 3650 days makes any day-based wait long expired, so
@@ -104,7 +104,7 @@ public sealed class DelveSpawners : IDelveService
 
             GuardInput guard = e.Guard(pos, e.Settings.Get<float>(DelveSettings.CreatureRespawn.PlayerRadius),
                 0f, DelveWorld.HeldByPlayer(zdo), null);
-            SpawnerReset decision = SpawnerRules.ServerReset(true, live, !entityGone, lastAlive, e.Now, clock, respawnSeconds, guard, out why);
+            SpawnerReset decision = SpawnerRules.ServerReset(true, live, !entityGone, lastAlive, e.Now, clock, delay, guard, out why);
             if (decision == SpawnerReset.Waiting)
                 c[1]++;
             if (decision == SpawnerReset.Blocked)
@@ -173,11 +173,11 @@ public sealed class DelveSpawners : IDelveService
         DelveKind kind = KindAt(spawner.transform.position);
         if (!e.Active(kind) || e.DryRun(kind))
             return;
-        (ClockKind clock, double seconds) = e.ClockOf(kind);
+        (ClockKind clock, double delay) = e.ClockOf(kind);
         if (SpawnerRules.PathFor(true, clock) != RespawnApproach.ArmLocal)
             return;
         if (SpawnerRules.Arm(spawner.m_respawnTimeMinuts, spawner.HasSpawned(),
-                SpawnerRules.ArmMinutes(seconds, e.DayLengthSeconds)) is { } minutes)
+                SpawnerRules.ArmMinutes(delay, e.DayLengthSeconds)) is { } minutes)
             spawner.m_respawnTimeMinuts = minutes;
     }
 
