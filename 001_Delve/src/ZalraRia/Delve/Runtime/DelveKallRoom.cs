@@ -183,8 +183,8 @@ namespace ZalraRia.Delve.Runtime
             // not been dealt with yet.
             if (!DelveNotices.On || InRoom(room).Any(z => phases.Contains(z.GetPrefab()))) return;
 
-            var (clock, unit) = E.ClockOf(Kind);
-            var left = DungeonRegrowRules.UnitsLeft(room.LastVisit, E.Now, clock, unit, inside);
+            var (clock, delay) = E.ClockOf(Kind);
+            var left = DungeonRegrowRules.UnitsLeft(room.LastVisit, E.Now, clock, delay, inside);
 
             var what = inside ? SiteNotice.Inside
                      : left > 0 ? SiteNotice.Entrance
@@ -215,7 +215,7 @@ namespace ZalraRia.Delve.Runtime
 
             var dry = E.DryRun(Kind);
             var regenerateNow = E.RegenerateNow(Kind);
-            var (clock, unit) = E.ClockOf(Kind);
+            var (clock, delay) = E.ClockOf(Kind);
 
             int found = 0, dormant = 0, shelved = 0, regrown = 0;
             var guards = new Dictionary<GuardResult, int>();
@@ -230,7 +230,7 @@ namespace ZalraRia.Delve.Runtime
 
                 var objects = InRoom(room);
                 var untouched = objects.Any(z => phases.Contains(z.GetPrefab()));
-                var outcome = KallRoom.Decide(room.LastVisit, E.Now, clock, unit, regenerateNow, untouched, Occupied(room, objects));
+                var outcome = KallRoom.Decide(room.LastVisit, E.Now, clock, delay, regenerateNow, untouched, Occupied(room, objects));
 
                 // The player-base guard applies only to a room that would otherwise get a boss
                 // placed; in that case it is counted and skipped before any stamp changes.
@@ -255,8 +255,8 @@ namespace ZalraRia.Delve.Runtime
                         // period, e.g. 72 UTC hours, or day 100 minus 3 days giving day 97, so the
                         // room counts as due on the next pass.
                         room.LastVisit = clock == ClockKind.RealHours
-                            ? Stamp.UtcOnly(E.Now.Utc.AddHours(-unit))
-                            : Stamp.DayOnly(E.Now.Day - unit);
+                            ? Stamp.UtcOnly(E.Now.Utc.AddHours(-delay))
+                            : Stamp.DayOnly(E.Now.Day - delay);
                         room.VisitDirty = true;
                         break;
                     case DungeonOutcome.Regenerate:
