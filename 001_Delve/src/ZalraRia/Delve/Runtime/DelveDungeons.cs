@@ -578,14 +578,14 @@ public sealed class DelveDungeons : IDelveService
         private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Resources);
         private static void Postfix(ZDO __instance)
         {
-            var o = current;
+            var service = current;
             // Only the server records pieces; clients also deserialize ZDOs and must not add
             // spots.
-            if (o?.engine == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
+            if (service?.engine == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
             try
             {
-                foreach (var kind in o.kinds)
-                    if (kind.Tracks(__instance.GetPrefab()) && o.engine.Active(kind.Kind))
+                foreach (var kind in service.kinds)
+                    if (kind.Tracks(__instance.GetPrefab()) && service.engine.Active(kind.Kind))
                         kind.Remember(__instance);
             }
             catch (Exception ex) { Plugin.Log?.Warning("Delve dungeon update: " + ex.GetType().Name + ": " + ex.Message); }
