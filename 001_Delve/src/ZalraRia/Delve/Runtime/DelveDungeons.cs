@@ -356,7 +356,7 @@ public sealed class DelveDungeons : IDelveService
                 var bossAt = default(RecordSpot);
                 // For non-boss kinds this is always true; for the boss kind it is false when the
                 // boss room cannot be found.
-                bool citadel = !BossKind || BossSpot(site, out bossAt);
+                bool bossPlaceKnown = !BossKind || BossSpot(site, out bossAt);
                 var missing = site.Spots.Where(kv => !standing.TryGetValue(kv.Key, out var z) || !IsWhole(z)).ToList();
                 // The occupancy helper is built lazily, so a sweep with no permitted site never
                 // projects players.
@@ -364,7 +364,7 @@ public sealed class DelveDungeons : IDelveService
                 bool occupied = Occupied(site, standing, occupancy.Contains(
                     site, E.Players, geometryRevision, owner.Radii(info).Item2));
                 var outcome = DungeonRegrowRules.Decide(site.LastVisit, E.Now, clock, delay, bypass,
-                    BossKind, citadelOccupied.Contains(site), citadel, missing.Count, occupied);
+                    BossKind, citadelOccupied.Contains(site), bossPlaceKnown, missing.Count, occupied);
                 if (outcome == DungeonOutcome.Regenerate
                     && E.Settings.Get(DelveSettings.General.PlayerBaseGuard)
                     && DelveBases.Near(site.Entrance).Any(b => b.Contains(V(site.Entrance))))
