@@ -424,7 +424,7 @@ namespace ZalraRia.Delve.Runtime
             // A read-only sidecar is never written back. Dirty state stays set, so no write is
             // attempted and nothing is lost.
             if (sidecarPath == null || !sidecarDirty || Sidecar.ReadOnly) return;
-            long save = DelveCheckTiming.Start(CheckTiming);
+            long saveStarted = DelveCheckTiming.Start(CheckTiming);
             try
             {
                 // Writing to a temp file first means a failed write leaves the previous sidecar
@@ -475,7 +475,7 @@ namespace ZalraRia.Delve.Runtime
             }
             finally
             {
-                CheckTiming?.Stage("sidecar_save", save);
+                CheckTiming?.Stage("sidecar_save", saveStarted);
             }
         }
 
