@@ -489,7 +489,7 @@ public sealed class DelveWorldObjects : IDelveService
         var tally = due.ToDictionary(k => k, _ => (tracked: 0, waiting: 0, deferred: 0, restored: 0, guarded: new Dictionary<GuardResult, int>()));
         // The decision is made in two passes. Only outcomes that need the real guard pay for the
         // query, and Whole and Waiting never depend on it.
-        var unvisitedGuard = new GuardInput(new Vec3(0, 0, 0), 0); // a placeholder; any outcome past the first two is decided again with the real guard
+        var placeholderGuard = new GuardInput(new Vec3(0, 0, 0), 0); // a placeholder; any outcome past the first two is decided again with the real guard
 
         foreach (var (key, spot) in spots.ToList())
         {
@@ -503,7 +503,7 @@ public sealed class DelveWorldObjects : IDelveService
             var regenerateNow = e.RegenerateNow(info.Kind);
             var at = DelveWorld.ToVector(spot.Position);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, regenerateNow, unvisitedGuard);
+            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, regenerateNow, placeholderGuard);
 
             // The tally entry is a value tuple, so each branch writes its copy back. The guarded
             // dictionary inside it is shared by reference.
