@@ -86,9 +86,9 @@ namespace ZalraRia.Delve.Runtime
                 case "nature":
                     if (!TryXz(positional, out float naturalX, out float naturalZ)) return Unhandled;
                     return Done(engine.WorldSites()
-                        .Select(s => Line("site", s.Item2.ToString(), s.Item1, s.Item3,
-                            Bit(s.Item5.Item5), Bit(s.Item5.Item3), s.Item5.Item2.HasValue ? R(s.Item5.Item2.Value) : "",
-                            s.Item5.Item1.ToString(), R(Math.Sqrt(Math.Pow(s.Item4.X - (double)naturalX, 2) + Math.Pow(s.Item4.Z - (double)naturalZ, 2))), Bit(s.Item5.Item4))).Skip(from));
+                        .Select(s => Line("site", s.Kind.ToString(), s.Id, s.Prefab,
+                            Bit(s.Timing.RegenerateNow), Bit(s.Timing.Due), s.Timing.DueIn.HasValue ? R(s.Timing.DueIn.Value) : "",
+                            s.Timing.Clock.ToString(), R(Math.Sqrt(Math.Pow(s.Position.X - (double)naturalX, 2) + Math.Pow(s.Position.Z - (double)naturalZ, 2))), Bit(s.Timing.DryRun))).Skip(from));
                 case "nearest":
                     // A remote caller must supply the platform option, because Nearest compares it
                     // with the peer's socket host name.
@@ -104,7 +104,7 @@ namespace ZalraRia.Delve.Runtime
                     return Done(DelveSurface.Begin(new Vector3(sx, sy, sz),
                         operation == "surface_nature" ? SurfaceScope.Nature : SurfaceScope.Resources,
                         peer != null ? peer.m_uid : ZNet.GetUID(), positional[3],
-                        peer == null ? (Action<string>)(line => Console.instance?.Print(line)) : null));
+                        peer == null ? line => Console.instance?.Print(line) : null));
                 }
             }
             return Unhandled;
@@ -116,12 +116,12 @@ namespace ZalraRia.Delve.Runtime
             foreach (DelveKind kind in Enum.GetValues(typeof(DelveKind)))
             {
                 KindReport report = engine.Status.Get(kind);
-                ValueTuple<ClockKind, double> clock = engine.ClockOf(kind);
+                (ClockKind Clock, double Delay) clock = engine.ClockOf(kind);
                 // When a kind has no report, its counters read 0, its note is empty and the second
                 // bit is 0.
                 yield return Line("kind", kind.ToString(), Bit(settings.Get<bool>(DelveSettings.Kind(kind).DryRun)), Bit(report != null),
                     I(report?.Tracked ?? 0), I(report?.Waiting ?? 0), I(report?.Deferred ?? 0), I(report?.Acted ?? 0),
-                    I(report == null ? 0 : report.Blocked.Values.Sum()), R(clock.Item2), clock.Item1.ToString(), Bit(engine.DryRun(kind)), Bit(engine.Active(kind)), report?.Note ?? "");
+                    I(report == null ? 0 : report.Blocked.Values.Sum()), R(clock.Delay), clock.Clock.ToString(), Bit(engine.DryRun(kind)), Bit(engine.Active(kind)), report?.Note ?? "");
             }
         }
 

@@ -20,7 +20,7 @@ public sealed class DelveDungeons : IDelveService
 
     private sealed class Site
     {
-        public readonly Dictionary<(int Width, int Height, int Depth), RecordSpot> Spots = new Dictionary<(int, int, int), RecordSpot>();
+        public readonly Dictionary<(int X, int Y, int Z), RecordSpot> Spots = new Dictionary<(int, int, int), RecordSpot>();
         public string Id => Generator.ToString();
         public ZDOID Generator, Door = ZDOID.None;
         public Vector3 Position, Entrance;
@@ -40,7 +40,7 @@ public sealed class DelveDungeons : IDelveService
         private readonly HashSet<int> intact = new HashSet<int>();
         private readonly Dictionary<ZDOID, Site> sitesById = new Dictionary<ZDOID, Site>();
         private readonly List<Vector3> otherDungeons = new List<Vector3>();
-        private readonly Dictionary<(int Width, int Height, int Depth), RecordSpot> unassigned = new Dictionary<(int, int, int), RecordSpot>();
+        private readonly Dictionary<(int X, int Y, int Z), RecordSpot> unassigned = new Dictionary<(int, int, int), RecordSpot>();
         private readonly WelcomeMemory welcomed = new WelcomeMemory();
         private long geometryRevision;
         private bool ready;
@@ -179,7 +179,7 @@ public sealed class DelveDungeons : IDelveService
         {
             // Dungeon interiors lie at or above a height of 3000; anything lower cannot be inside,
             // and EntranceAt uses the same line from the other side.
-            if (p.y < 3000f) return null;
+            if (p.y < DungeonSites.InteriorHeight) return null;
             var sites = sitesById.Values.ToList();
             var index = DungeonSites.InsideOf(V(p), sites.Select(s => V(s.Position)).ToList(), otherDungeons.Select(V).ToList(),
                 owner.Radii(info).Item2);
@@ -191,7 +191,7 @@ public sealed class DelveDungeons : IDelveService
         // Above ground, within the known radius of a front door.
         private Site EntranceAt(Vector3 p)
         {
-            if (p.y >= 3000f) return null;
+            if (p.y >= DungeonSites.InteriorHeight) return null;
             var sites = sitesById.Values.ToList();
             int? found = DungeonSites.EntranceOf(V(p), sites.Select(s => V(s.Entrance)).ToList(), owner.Radii(info).Item1);
             return found.HasValue ? sites[found.Value] : null;
@@ -248,7 +248,7 @@ public sealed class DelveDungeons : IDelveService
                     // Standing outside a front door is not leaving the dungeon; only
                     // walking away from that door is.
                     var near = welcomed.SiteOf(player.Uid);
-                    if (near != null && (player.Position.y >= 3000f
+                    if (near != null && (player.Position.y >= DungeonSites.InteriorHeight
                         || !sitesById.Values.Any(s => s.Id == near && Flat(player.Position, s.Entrance) < entranceRadius * 2f)))
                         welcomed.Leave(player.Uid);
                     continue;
@@ -267,7 +267,7 @@ public sealed class DelveDungeons : IDelveService
             // boss kind.
             if (!DelveNotices.On || (!BossKind && site.Spots.Count == 0)) return;
             var near = DelveWorld.ObjectsNear(site.Position, 256f);
-            var whole = new HashSet<(int Width, int Height, int Depth)>(near.Where(IsWhole).Select(z => SpotIndex.Key(V(z.GetPosition()))));
+            var whole = new HashSet<(int X, int Y, int Z)>(near.Where(IsWhole).Select(z => SpotIndex.Key(V(z.GetPosition()))));
             int missing = site.Spots.Keys.Count(k => !whole.Contains(k));
             // A welcome says something: at least one thing here will be restocked.
             if (BossKind ? near.Any(z => z.GetPrefab() == boss && SiteAt(z.GetPosition()) == site) : missing == 0) return;
@@ -345,18 +345,18 @@ public sealed class DelveDungeons : IDelveService
             // this separately from player occupancy.
             var citadelOccupied = new HashSet<Site>(bosses.Select(b => SiteAt(b.GetPosition())).Where(s => s != null));
 
-            int regenerated = 0, timedOut = 0, budgetStopped = 0, rebuilt = 0;
+            int tracked = 0, bossAlive = 0, budgetStopped = 0, rebuilt = 0;
             var guards = new Dictionary<GuardResult, int>();
             SweepOccupancy<Site, DelvePlayer> occupancy = null;
             string problem = null;
             foreach (var site in sitesById.Values.ToList())
             {
                 if (!ModeAllows(site)) continue;
-                regenerated++;
+                tracked++;
                 var bossAt = default(RecordSpot);
                 // For non-boss kinds this is always true; for the boss kind it is false when the
                 // boss room cannot be found.
-                bool citadel = !BossKind || BossSpot(site, out bossAt);
+                bool bossPlaceKnown = !BossKind || BossSpot(site, out bossAt);
                 var missing = site.Spots.Where(kv => !standing.TryGetValue(kv.Key, out var z) || !IsWhole(z)).ToList();
                 // The occupancy helper is built lazily, so a sweep with no permitted site never
                 // projects players.
@@ -364,7 +364,7 @@ public sealed class DelveDungeons : IDelveService
                 bool occupied = Occupied(site, standing, occupancy.Contains(
                     site, E.Players, geometryRevision, owner.Radii(info).Item2));
                 var outcome = DungeonRegrowRules.Decide(site.LastVisit, E.Now, clock, delay, bypass,
-                    BossKind, citadelOccupied.Contains(site), citadel, missing.Count, occupied);
+                    BossKind, citadelOccupied.Contains(site), bossPlaceKnown, missing.Count, occupied);
                 if (outcome == DungeonOutcome.Regenerate
                     && E.Settings.Get(DelveSettings.General.PlayerBaseGuard)
                     && DelveBases.Near(site.Entrance).Any(b => b.Contains(V(site.Entrance))))
@@ -379,7 +379,7 @@ public sealed class DelveDungeons : IDelveService
                         site.VisitDirty = true;
                         continue;
                     case DungeonOutcome.BossAlive:
-                        timedOut++;
+                        bossAlive++;
                         continue;
                     case DungeonOutcome.NoBossPlace:
                         problem = "a citadel's boss room was not found";
@@ -460,7 +460,7 @@ public sealed class DelveDungeons : IDelveService
                     guards[GuardResult.Built] = guards.TryGetValue(GuardResult.Built, out int current) ? current + blockedByBuild : blockedByBuild;
             }
             E.Swept(Kind, budgetStopped);
-            E.Report(Kind, new KindReport(regenerated, timedOut, budgetStopped, rebuilt, guards, true, dry, problem));
+            E.Report(Kind, new KindReport(tracked, bossAlive, budgetStopped, rebuilt, guards, true, dry, problem));
         }
 
         // A dungeon generator does not record its entrance; the nearest door is taken as it.
@@ -578,14 +578,14 @@ public sealed class DelveDungeons : IDelveService
         private static bool Prepare() => !DelveModules.StepAside.SteppedAside(DelveModule.Resources);
         private static void Postfix(ZDO __instance)
         {
-            var o = current;
+            var service = current;
             // Only the server records pieces; clients also deserialize ZDOs and must not add
             // spots.
-            if (o?.engine == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
+            if (service?.engine == null || ZNet.instance == null || !ZNet.instance.IsServer()) return;
             try
             {
-                foreach (var kind in o.kinds)
-                    if (kind.Tracks(__instance.GetPrefab()) && o.engine.Active(kind.Kind))
+                foreach (var kind in service.kinds)
+                    if (kind.Tracks(__instance.GetPrefab()) && service.engine.Active(kind.Kind))
                         kind.Remember(__instance);
             }
             catch (Exception ex) { Plugin.Log?.Warning("Delve dungeon update: " + ex.GetType().Name + ": " + ex.Message); }
@@ -604,15 +604,15 @@ public sealed class DelveDungeons : IDelveService
         position = DelveWorld.ToVector(room.Value.Position) + rotation * DelveWorld.ToVector(KindCatalog.Citadel.BossOffset);
         // The boss faces the room's facing turned by a further 270 degrees about the vertical
         // axis.
-        euler = (rotation * Quaternion.Euler(0f, 270f, 0f)).eulerAngles;
+        euler = (rotation * Quaternion.Euler(0f, KindCatalog.Citadel.BossYaw, 0f)).eulerAngles;
         return true;
     }
 
-    private DungeonKind ce(DelveKind k) { return new DungeonKind(this, KindCatalog.Of(k)); }
+    private DungeonKind NewKind(DelveKind k) { return new DungeonKind(this, KindCatalog.Of(k)); }
 
     public DelveDungeons()
     {
-        kinds = new[] { DelveKind.MudPiles, DelveKind.FrostCaveCrystals, DelveKind.BlackCores, DelveKind.Morkhalla, DelveKind.Hole, DelveKind.Queen }.Select(ce).ToList();
+        kinds = new[] { DelveKind.MudPiles, DelveKind.FrostCaveCrystals, DelveKind.BlackCores, DelveKind.Morkhalla, DelveKind.Hole, DelveKind.Queen }.Select(NewKind).ToList();
         Kinds = kinds.Select(k => k.Kind).ToArray();
     }
 }

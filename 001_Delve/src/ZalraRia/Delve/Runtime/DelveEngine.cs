@@ -424,7 +424,7 @@ namespace ZalraRia.Delve.Runtime
             // A read-only sidecar is never written back. Dirty state stays set, so no write is
             // attempted and nothing is lost.
             if (sidecarPath == null || !sidecarDirty || Sidecar.ReadOnly) return;
-            long save = DelveCheckTiming.Start(CheckTiming);
+            long saveStarted = DelveCheckTiming.Start(CheckTiming);
             try
             {
                 // Writing to a temp file first means a failed write leaves the previous sidecar
@@ -475,7 +475,7 @@ namespace ZalraRia.Delve.Runtime
             }
             finally
             {
-                CheckTiming?.Stage("sidecar_save", save);
+                CheckTiming?.Stage("sidecar_save", saveStarted);
             }
         }
 
@@ -514,7 +514,7 @@ namespace ZalraRia.Delve.Runtime
                 && CurrentWorld() == world
                 && DelveModules.ProductActive(out _);
 
-        public IReadOnlyList<(string Id, DelveKind Kind, string Option, Vec3 Position, (ClockKind Clock, double? DueIn, bool DryRun, bool Quarantined, bool Ready) Timing)> WorldSites()
+        public IReadOnlyList<(string Id, DelveKind Kind, string Prefab, Vec3 Position, (ClockKind Clock, double? DueIn, bool Due, bool DryRun, bool RegenerateNow) Timing)> WorldSites()
         {
             if (!CanReadSites())
                 return Array.Empty<(string, DelveKind, string, Vec3, (ClockKind, double?, bool, bool, bool))>();

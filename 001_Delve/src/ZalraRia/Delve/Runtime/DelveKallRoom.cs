@@ -135,7 +135,7 @@ namespace ZalraRia.Delve.Runtime
         Room EntranceOf(Vector3 p) => rooms.Values.FirstOrDefault(r => KallRoom.AtEntrance(V(p), V(r.Position)));
 
         static List<ZDO> InRoom(Room room) =>
-            DelveWorld.ObjectsNear(room.Spot, 40f).Where(z => KallRoom.Inside(V(z.GetPosition()), V(room.Spot))).ToList();
+            DelveWorld.ObjectsNear(room.Spot, KallRoom.InsideRadius).Where(z => KallRoom.Inside(V(z.GetPosition()), V(room.Spot))).ToList();
 
         // ----- players and notices -----
 
@@ -163,13 +163,13 @@ namespace ZalraRia.Delve.Runtime
                     }
                 }
 
-                var direction = room ?? EntranceOf(p.Position);
-                if (direction == null) { welcomed.Leave(p.Uid); continue; }
+                var nearRoom = room ?? EntranceOf(p.Position);
+                if (nearRoom == null) { welcomed.Leave(p.Uid); continue; }
 
                 // Entrance and inside use levels 1 and 2, so a player who walks on from the
                 // entrance into the room is told again with the inside notice.
-                if (welcomed.Enter(p.Uid, direction.Id, room != null ? 2 : 1))
-                    Welcome(p, direction, inside: room != null);
+                if (welcomed.Enter(p.Uid, nearRoom.Id, room != null ? 2 : 1))
+                    Welcome(p, nearRoom, inside: room != null);
             }
 
             // Players who left the world are forgotten, so they are told again when they come
@@ -183,8 +183,8 @@ namespace ZalraRia.Delve.Runtime
             // not been dealt with yet.
             if (!DelveNotices.On || InRoom(room).Any(z => phases.Contains(z.GetPrefab()))) return;
 
-            var (clock, unit) = E.ClockOf(Kind);
-            var left = DungeonRegrowRules.UnitsLeft(room.LastVisit, E.Now, clock, unit, inside);
+            var (clock, delay) = E.ClockOf(Kind);
+            var left = DungeonRegrowRules.UnitsLeft(room.LastVisit, E.Now, clock, delay, inside);
 
             var what = inside ? SiteNotice.Inside
                      : left > 0 ? SiteNotice.Entrance
@@ -215,7 +215,7 @@ namespace ZalraRia.Delve.Runtime
 
             var dry = E.DryRun(Kind);
             var regenerateNow = E.RegenerateNow(Kind);
-            var (clock, unit) = E.ClockOf(Kind);
+            var (clock, delay) = E.ClockOf(Kind);
 
             int found = 0, dormant = 0, shelved = 0, regrown = 0;
             var guards = new Dictionary<GuardResult, int>();
@@ -230,7 +230,7 @@ namespace ZalraRia.Delve.Runtime
 
                 var objects = InRoom(room);
                 var untouched = objects.Any(z => phases.Contains(z.GetPrefab()));
-                var outcome = KallRoom.Decide(room.LastVisit, E.Now, clock, unit, regenerateNow, untouched, Occupied(room, objects));
+                var outcome = KallRoom.Decide(room.LastVisit, E.Now, clock, delay, regenerateNow, untouched, Occupied(room, objects));
 
                 // The player-base guard applies only to a room that would otherwise get a boss
                 // placed; in that case it is counted and skipped before any stamp changes.
@@ -255,8 +255,8 @@ namespace ZalraRia.Delve.Runtime
                         // period, e.g. 72 UTC hours, or day 100 minus 3 days giving day 97, so the
                         // room counts as due on the next pass.
                         room.LastVisit = clock == ClockKind.RealHours
-                            ? Stamp.UtcOnly(E.Now.Utc.AddHours(-unit))
-                            : Stamp.DayOnly(E.Now.Day - unit);
+                            ? Stamp.UtcOnly(E.Now.Utc.AddHours(-delay))
+                            : Stamp.DayOnly(E.Now.Day - delay);
                         room.VisitDirty = true;
                         break;
                     case DungeonOutcome.Regenerate:
@@ -269,7 +269,7 @@ namespace ZalraRia.Delve.Runtime
 
                         // A dry run counts as placed without creating anything. The boss is
                         // rotated 180 degrees from the room's yaw, e.g. yaw 270 gives 90.
-                        var placed = dry || DelveWorld.Create(boss, room.Spot, new Vector3(0f, (room.Yaw + 180f) % 360f, 0f)) != null;
+                        var placed = dry || DelveWorld.Create(boss, room.Spot, new Vector3(0f, (room.Yaw + KallRoom.BossYaw) % 360f, 0f)) != null;
 
                         // Stamp even when placement failed, so it is not retried every pass.
                         room.LastVisit = E.Now;

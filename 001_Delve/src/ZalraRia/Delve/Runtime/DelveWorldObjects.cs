@@ -76,16 +76,16 @@ public sealed class DelveWorldObjects : IDelveService
                 continue;
             if (!Finite(spot.Position.X) || !Finite(spot.Position.Y) || !Finite(spot.Position.Z))
                 continue; // a bad sidecar line — skip, never write NaN or infinity into a save
-            var (clock, last) = e.ClockOf(info.Kind);
-            var bandOn = e.RegenerateNow(info.Kind);
+            var (clock, delay) = e.ClockOf(info.Kind);
+            var regenerateNow = e.RegenerateNow(info.Kind);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var schedule = ClockRules.Inspect(clock, last, visit, now, bandOn);
+            var schedule = ClockRules.Inspect(clock, delay, visit, now, regenerateNow);
             // The id is built from the kind and the quantized key, formatted invariantly, so it
             // stays stable across cultures for as long as the spot does not move.
             var id = FormattableString.Invariant($"{info.Kind}:{key.Item1}_{key.Item2}_{key.Item3}");
             var prefabName = ZNetScene.instance.GetPrefab(spot.Prefab)?.name ?? spot.Prefab.ToString(CultureInfo.InvariantCulture);
             yield return (id, info.Kind, prefabName, spot.Position,
-                (clock, schedule.Item1, schedule.Item2, e.DryRun(info.Kind), bandOn));
+                (clock, schedule.Item1, schedule.Item2, e.DryRun(info.Kind), regenerateNow));
         }
     }
 
@@ -131,7 +131,7 @@ public sealed class DelveWorldObjects : IDelveService
             if (!kindOf.ContainsKey(spot.Prefab))
                 continue;
             // A row that matches a spot already remembered is a duplicate; only the first is kept.
-            if (KeyAt(DelveWorld.ToVector(spot.Position), spot.Prefab) is { } nearKeep)
+            if (KeyAt(DelveWorld.ToVector(spot.Position), spot.Prefab) is not null)
                 continue;
             spots[SpotIndex.Key(spot.Position)] = spot;
         }
@@ -170,10 +170,10 @@ public sealed class DelveWorldObjects : IDelveService
             return;
         try
         {
-            var gw = ZNet.World;
+            var world = ZNet.World;
             // Steam-sourced worlds are looked up in the local save root instead.
-            var folder = gw.m_fileSource == FileHelpers.FileSource.Steam ? FileHelpers.FileSource.Local : gw.m_fileSource;
-            var path = Path.Combine(SaveSystem.GetWorldsSaveRootPath(folder), gw.m_name + ".restockregen.txt");
+            var folder = world.m_fileSource == FileHelpers.FileSource.Steam ? FileHelpers.FileSource.Local : world.m_fileSource;
+            var path = Path.Combine(SaveSystem.GetWorldsSaveRootPath(folder), world.m_name + ".restockregen.txt");
             if (!File.Exists(path))
                 return;
             var file = RecordFile.Parse(File.ReadAllText(path));
@@ -221,7 +221,7 @@ public sealed class DelveWorldObjects : IDelveService
         if (kindOf.TryGetValue(wholePrefab, out var info) && info.Drifts)
         {
             foreach (var (key, spot) in spots)
-                if (spot.Prefab == wholePrefab && Vec3.Flat(spot.Position, V(p)) < 6f)
+                if (spot.Prefab == wholePrefab && Vec3.Flat(spot.Position, V(p)) < SpotIndex.DriftRadius)
                     return key;
             return null;
         }
@@ -311,7 +311,7 @@ public sealed class DelveWorldObjects : IDelveService
 
         var moves = DriftRules.Settle(
             old.Select((s, i) => new DriftSpot(i, s.spot.Position)).ToList(),
-            zdos.Select((o, i) => new DriftObject(i, V(o.zdo.GetPosition()), o.whole)).ToList(), 6f);
+            zdos.Select((o, i) => new DriftObject(i, V(o.zdo.GetPosition()), o.whole)).ToList(), SpotIndex.DriftRadius);
         // When the settle reports lost original pieces, the kind stays blocked from
         // missing-restores until a later settle clears it. The pieces may simply be out of reach,
         // so restoring them would be a reset rather than a settle.
@@ -395,10 +395,10 @@ public sealed class DelveWorldObjects : IDelveService
         var radius = active.Max(k => e.Settings.Get(DelveSettings.Kind(k).VisitRadius));
         // Reach counts zones on each side. For example, a radius of 100 gives ceil(100/64) = 2,
         // which scans a 5×5 block that ZoneNear then trims to the radius.
-        var reach = Mathf.CeilToInt(radius / 64f);
+        var reach = Mathf.CeilToInt(radius / RegrowRules.ZoneSize);
         foreach (var p in e.Players)
         {
-            if (p.Position.y >= 3000f) // the error sky: no ground to stand on, so no visit
+            if (p.Position.y >= DungeonSites.InteriorHeight) // the error sky: no ground to stand on, so no visit
                 continue;
             var centre = Zone(p.Position);
             for (var dx = -reach; dx <= reach; dx++)
@@ -436,7 +436,7 @@ public sealed class DelveWorldObjects : IDelveService
             alive.Add(p.Uid);
             // A player at the error height gets biome None, so any banding they held is closed
             // rather than re-entered.
-            var biome = p.Position.y < 3000f ? WorldGenerator.instance.GetBiome(p.Position) : Heightmap.Biome.None;
+            var biome = p.Position.y < DungeonSites.InteriorHeight ? WorldGenerator.instance.GetBiome(p.Position) : Heightmap.Biome.None;
             foreach (var kind in active)
             {
                 var info = KindCatalog.Of(kind);
@@ -445,9 +445,9 @@ public sealed class DelveWorldObjects : IDelveService
                 var fresh = cooldown.Enter(p.Uid, info.Biome, biome == wanted, now, cooldownMinutes);
                 if (!fresh)
                     continue;
-                var (clock, last) = e.ClockOf(kind);
+                var (clock, delay) = e.ClockOf(kind);
                 DelveNotices.Tell(p, DelveText.ServerFormat(NoticeText.Biome(kind),
-                    DelveNotices.Duration(clock, ClockRules.WholeUnitsLeft(ClockRules.Clamp(clock, last, 30)))),
+                    DelveNotices.Duration(clock, ClockRules.WholeUnitsLeft(ClockRules.Clamp(clock, delay, 30)))),
                     ServerNoticePlacement.Center);
             }
         }
@@ -486,36 +486,36 @@ public sealed class DelveWorldObjects : IDelveService
                 liveOccupant[key] = zdo;
         }
 
-        var tally = due.ToDictionary(k => k, _ => (think: 0, refuse: 0, disabled: 0, restore: 0, guarded: new Dictionary<GuardResult, int>()));
+        var tally = due.ToDictionary(k => k, _ => (tracked: 0, waiting: 0, deferred: 0, restored: 0, guarded: new Dictionary<GuardResult, int>()));
         // The decision is made in two passes. Only outcomes that need the real guard pay for the
         // query, and Whole and Waiting never depend on it.
-        var unvisitedGuard = new GuardInput(new Vec3(0, 0, 0), 0); // a placeholder; any outcome past the first two is decided again with the real guard
+        var placeholderGuard = new GuardInput(new Vec3(0, 0, 0), 0); // a placeholder; any outcome past the first two is decided again with the real guard
 
         foreach (var (key, spot) in spots.ToList())
         {
             if (!kindOf.TryGetValue(spot.Prefab, out var info) || !tally.ContainsKey(info.Kind))
                 continue;
             var t = tally[info.Kind];
-            t.think++;
+            t.tracked++;
             var found = liveOccupant.TryGetValue(key, out var zdo);
             var state = !found ? SpotState.Missing : IsWhole(zdo!) ? SpotState.Whole : SpotState.Damaged;
-            var (clock, last) = e.ClockOf(info.Kind);
-            var bandOn = e.RegenerateNow(info.Kind);
+            var (clock, delay) = e.ClockOf(info.Kind);
+            var regenerateNow = e.RegenerateNow(info.Kind);
             var at = DelveWorld.ToVector(spot.Position);
             Stamp? visit = e.Sidecar.Visits.TryGetValue(RegrowRules.Zone(spot.Position), out var v) ? v : null;
-            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, last, bandOn, unvisitedGuard);
+            var decided = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, regenerateNow, placeholderGuard);
 
             // The tally entry is a value tuple, so each branch writes its copy back. The guarded
             // dictionary inside it is shared by reference.
             if (decided == SpotOutcome.Whole) { tally[info.Kind] = t; continue; }
-            if (decided == SpotOutcome.Waiting) { t.refuse++; tally[info.Kind] = t; continue; }
+            if (decided == SpotOutcome.Waiting) { t.waiting++; tally[info.Kind] = t; continue; }
 
             var guard = e.Guard(at, e.Settings.Get(DelveSettings.Kind(info.Kind).VisitRadius),
                 e.Settings.Get(DelveSettings.Kind(info.Kind).BuildClearance), DelveWorld.HeldByPlayer(zdo));
             // This second pass uses the real guard. Only Near and Built carry over
             // from it, and an in-base result is recognised by the base areas containing the
             // centre.
-            var after = RegrowRules.DecideAt(state, visit, e.Now, clock, last, bandOn, guard);
+            var after = RegrowRules.DecideAt(state, visit, e.Now, clock, delay, regenerateNow, guard);
             GuardResult? result = after switch
             {
                 SpotOutcome.Near => GuardResult.PlayerNear,
@@ -529,20 +529,20 @@ public sealed class DelveWorldObjects : IDelveService
             // can be replaced even while its kind is blocked.
             if (info.Drifts && state == SpotState.Missing && blockedDrift.Contains(spot.Prefab))
             {
-                t.refuse++;
+                t.waiting++;
                 tally[info.Kind] = t;
                 continue;
             }
-            // Once the shared budget runs out, the remaining due spots are counted as disabled and
+            // Once the shared budget runs out, the remaining due spots are counted as deferred and
             // are left for a later sweep.
             if (e.Budget <= 0)
             {
-                t.disabled++;
+                t.deferred++;
                 tally[info.Kind] = t;
                 continue;
             }
             e.Budget--;
-            t.restore++;
+            t.restored++;
             tally[info.Kind] = t;
             var dry = e.DryRun(info.Kind);
             if (!dry)
@@ -554,16 +554,16 @@ public sealed class DelveWorldObjects : IDelveService
             }
             e.Record(info.Kind, $"restored {ZNetScene.instance.GetPrefab(spot.Prefab)?.name ?? "?"} at ({at.x:0}, {at.z:0})"
                 + (found ? " (replacing a damaged one)" : " (was gone)")
-                + (bandOn ? " (regenerate now)" : ""), dry);
+                + (regenerateNow ? " (regenerate now)" : ""), dry);
         }
 
         foreach (var kind in due)
         {
             var t = tally[kind];
-            // Swept receives the disabled count, which is the number of restores held back by the
+            // Swept receives the deferred count, which is the number of restores held back by the
             // budget in this sweep.
-            e.Swept(kind, t.disabled);
-            e.Report(kind, new KindReport(t.think, t.refuse, t.disabled, t.restore, t.guarded, true, e.DryRun(kind), null));
+            e.Swept(kind, t.deferred);
+            e.Report(kind, new KindReport(t.tracked, t.waiting, t.deferred, t.restored, t.guarded, true, e.DryRun(kind), null));
         }
     }
 

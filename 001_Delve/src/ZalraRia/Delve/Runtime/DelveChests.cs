@@ -101,7 +101,7 @@ public sealed class DelveChests : IDelveService
     {
         // Deferred history is flushed before the maps are cleared, so records for chests no longer
         // held are written rather than lost.
-        FlushCommittedFirstOb();
+        FlushPendingHistory();
         if (ReferenceEquals(current, this))
         {
             current = null;
@@ -119,10 +119,10 @@ public sealed class DelveChests : IDelveService
 
     private ChestOptions Options(DelveEngine e)
     {
-        (ClockKind clock, double clockDayHours) = e.ClockOf(DelveKind.Chests);
+        (ClockKind clock, double delay) = e.ClockOf(DelveKind.Chests);
         return new ChestOptions(
             clock,
-            clockDayHours,
+            delay,
             e.Settings.Get<bool>(DelveSettings.Chests.ResetOpened),
             e.Settings.Get<bool>(DelveSettings.Chests.RestockLoaded));
     }
@@ -152,7 +152,7 @@ public sealed class DelveChests : IDelveService
     {
         // Pending history is written before sweeping; a chest still held by a player is retried
         // later.
-        FlushCommittedFirstOb();
+        FlushPendingHistory();
         // Exclusions are reread on every check, so a settings change applies without a restart.
         exclusions.Update(e.Settings.Get<string>(DelveSettings.Chests.Exclude));
         if (!sweeping.Contains(DelveKind.Chests))
@@ -162,7 +162,7 @@ public sealed class DelveChests : IDelveService
 
         bool dry = e.DryRun(DelveKind.Chests);
         ChestOptions options = Options(e);
-        int examined = 0, emptying = 0, waiting = 0, refilled = 0, guarded = 0, outOfFull = 0;
+        int examined = 0, waiting = 0, deferred = 0, refilled = 0, guarded = 0, outOfFull = 0;
 
         long snapshotStart = DelveCheckTiming.Start(e.CheckTiming);
         // The ZDO values are copied first, because Restock writes to ZDOs while the loop runs.
@@ -217,7 +217,7 @@ public sealed class DelveChests : IDelveService
                     break;
 
                 case ChestAction.Waiting:
-                    emptying++;
+                    waiting++;
                     break;
 
                 case ChestAction.Restock:
@@ -226,7 +226,7 @@ public sealed class DelveChests : IDelveService
                     // from the decision is still written so its countdown is kept.
                     if (e.Budget <= 0)
                     {
-                        waiting++;
+                        deferred++;
                         if (decision.NewStamp != null)
                         {
                             SetStamp(zdo, decision.NewStamp, dry);
@@ -263,8 +263,8 @@ public sealed class DelveChests : IDelveService
             }
         }
 
-        e.Swept(DelveKind.Chests, waiting);
-        e.Report(DelveKind.Chests, new KindReport(examined, emptying, waiting, refilled,
+        e.Swept(DelveKind.Chests, deferred);
+        e.Report(DelveKind.Chests, new KindReport(examined, waiting, deferred, refilled,
             new Dictionary<GuardResult, int> { [GuardResult.Held] = guarded }, active: true, dryRun: dry,
             outOfFull > 0
                 ? $"{outOfFull} in Full dungeons"
@@ -273,13 +273,12 @@ public sealed class DelveChests : IDelveService
 
     private ChestFacts Facts(ZDO zdo, bool dryRun)
     {
-        // Named pending here, this is the opening seen since the last sweep, not the history map
-        // of the same name.
-        Stamp? pending = seen.TryGetValue(zdo.m_uid, out Stamp s) ? s : null;
+        // The opening seen since the last sweep, not the pending history map.
+        Stamp? opening = seen.TryGetValue(zdo.m_uid, out Stamp s) ? s : null;
         return new ChestFacts(
             ChestInventory.ItemCount(zdo.GetByteArray(ZDOVars.s_items)),
             GetStamp(zdo, dryRun),
-            pending,
+            opening,
             zdo.GetLong(ZDOVars.s_creator) != 0,
             DelveWorld.HeldByPlayer(zdo),
             zdo.GetInt(ZDOVars.s_inUse) == 1,
@@ -378,7 +377,7 @@ public sealed class DelveChests : IDelveService
     /// Writes deferred chest history to each chest's ZDO once no player holds it, and forgets
     /// chests that no longer exist.
     /// </summary>
-    private void FlushCommittedFirstOb()
+    private void FlushPendingHistory()
     {
         // The keys are copied because entries are removed during the loop.
         foreach (ZDOID id in pending.Keys.ToList())
@@ -487,9 +486,9 @@ public sealed class DelveChests : IDelveService
             ChestOpener.Remote => peer!.m_playerName,
             _ => "",
         };
-        // Remote is true only on the first observation of the current opening, since open.Add
+        // newOpening is true only on the first observation of the current opening, since open.Add
         // fails while the chest stays open.
-        bool remote = openedBy.HasValue && open.Add(id);
+        bool newOpening = openedBy.HasValue && open.Add(id);
         Stamp now = WorldClock.Now(
             ZNet.instance.GetTimeSeconds(),
             Math.Max(1L, EnvMan.instance.m_dayLengthSec),
@@ -500,7 +499,7 @@ public sealed class DelveChests : IDelveService
             GetStamp(zdo, dryRun).HasValue,
             seen.ContainsKey(id),
             openedBy.HasValue,
-            remote,
+            newOpening,
             e.Settings.Get<bool>(DelveSettings.Chests.ResetOpened));
 
         if (observed.Seen == SeenChange.Start)
