@@ -9,7 +9,7 @@ namespace ZalraRia.Delve.Runtime
 {
     /// <summary>
     /// Every dungeon generator prefab, read once when the player's prefabs exist.
-    /// Dungeon interiors are placed high in the sky, so "the merchant is not served down
+    /// Dungeon interiors are placed high in the sky, so "Delve does not act down
     /// there" cannot be a question about an indoor floor: it is a question about which
     /// dungeon the spot lies in.
     /// </summary>
@@ -57,7 +57,7 @@ namespace ZalraRia.Delve.Runtime
 
         /// <summary>
         /// Adds every known generator prefab that the modes file does not list yet,
-        /// for admins deciding which dungeons a merchant may act in.
+        /// for admins deciding which dungeons Delve may act in.
         /// A file with errors is left untouched.
         /// </summary>
         public static void ListAll()
@@ -165,7 +165,7 @@ namespace ZalraRia.Delve.Runtime
             return modes.ModeOf(generator);
         }
 
-        /// <summary>True where the merchant may act: on the surface, or where the dungeon's mode allows the kind.</summary>
+        /// <summary>True where Delve may act: on the surface, or where the dungeon's mode allows the kind.</summary>
         public static bool Allows(Vector3 point, DelveKind kind)
         {
             var generator = GeneratorOf(point);

@@ -410,7 +410,7 @@ public sealed class DelveWorldObjects : IDelveService
                 if (!e.Sidecar.Visits.TryGetValue(key, out var stamp) || !RegrowRules.ZoneNear(key, V(p.Position), radius))
                     continue;
                 var completed = stamp.CompletedWith(e.Now);
-                // The stamp is refreshed only when at least 1% of a week or 0.1 of the real-time
+                // The stamp is refreshed only when at least 1% of an in-game day or 0.1 of the real-time
                 // unit has passed since it completed. This avoids rewriting the sidecar every
                 // cycle while a player stands still.
                 if (ClockRules.Elapsed(ClockKind.InGameDays, completed, e.Now) < 0.01
