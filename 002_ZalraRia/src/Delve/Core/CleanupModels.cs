@@ -1,7 +1,6 @@
 namespace Delve.Core;
 
 /// <summary>Controls whether review may omit files hidden in one generated directory.</summary>
-/// <remarks>Library:Delve.Core;Role:public policy contract;Safety:explicit trusted-review or disabled boundary</remarks>
 public sealed record AtomicDirectoryPolicy(
     bool Enabled = true,
     int MinEntryCount = 200,
@@ -50,7 +49,6 @@ public sealed record AtomicDirectoryPolicy(
 }
 
 /// <summary>Describes a top-level item that may be moved after evidence-based confirmation.</summary>
-/// <remarks>Library:Delve.Core;Role:public model contract;Safety:review or trusted relay required</remarks>
 public sealed record CleanupItem(
     string Path,
     long Bytes,
@@ -61,7 +59,6 @@ public sealed record CleanupItem(
 }
 
 /// <summary>Records the metadata used to detect file or folder changes before cleanup.</summary>
-/// <remarks>Library:Delve.Core;Role:public model contract;Safety:review or trusted relay required</remarks>
 public sealed record CleanupFingerprint(long CreatedUtcTicks, long ModifiedUtcTicks, long Length, bool IsDirectory)
 {
     /// <summary>Captures metadata while refusing links, junctions, and cloud placeholders.</summary>
@@ -88,9 +85,7 @@ public sealed record CleanupFingerprint(long CreatedUtcTicks, long ModifiedUtcTi
 }
 
 /// <summary>Explains why one review item could not be evaluated or moved.</summary>
-/// <remarks>Library:Delve.Core;Role:public model contract;Safety:review or trusted relay required</remarks>
 public sealed record CleanupFailure(string Path, string Message);
 
 /// <summary>Identifies the original location of an item moved to the Recycle Bin.</summary>
-/// <remarks>Library:Delve.Core;Role:public model contract;Safety:review or trusted relay required</remarks>
 public sealed record TrashReceipt(string OriginalPath, string RestoreToken);
