@@ -140,7 +140,7 @@ namespace Delve.Desktop
                         Path.Combine(parent.Path, $"{index:D5}.txt"), false, parent)
                     { Bytes = count - index, FileCount = 1 });
                 }
-                parent.Bytes = System.Linq.Enumerable.Sum(parent.Children, entry => entry.Bytes);
+                parent.Bytes = parent.Children.Sum(entry => entry.Bytes);
                 parent.FileCount = count;
                 return parent;
             }
